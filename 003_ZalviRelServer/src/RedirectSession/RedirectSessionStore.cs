@@ -1,0 +1,61 @@
+using System.Text.Json;
+
+namespace ZalviRel.Server.RedirectSession;
+
+/// <summary>
+/// Final outcomes reported back to the integrator.
+/// </summary>
+public enum RedirectSessionStatus
+{
+    Completed,
+    Failed,
+    Cancelled
+}
+
+/// <summary>
+/// Raised when a redirect-sign session cannot be found, has expired, or was already completed.
+/// </summary>
+public sealed class RedirectSessionNotFoundException : InvalidOperationException
+{
+    /// <summary>
+    /// One exception covers missing, expired and already-completed sessions. Only the id is kept,
+    /// so callers cannot tell which case applied.
+    /// </summary>
+    public string SessionId { get; }
+
+    public RedirectSessionNotFoundException(string sessionId)
+        : base($"Redirect-sign session '{sessionId}' not found, expired, or already completed.")
+    {
+        SessionId = sessionId;
+    }
+}
+
+/// <summary>
+/// Raised when a requested session id conflicts with an existing session.
+/// </summary>
+public sealed class RedirectSessionConflictException : InvalidOperationException
+{
+    public string SessionId { get; }
+
+    /// <summary>
+    /// Unlike the not-found exception, the message comes from the caller rather than being built
+    /// from the id.
+    /// </summary>
+    public RedirectSessionConflictException(string sessionId, string message) : base(message)
+    {
+        SessionId = sessionId;
+    }
+}
+
+/// <summary>
+/// The result reported back for a finished redirect-sign session.
+/// </summary>
+public sealed record RedirectSessionCallback(
+    string SessionId,
+    RedirectSessionStatus Status,
+    string Nonce,
+    JsonElement? Metadata,
+    string? SignedContentBase64,
+    string? SignerCertificateBase64,
+    DateTimeOffset CompletedAt,
+    string? ErrorReason = null);
