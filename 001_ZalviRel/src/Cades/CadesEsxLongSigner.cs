@@ -73,7 +73,7 @@ public sealed class CadesEsxLongSigner
     /// <returns>The ES X-Long Type 1 CAdES (.p7m) bytes.</returns>
     /// <exception cref="LongTermDataException">The chain cannot reach a self-signed root, or mandatory CRL/OCSP data
     /// could not be collected for a chain certificate.</exception>
-    /// <exception cref="TimestampRequestException">A TSA timestamp request failed.</exception>
+    /// <exception cref="TimestampException">A TSA timestamp request failed.</exception>
     public Task<byte[]> SignAsync(byte[] content, X509Certificate2 signerCertificate, CancellationToken cancellationToken = default)
         => SignAsync(content, new X509CertificateSigner(signerCertificate), cancellationToken);
 
@@ -98,7 +98,7 @@ public sealed class CadesEsxLongSigner
     /// <paramref name="cadesSignature"/> are preserved (no re-signing).</summary>
     /// <exception cref="LongTermDataException">The chain cannot reach a self-signed root, or mandatory CRL/OCSP data
     /// could not be collected for a chain certificate.</exception>
-    /// <exception cref="TimestampRequestException">A TSA timestamp request failed.</exception>
+    /// <exception cref="TimestampException">A TSA timestamp request failed.</exception>
     public async Task<byte[]> UpgradeAsync(byte[] cadesSignature, X509Certificate2 signerCertificate, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(cadesSignature);
@@ -118,7 +118,7 @@ public sealed class CadesEsxLongSigner
         var signerInfo = cms.GetSignerInfos().GetSigners().Single();
         // If there are no unsigned attributes, an empty table is used so that the Add calls below
         // can build on it.
-        var unsigned = signerInfo.UnsignedAttributes ?? new AttributeTable(new Asn1EncodableVector());
+        var unsigned = signerInfo.UnsignedAttributes ?? new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector());
 
         var tsOid = new DerObjectIdentifier("1.2.840.113549.1.9.16.2.14");
         // An existing signature timestamp is reused rather than requested again. This makes a

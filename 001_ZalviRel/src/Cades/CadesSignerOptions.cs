@@ -10,7 +10,7 @@ namespace ZalviRel.Cades
     public sealed record CadesSignerOptions
     {
         public HashAlgorithmName DigestAlgorithm { get; init; } = HashAlgorithmName.SHA256;
-        public CadesProfile Profile { get; init; } = CadesProfile.Cades_BES;
+        public CadesProfile Profile { get; init; } = CadesProfile.Bes;
         /// <summary>
         /// Default false embeds the signed content inside the signature.
         /// </summary>

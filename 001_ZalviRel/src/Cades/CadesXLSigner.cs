@@ -70,7 +70,7 @@ public sealed class CadesXLSigner
         var signerInfo = cmsSignedData.GetSignerInfos().GetSigners().Single();
 
         // Unsigned attributes
-        var unsignedAttributes = signerInfo.UnsignedAttributes ?? new AttributeTable(new Asn1EncodableVector());
+        var unsignedAttributes = signerInfo.UnsignedAttributes ?? new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector());
 
         // 1. Certificate Values
         var certificateValues = new CertificateValues(

@@ -12,17 +12,17 @@ namespace ZalviRel.Internal;
 /// </summary>
 internal static class CertificateExtensions
 {
-    public static IReadOnlyList<Uri> GetCrlDistributionPointUrls(X509Certificate2 certificate)
+    public static IReadOnlyList<Uri> GetCrlDistributionPointUrls(this X509Certificate2 certificate)
     {
         ArgumentNullException.ThrowIfNull(certificate);
         return ExtractFromCdp(BouncyCastleInterop.ToBcCertificate(certificate));
     }
 
-    public static IReadOnlyList<Uri> GetCrlDistributionPointUrls(X509Certificate certificate) => ExtractFromCdp(certificate);
+    public static IReadOnlyList<Uri> GetCrlDistributionPointUrls(this X509Certificate certificate) => ExtractFromCdp(certificate);
 
-    public static IReadOnlyList<Uri> GetCaIssuersUrls(X509Certificate2 certificate) => ExtractFromAia(BouncyCastleInterop.ToBcCertificate(certificate), X509ObjectIdentifiers.IdAdCAIssuers.Id);
+    public static IReadOnlyList<Uri> GetCaIssuersUrls(this X509Certificate2 certificate) => ExtractFromAia(BouncyCastleInterop.ToBcCertificate(certificate), X509ObjectIdentifiers.IdADCAIssuers.Id);
 
-    public static IReadOnlyList<Uri> GetOcspResponderUrls(X509Certificate2 certificate) => ExtractFromAia(BouncyCastleInterop.ToBcCertificate(certificate), X509ObjectIdentifiers.IdAdOcsp.Id);
+    public static IReadOnlyList<Uri> GetOcspResponderUrls(this X509Certificate2 certificate) => ExtractFromAia(BouncyCastleInterop.ToBcCertificate(certificate), X509ObjectIdentifiers.IdADOcsp.Id);
 
     /// <summary>
     /// Returns an empty list when the certificate has no CRL distribution points extension, so

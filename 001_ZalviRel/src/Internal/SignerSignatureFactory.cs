@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
 
-using ZalviRel.Abstractions;
+using ISigner = ZalviRel.Abstractions.ISigner;
 using ZalviRel.Exceptions;
 
 using Org.BouncyCastle.Asn1;

@@ -8,7 +8,7 @@ namespace ZalviRel.Pkcs11;
 
 /// <summary>
 /// <see cref="ISigner"/> backed by a PKCS#11 token. Bound to a specific certificate + its hardware private key.
-/// Construct via <see cref="Pkcs11Token.CreateSignerAsync"/>.
+/// Construct via <see cref="Pkcs11Token.CreateSigner"/>.
 /// </summary>
 internal sealed class Pkcs11Signer : ISigner
 {

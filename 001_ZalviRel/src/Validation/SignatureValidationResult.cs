@@ -14,7 +14,7 @@ public sealed record SignatureValidationResult(
     /// than null, so callers can enumerate it without a null check. The given reason is stored as
     /// ErrorMessage, which is the only place the cause is reported.
     /// </summary>
-    internal static SignatureValidationResult Malformed(string reason) =>
+    public static SignatureValidationResult Malformed(string reason) =>
         new SignatureValidationResult(false, ValidationStatus.Malformed, Array.Empty<SignerValidationInfo>(), reason);
 }
 
@@ -35,5 +35,5 @@ public sealed record TimestampValidationInfo(
     System.Security.Cryptography.HashAlgorithmName ImprintAlgorithm,
     bool                       MessageImprintValid,
     bool                       TsaSignatureValid,
-    X509Certificate2           TsaCertificate,
+    X509Certificate2?          TsaCertificate,
     string                     PolicyOid);

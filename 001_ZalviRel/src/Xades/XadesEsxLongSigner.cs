@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using ZalviRel.Abstractions;
+using ZalviRel.Cades.Internal;
 using ZalviRel.Exceptions;
 using ZalviRel.Internal;
 using ZalviRel.Revocation;
@@ -115,19 +116,15 @@ public sealed class XadesEsxLongSigner
         var chain = await _chainBuilder.BuildAsync(signerCertificate, cancellationToken).ConfigureAwait(false);
         // This runs before revocation collection, so an incomplete path fails fast instead of
         // producing X-L data that only covers part of the path.
-        GuardChainReachesRoot(chain);
+        LongTermChainGuard.RequireReachesRoot(chain);
         var dataSet = await _revocationCollector.CollectAsync(chain, cancellationToken).ConfigureAwait(false);
 
-        var tsaCert = ExtractTsaCertificate(doc);
-        IReadOnlyList<X509Certificate2> tsaChainCerts = [];
-        var tsaDataSet = new RevocationDataSet([], []);
-        if (tsaCert is not null)
-        {
-            var tsaChain = await _chainBuilder.BuildAsync(tsaCert, cancellationToken).ConfigureAwait(false);
-            GuardChainReachesRoot(tsaChain);
-            tsaChainCerts = tsaChain.Certificates;
-            tsaDataSet = await _revocationCollector.CollectAsync(tsaChain, cancellationToken).ConfigureAwait(false);
-        }
+        var tsaToken = ReadTimestampToken(doc);
+        var tsaMaterial = tsaToken is null
+            ? TsaMaterial.Empty
+            : await new TsaMaterialCollector(_chainBuilder, _revocationCollector).CollectAsync(tsaToken, cancellationToken).ConfigureAwait(false);
+        var tsaChainCerts = tsaMaterial.Chain;
+        var tsaDataSet = tsaMaterial.DataSet;
 
         // CRLs and OCSP responses from both paths are de-duplicated on their full byte content
         // before parsing. A malformed DER entry throws here and stops the whole upgrade.
@@ -460,8 +457,8 @@ public sealed class XadesEsxLongSigner
         return nodes.Count > 0 ? nodes[0] as XmlElement : null;
     }
 
-    /// <summary>Reads the signing certificate from the CMS of the EncapsulatedTimeStamp – needed for TSA revocation.</summary>
-    private static X509Certificate2? ExtractTsaCertificate(XmlDocument doc)
+    /// <summary>Reads the token of the EncapsulatedTimeStamp – its TSA certificate is needed for TSA revocation.</summary>
+    private static byte[]? ReadTimestampToken(XmlDocument doc)
     {
         var encapNodes = doc.GetElementsByTagName("EncapsulatedTimeStamp", XadesNs);
         if (encapNodes.Count == 0 || encapNodes[0] is not XmlElement encap)
@@ -470,14 +467,7 @@ public sealed class XadesEsxLongSigner
         }
 
         // Surrounding whitespace is trimmed before Base64 decoding.
-        var tstBytes = Convert.FromBase64String(encap.InnerText.Trim());
-        var cms = new CmsSignedData(tstBytes);
-        // Single() throws unless the token has exactly one signer. A token without the signer
-        // certificate gives null, and then TSA chain and revocation data are left out without any
-        // error.
-        var signer = cms.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
-        var signerCert = cms.GetCertificates().EnumerateMatches(signer.SignerID).Cast<Org.BouncyCastle.X509.X509Certificate>().FirstOrDefault();
-        return signerCert is null ? null : new X509Certificate2(signerCert.GetEncoded());
+        return Convert.FromBase64String(encap.InnerText.Trim());
     }
 
     private static XmlElement FindOrCreateUnsignedSignatureProperties(XmlDocument doc)
@@ -501,23 +491,6 @@ public sealed class XadesEsxLongSigner
         unsignedProperties.AppendChild(signatureProperties);
         qp.AppendChild(unsignedProperties);
         return signatureProperties;
-    }
-
-    /// <summary>
-    /// Guards against an incomplete chain: if AIA resolution stopped because of a network error,
-    /// chain building would return a certificate chain that stops mid-way without a root.
-    /// For X-L that is not acceptable.
-    /// </summary>
-    private static void GuardChainReachesRoot(CertificateChain chain)
-    {
-        var lastCert = chain.Certificates[^1];
-        // The root test compares raw subject and issuer name bytes, which is stricter than
-        // X509Name equivalence. A root whose two names are encoded differently is rejected.
-        if (!lastCert.SubjectName.RawData.AsSpan().SequenceEqual(lastCert.IssuerName.RawData.AsSpan()))
-        {
-            throw new LongTermDataException(
-                $"Certificate chain could not be completed to a self-signed root; resolution stopped at '{lastCert.Subject}'. XAdES X-L requires the full CA path embedded — check AIA (caIssuers) reachability from this host or configure a static certificate bundle.");
-        }
     }
 
     private static string DigestMethodUri(HashAlgorithmName hash) => hash.Name switch

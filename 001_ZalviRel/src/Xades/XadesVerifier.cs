@@ -72,7 +72,7 @@ public sealed class XadesVerifier
                 IsValid: false,
                 Status: ValidationStatus.SigningCertificateMissing,
                 Signers: Array.Empty<SignerValidationInfo>(),
-                FailureReason: "ds:KeyInfo does not embed an X509Certificate.");
+                ErrorMessage: "ds:KeyInfo does not embed an X509Certificate.");
         }
 
         bool ok;
@@ -87,7 +87,7 @@ public sealed class XadesVerifier
                 IsValid: false,
                 Status: ValidationStatus.SignatureInvalid,
                 Signers: Array.Empty<SignerValidationInfo>(),
-                FailureReason: $"CheckSignature threw: {ex.Message}");
+                ErrorMessage: $"CheckSignature threw: {ex.Message}");
         }
 
         var hashAlg = HashFromSignatureMethod(xml.SignedInfo?.SignatureMethod ?? "");
@@ -95,20 +95,20 @@ public sealed class XadesVerifier
         var xadesSigningTime = TryExtractSigningTime(doc);
 
         var info = new SignerValidationInfo(
-            SigningCertificate: cert,
-            ClaimedHashAlgorithm: hashAlg,
-            DigestMatches: ok,
+            SignerCertificate: cert,
+            DigestAlgorithm: hashAlg,
+            MessageDigestValid: ok,
             SignatureValid: ok,
-            ChainValidationAttempted: true,
-            XadesSigningTimeUtc: xadesSigningTime,
+            SigningCertificateReferenceValid: true,
+            SigningTime: xadesSigningTime,
             Timestamp: null,
-            Cms: null);
+            LongTermData: null);
 
         return new SignatureValidationResult(
             IsValid: ok,
             Status: ok ? ValidationStatus.Valid : ValidationStatus.SignatureInvalid,
             Signers: new[] { info },
-            FailureReason: null);
+            ErrorMessage: null);
     }
 
     private static X509Certificate2? ExtractCertFromKeyInfo(KeyInfo? keyInfo)

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using ZalviRel;
 using ZalviRel.Timestamping;
-using ZalviRel.VerifyProviders;
 
 namespace ZalviRel.Server.Abstractions;
 

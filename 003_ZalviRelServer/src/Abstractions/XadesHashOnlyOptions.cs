@@ -3,8 +3,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ZalviRel;
 using ZalviRel.Timestamping;
-using ZalviRel.VerifyProviders;
-using ZalviRel.VerifyProviders.RevInfo;
 
 namespace ZalviRel.Server.Abstractions;
 

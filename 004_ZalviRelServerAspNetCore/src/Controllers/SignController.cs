@@ -296,7 +296,7 @@ public sealed class SignController : ControllerBase
             var xades = new XadesSigner(xadesOptions);
             // The adapter only wraps the certificate. Disposal stays with the finally block below,
             // so the adapter must not outlive this method.
-            var signer = new ServerCertificateSigner(cert);
+            var signer = new ZalviRel.Abstractions.X509CertificateSigner(cert);
 
             var signed = variant switch
             {
@@ -624,27 +624,6 @@ public sealed class SignController : ControllerBase
         "SHA512" => "http://www.w3.org/2001/04/xmlenc#sha512",
         _ => "http://www.w3.org/2001/04/xmlenc#sha256",
     };
-
-    /// <summary>
-    /// Adapts an already-loaded server <see cref="X509Certificate2"/> to the
-    /// <see cref="ZalviRel.Abstractions.ISigner"/> contract required by
-    /// <see cref="XadesSigner"/>. Signs with the certificate's RSA private key.
-    /// </summary>
-    private sealed class ServerCertificateSigner(X509Certificate2 cert) : ZalviRel.Abstractions.ISigner
-    {
-        public X509Certificate2 Certificate => cert;
-
-        public byte[] Sign(byte[] dataToBeSigned, HashAlgorithmName hashAlgorithm)
-        {
-            // A fresh RSA handle is fetched and disposed on every call. Disposing it does not
-            // dispose the wrapped certificate.
-            using var rsa = cert.GetRSAPrivateKey()
-                ?? throw new InvalidOperationException("Server certificate has no RSA private key.");
-            // PKCS#1 v1.5 padding matches the rsa-shaNNN signature-method URIs chosen in
-            // SignatureMethodFor.
-            return rsa.SignData(dataToBeSigned, hashAlgorithm, RSASignaturePadding.Pkcs1);
-        }
-    }
 
     /// <summary>
     /// The response maps these names explicitly in a switch, so renaming a member does not change

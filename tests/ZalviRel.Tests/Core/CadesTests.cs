@@ -1,0 +1,98 @@
+using System.Security.Cryptography;
+using System.Text;
+using ZalviRel.Abstractions;
+using ZalviRel.Cades;
+using ZalviRel.Certificates;
+using ZalviRel.Validation;
+
+namespace ZalviRel.Tests.Core;
+
+public class CadesTests
+{
+    private static readonly byte[] Content = Encoding.UTF8.GetBytes("ZalviRel CAdES test content");
+
+    [Fact]
+    public void Attached_bes_verifies_and_tampered_content_does_not()
+    {
+        var cms = new CadesSigner().Sign(Content, TestCertificates.Signer);
+
+        var result = new CadesVerifier().Verify(cms);
+
+        Assert.True(result.IsValid, result.ErrorMessage);
+        Assert.Equal(ValidationStatus.Valid, result.Status);
+        var signer = Assert.Single(result.Signers);
+        Assert.True(signer.SigningCertificateReferenceValid);
+        Assert.Equal(TestCertificates.Signer.Thumbprint, signer.SignerCertificate.Thumbprint);
+    }
+
+    [Fact]
+    public void Detached_bes_verifies_only_against_its_content()
+    {
+        var cms = new CadesSigner(new CadesSignerOptions { Detached = true }).Sign(Content, TestCertificates.Signer);
+
+        Assert.True(new CadesVerifier().Verify(cms, Content).IsValid);
+        var changed = new CadesVerifier().Verify(cms, Encoding.UTF8.GetBytes("changed content"));
+        Assert.False(changed.IsValid);
+        Assert.Equal(ValidationStatus.ContentMismatch, changed.Status);
+    }
+
+    [Fact]
+    public void Generated_certificate_signs_with_sha512()
+    {
+        using var cert = SelfSignedCertificateGenerator.Create(
+            new CertificateGenerationOptions("CN=Generated") { KeySizeBits = 3072 });
+        Assert.True(cert.HasPrivateKey);
+
+        var cms = new CadesSigner(new CadesSignerOptions { DigestAlgorithm = HashAlgorithmName.SHA512 }).Sign(Content, cert);
+
+        var signer = Assert.Single(new CadesVerifier().Verify(cms).Signers);
+        Assert.True(signer.SignatureValid);
+        Assert.Equal(HashAlgorithmName.SHA512, signer.DigestAlgorithm);
+    }
+
+    [Fact]
+    public void Co_signed_cms_verifies_both_signers()
+    {
+        using var second = SelfSignedCertificateGenerator.Create(new CertificateGenerationOptions("CN=Second Signer"));
+        var cms = new CadesSigner().Sign(Content, TestCertificates.Signer);
+
+        var coSigned = new CadesCoSigner().CoSign(cms, second);
+
+        var result = new CadesVerifier().Verify(coSigned);
+        Assert.True(result.IsValid, result.ErrorMessage);
+        Assert.Equal(2, result.Signers.Count);
+        Assert.All(result.Signers, s => Assert.True(s.SignatureValid && s.MessageDigestValid));
+    }
+
+    [Fact]
+    public void Hash_only_signature_verifies_against_original_content()
+    {
+        var digest = SHA256.HashData(Content);
+        var signer = new CadesDigestSigner();
+
+        var dataToSign = signer.BuildDataToSign(digest, TestCertificates.Signer);
+        var cms = signer.Sign(digest, new X509CertificateSigner(TestCertificates.Signer));
+
+        Assert.NotEmpty(dataToSign);
+        var result = new CadesVerifier().Verify(cms, Content);
+        Assert.True(result.IsValid, result.ErrorMessage);
+    }
+
+    [Fact]
+    public void Random_bytes_are_reported_malformed()
+    {
+        var result = new CadesVerifier().Verify(RandomNumberGenerator.GetBytes(200));
+
+        Assert.False(result.IsValid);
+        Assert.Equal(ValidationStatus.Malformed, result.Status);
+        Assert.False(string.IsNullOrEmpty(result.ErrorMessage));
+    }
+
+    [Fact]
+    public void Signer_without_private_key_fails_cleanly()
+    {
+        using var publicOnly = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(TestCertificates.Signer.RawData);
+
+        Assert.Throws<InvalidOperationException>(() => new X509CertificateSigner(publicOnly).Sign(Content, HashAlgorithmName.SHA256));
+    }
+}
