@@ -287,8 +287,8 @@ public partial class App : Application
     private void ConfigureUpdater()
     {
         _updater = new DesktopUpdater(
-            isBusySigning: IsBusySigning,
-            onReadyToInstall: version =>
+            isBusy: IsBusySigning,
+            onUpdateReady: version =>
             {
                 // Updater callbacks arrive off the UI thread. They only swap the string reference
                 // here and post all menu and status work to the UI thread.
@@ -308,7 +308,7 @@ public partial class App : Application
                     PostStatus(message);
                 });
             },
-            onDownloadProgress: percent =>
+            onProgress: percent =>
             {
                 _lastUpdateStatus = $"güncelleme indiriliyor %{percent}";
                 Avalonia.Threading.Dispatcher.UIThread.Post(UpdateUpdaterMenu);
@@ -433,7 +433,7 @@ public partial class App : Application
             report.Result.WebhookStatus,
             report.Result.DurationMs,
             report.Result.Success,
-            terminal: false,
+            terminalFailure: false,
             error: report.Result.Error);
     }
 
@@ -451,7 +451,7 @@ public partial class App : Application
             job.LastResponseStatus,
             durationMs: 0L,
             success: false,
-            terminal: true,
+            terminalFailure: true,
             error: job.LastError);
         PostStatus($"Webhook gönderimi başarısız: {safeUrl} ({job.Attempts} deneme).");
     }

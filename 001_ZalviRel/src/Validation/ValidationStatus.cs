@@ -10,6 +10,7 @@ public enum ValidationStatus
     ContentMismatch,
     SignatureInvalid,
     SigningCertificateReferenceMismatch,
+    Indeterminate,
 }
 
 /// <summary>Revocation verdict for a signer certificate.</summary>

@@ -119,7 +119,7 @@ public sealed class TokenDiscoveryService : IDisposable
                 {
                     // A slot enumeration error drops just that driver's tokens for this pass; the
                     // module stays cached.
-                    foreach (var s in module.EnumerateSlots(onlyWithToken: true))
+                    foreach (var s in module.EnumerateSlots(onlyWithTokenPresent: true))
                         tokens.Add(new DiscoveredToken(module, s, name, path));
                 }
                 catch (TokenAccessException) { }

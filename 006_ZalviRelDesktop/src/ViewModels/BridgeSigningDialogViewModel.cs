@@ -125,7 +125,7 @@ public sealed partial class BridgeSigningDialogViewModel : ObservableObject
         try
         {
             // Discovery blocks, so it runs off the UI thread and always rescans.
-            var discovery = await Task.Run(() => _discovery.DiscoverAllTokens(forceRefresh: true));
+            var discovery = await Task.Run(() => _discovery.DiscoverAllTokens(invalidateCache: true));
             Tokens.Clear();
             foreach (var t in discovery.Tokens) Tokens.Add(new TokenOption(t));
             // ShowTokenSelector is computed and raises no change on its own.

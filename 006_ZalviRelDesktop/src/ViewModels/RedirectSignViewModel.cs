@@ -131,7 +131,7 @@ public sealed partial class RedirectSignViewModel : ObservableObject
         StatusMessage = "Kartlar taranıyor…";
         try
         {
-            var result = await Task.Run(() => _discovery!.DiscoverAllTokens(activateAll: true));
+            var result = await Task.Run(() => _discovery!.DiscoverAllTokens(invalidateCache: true));
             Tokens.Clear();
             foreach (var t in result.Tokens) Tokens.Add(new TokenOption(t));
             // These flags are computed from the collections and nothing raises change

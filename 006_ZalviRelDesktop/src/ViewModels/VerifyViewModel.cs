@@ -316,6 +316,9 @@ public sealed class VerifySignerInfo
 
     public bool HasPadesLevel => !string.IsNullOrEmpty(PadesLevel);
 
+    /// <summary>The signer certificate's chain, for the certificate-chain panel.</summary>
+    public CertificateChainViewModel? Chain => Certificate is null ? null : new(Certificate);
+
     /// <summary>
     /// Display name for the signer: the certificate's friendly name when the
     /// certificate is available, otherwise the CN of the subject DN.

@@ -21,20 +21,8 @@ namespace ZalviRel.Desktop.Views
     /// Dialog for one signing request; the view model supplies all state and the sign command, and
     /// this class only wires loading, focus and cancel.
     /// </summary>
-    public class BridgeSigningDialog : Window
+    public partial class BridgeSigningDialog : Window
     {
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.2.0")]
-        
-        internal TextBox PinBox;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.2.0")]
-        
-        internal Button CancelButton;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.2.0")]
-        
-        internal Button SignButton;
-
         public BridgeSigningDialog()
         {
             this.InitializeComponent();
@@ -72,11 +60,6 @@ namespace ZalviRel.Desktop.Views
             };
         }
 
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
         /// <summary>
         /// Wired from the cancel button's Click in the markup.
         /// </summary>
@@ -88,19 +71,6 @@ namespace ZalviRel.Desktop.Views
             }
 
             this.Close();
-        }
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.2.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute()]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-            PinBox = this.FindControl<TextBox>("PinBox");
-            CancelButton = this.FindControl<Button>("CancelButton");
-            SignButton = this.FindControl<Button>("SignButton");
         }
     }
 }

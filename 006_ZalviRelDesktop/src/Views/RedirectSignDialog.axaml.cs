@@ -16,7 +16,7 @@ public partial class RedirectSignDialog : Window
                 await vm.LoadTokensAsync();
 
             // Runs only after token loading finishes.
-            FindControl<TextBox>("PinBox")?.Focus();
+            this.FindControl<TextBox>("PinBox")?.Focus();
         };
         KeyDown += (_, e) =>
         {
