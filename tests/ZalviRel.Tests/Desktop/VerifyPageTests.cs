@@ -1,0 +1,41 @@
+using System.Text;
+using Avalonia.Threading;
+using ZalviRel.Cades;
+using ZalviRel.Desktop.ViewModels;
+
+namespace ZalviRel.Tests.Desktop;
+
+[Collection("Desktop")]
+public sealed class VerifyPageTests
+{
+    [Fact]
+    public Task Verify_page_checks_a_detached_p7s_against_its_content() => DesktopSession.RunAsync(async () =>
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var content = Path.Combine(dir, "letter.txt");
+        File.WriteAllText(content, "ZalviRel detached content");
+        var p7s = content + ".p7s";
+        File.WriteAllBytes(p7s, new CadesSigner(new CadesSignerOptions { Detached = true })
+            .Sign(File.ReadAllBytes(content), TestCertificates.Signer));
+
+        using var main = new MainWindowViewModel();
+        var verify = (VerifyViewModel)main.Pages.Single(p => p.Tag == "Verify").View;
+        verify.SetFileCommand.Execute(p7s);
+        verify.DetachedContentPath = content;
+        await verify.VerifyCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(verify.IsValid, verify.Summary);
+        Assert.Equal("Doğrulama: geçerli", main.StatusText);
+        var signer = Assert.Single(verify.Signers);
+        Assert.Equal("ZalviRel Test Signer", signer.DisplayName);
+        Assert.True(signer.SignatureValid && signer.DigestValid && signer.EssValid);
+        Assert.Equal("Zaman damgası yok", signer.TsaSummary);
+
+        File.WriteAllText(content, "changed", Encoding.UTF8);
+        await verify.VerifyCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(verify.IsValid);
+        Assert.Equal("Doğrulama: geçersiz", main.StatusText);
+    });
+}
