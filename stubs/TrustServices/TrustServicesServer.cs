@@ -33,9 +33,9 @@ public sealed record TrustServicesOptions
 
 /// <summary>
 /// Serves, on 127.0.0.1 at the PKI's port: <c>POST /tsa</c>, <c>/tsa/basic</c>, <c>/tsa/kamusm</c>
-/// (RFC 3161, signed by the TSA certificate, which the token carries); <c>POST /ocsp</c> and
-/// <c>GET /ocsp/&lt;base64&gt;</c> (answers signed by the root); <c>GET /crl</c> (the current CRL,
-/// listing the revoked signer); <c>GET /ca.crt</c> (the root certificate).
+/// (RFC 3161, signed by the TSA certificate, which the token carries); <c>POST /ocsp</c> (answers
+/// signed by the root); <c>GET /crl</c> (the current CRL, listing the revoked signer);
+/// <c>GET /ca.crt</c> (the root certificate).
 /// </summary>
 public sealed class TrustServicesServer : IDisposable
 {
@@ -119,8 +119,6 @@ public sealed class TrustServicesServer : IDisposable
                     : (401, "text/plain", Encoding.UTF8.GetBytes("wrong or missing HTTP Basic credentials")),
                 ("POST", "/tsa/kamusm") => Timestamp(ReadBody(request), request.Headers["identity"] ?? string.Empty),
                 ("POST", "/ocsp") => Ocsp(ReadBody(request)),
-                ("GET", _) when path.StartsWith("/ocsp/", StringComparison.Ordinal) =>
-                    Ocsp(Convert.FromBase64String(Uri.UnescapeDataString(path["/ocsp/".Length..]))),
                 ("GET", "/crl") => (200, "application/pkix-crl", BuildCrl()),
                 ("GET", "/ca.crt") => (200, "application/pkix-cert", Pki.Root.RawData),
                 _ => (404, "text/plain", Encoding.UTF8.GetBytes("not found")),
