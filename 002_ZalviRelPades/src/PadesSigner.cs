@@ -23,8 +23,8 @@ public sealed class PadesSigner
     }
 
     /// <summary>
-    /// Reads the PDF from <paramref name="input"/> (seekable, from its current position) and writes
-    /// the signed PDF to <paramref name="output"/>. Neither stream is closed.
+    /// Reads the PDF from <paramref name="input"/>, from its current position, and writes the signed
+    /// PDF to <paramref name="output"/>. Neither stream is closed.
     /// </summary>
     public void Sign(Stream input, Stream output, ISigner signer)
     {

@@ -6,7 +6,7 @@ public class PageSize
     /// <summary>ISO A4 portrait, 595 × 842 pt.</summary>
     public static readonly PageSize A4 = new(595, 842);
 
-    public PageSize(float width, float height)
+    private PageSize(float width, float height)
     {
         Width = width;
         Height = height;
