@@ -227,14 +227,14 @@ public partial class SettingsViewModel : ViewModelBase
     [RelayCommand] private void MakeActiveTsa()
     {
         if (SelectedTsa is null) return;
-        _settings.Current.ActiveTimestampAuthority = SelectedTsa.Config.Name;
+        var name = SelectedTsa.Config.Name;
+        _settings.Current.ActiveTimestampAuthority = name;
         // Only the name is stored as the active authority; renaming an entry would leave this name
         // pointing at nothing.
         _settings.Save();
+        // The refresh empties the bound list, which clears SelectedTsa, so the name was read before.
         RefreshTsaList();
-        // SelectedTsa still holds the entry from before the refresh, so its name is read from that
-        // old object.
-        _setStatus($"Varsayılan TSA: {SelectedTsa.Config.Name}");
+        _setStatus($"Varsayılan TSA: {name}");
     }
 
     partial void OnThemeChanged(AppTheme value)

@@ -83,7 +83,9 @@ public partial class SignViewModel : ViewModelBase
 
     private void OnTokensChanged(object? sender, TokenChangeEvent e)
     {
-        // Listeyi tam güncelle — Tokens collection'ı taze sonuç ile re-build.
+        // Listeyi tam güncelle — Tokens collection'ı taze sonuç ile re-build. Emptying the bound
+        // list clears SelectedToken, so the selection is kept aside first.
+        var previous = SelectedToken;
         Tokens.Clear();
         foreach (var t in e.Current)
         {
@@ -96,12 +98,12 @@ public partial class SignViewModel : ViewModelBase
             // A single token is always auto-selected.
             SelectedToken = Tokens[0];
         }
-        else if (SelectedToken is not null)
+        else if (previous is not null)
         {
             // Seçimi yenile — slot/modül hâlâ listede mi?
             var refreshed = Tokens.FirstOrDefault(x =>
-                x.Raw.Slot.SlotId == SelectedToken.Raw.Slot.SlotId &&
-                x.Raw.DriverPath == SelectedToken.Raw.DriverPath);
+                x.Raw.Slot.SlotId == previous.Raw.Slot.SlotId &&
+                x.Raw.DriverPath == previous.Raw.DriverPath);
             SelectedToken = refreshed ?? Tokens.FirstOrDefault();
         }
 

@@ -101,8 +101,10 @@ public partial class VerifyViewModel : ViewModelBase
         {
             IsBusy = false;
             // Keep the verdict in the sticky status bar
-            // (desktop-native-ux-plan "sonuç kalıcı").
-            _setStatus(!HasResult ? "Hazır." : IsValid ? "Doğrulama: geçerli" : "Doğrulama: geçersiz");
+            // (desktop-native-ux-plan "sonuç kalıcı"), posted behind the verifier's own post of
+            // IsValid so it reads the new verdict.
+            Dispatcher.UIThread.Post(() =>
+                _setStatus(!HasResult ? "Hazır." : IsValid ? "Doğrulama: geçerli" : "Doğrulama: geçersiz"));
         }
     }
 
