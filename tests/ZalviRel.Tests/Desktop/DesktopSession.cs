@@ -22,7 +22,8 @@ public static class DesktopSession
     public static Task RunAsync(Func<Task> test)
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("zalvirel-desktop-").FullName);
-        return Session.Value.Dispatch(test, CancellationToken.None);
+        // The Task<TResult> overload runs the whole test on the UI thread, awaits included.
+        return Session.Value.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
     }
 
     public static Task RunAsync(Action test) => RunAsync(() => { test(); return Task.CompletedTask; });

@@ -5,6 +5,7 @@ using ZalviRel.Desktop;
 using ZalviRel.Desktop.Bridge;
 using ZalviRel.Desktop.Services;
 using ZalviRel.Desktop.ViewModels;
+using ZalviRel.Desktop.Views;
 
 namespace ZalviRel.Tests.Desktop;
 
@@ -17,7 +18,12 @@ public sealed class SettingsPageTests
         string settingsFile;
         using (var main = new MainWindowViewModel())
         {
-            var settings = (SettingsViewModel)main.Pages.Single(p => p.Tag == "Settings").View;
+            // Shown in the window, so the TSA list's selection is bound as in the program.
+            var window = new MainWindow { DataContext = main };
+            window.Show();
+            main.SelectedPage = main.Pages.Single(p => p.Tag == "Settings");
+            Dispatcher.UIThread.RunJobs();
+            var settings = (SettingsViewModel)main.SelectedPage.View;
             settingsFile = settings.SettingsPath;
             settings.Theme = AppTheme.Light;
             Assert.Equal(ThemeVariant.Light, Application.Current!.RequestedThemeVariant);
@@ -34,6 +40,7 @@ public sealed class SettingsPageTests
             App.BridgePin.Set(BridgePinCache.BuildKey("driver", 0, "serial"), "1234");
             settings.ClearBridgePinCacheCommand.Execute(null);
             Assert.Equal(0, App.BridgePin.Count);
+            window.Close();
         }
 
         Assert.DoesNotContain("gizli-parola", File.ReadAllText(settingsFile));
