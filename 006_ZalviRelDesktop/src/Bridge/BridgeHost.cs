@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ZalviRel.Desktop.Bridge.Webhook;
 
@@ -110,6 +111,8 @@ public sealed class BridgeHost : IBridgeService, IAsyncDisposable
         builder.Services.AddSingleton(_webhookQueue);
         builder.Services.AddSingleton(_audit);
         builder.Services.AddSingleton<IBridgeService>(this);
+        // The desktop owns the process: the host leaves SIGTERM/Ctrl+C to it (no console lifetime).
+        builder.Services.AddSingleton<IHostLifetime, EmbeddedLifetime>();
         _configureServices?.Invoke(builder.Services);
 
         var app = builder.Build();
@@ -134,6 +137,13 @@ public sealed class BridgeHost : IBridgeService, IAsyncDisposable
             _audit.Record(new BridgeAuditEntry(DateTimeOffset.Now, request.Method, request.Path.Value ?? "",
                 origin, ctx.Response.StatusCode, sw.ElapsedMilliseconds));
         }
+    }
+
+    private sealed class EmbeddedLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 
     /// <summary>False when the request has been answered here (preflight or 429).</summary>
