@@ -57,9 +57,9 @@ public sealed class PadesVerificationService : IPadesVerificationService
                 Revision:             t.Revision,
                 IsValid:              t.IsValid,
                 CoversWholeDocument:  t.CoversWholeDocument,
-                GenTime:              t.Timestamp?.GenTime,
+                Time:                 t.Timestamp?.GenTime,
                 TsaSubject:           t.Timestamp?.TsaCertificate?.Subject,
-                TsaMessageImprintValid: t.Timestamp?.MessageImprintValid ?? false,
+                MessageImprintValid:  t.Timestamp?.MessageImprintValid ?? false,
                 TsaSignatureValid:    t.Timestamp?.TsaSignatureValid ?? false,
                 ErrorMessage:         t.ErrorMessage)).ToList();
 
@@ -84,7 +84,7 @@ public sealed class PadesVerificationService : IPadesVerificationService
         // The format is fixed to "PAdES" and the status enum is sent as its name.
         return new VerifyResponse(
             IsValid:          result.IsValid,
-            SignatureFormat:  "PAdES",
+            Format:           "PAdES",
             Status:           result.Status.ToString(),
             Signers:          signers,
             ErrorMessage:     errorMessage,

@@ -6,9 +6,15 @@ namespace ZalviRel.Server.RedirectSession;
 public enum RedirectPostDeliveryOutcome
 {
     Ready,
+    /// <summary>Payload was written to the HTTP response successfully.</summary>
+    Delivered,
+    /// <summary>Session not found or expired.</summary>
     NotFound,
+    /// <summary>Session is not yet completed.</summary>
     NotCompleted,
+    /// <summary>Session's ReturnMode is not Post.</summary>
     WrongReturnMode,
+    /// <summary>Result was already consumed.</summary>
     AlreadyConsumed
 }
 

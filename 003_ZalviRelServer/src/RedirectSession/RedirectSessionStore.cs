@@ -3,13 +3,24 @@ using System.Text.Json;
 namespace ZalviRel.Server.RedirectSession;
 
 /// <summary>
-/// Final outcomes reported back to the integrator.
+/// Lifecycle states for a redirect-mode signing session. Completed, Failed and Cancelled are the
+/// final outcomes reported back to the integrator.
 /// </summary>
 public enum RedirectSessionStatus
 {
+    /// <summary>Session created; hash not yet computed.</summary>
+    Pending,
+    /// <summary>Hash computed; waiting for the device signature.</summary>
+    AwaitingSignature,
+    /// <summary>Signing in progress.</summary>
+    Signing,
+    /// <summary>Device signature received and completion payload ready.</summary>
     Completed,
+    /// <summary>TTL elapsed before signature was received.</summary>
+    Expired,
+    /// <summary>Cancelled.</summary>
+    Cancelled,
     Failed,
-    Cancelled
 }
 
 /// <summary>

@@ -31,3 +31,14 @@ public sealed record RedirectSessionCreateResult(
     string SessionId,
     string RedirectUrl,
     DateTimeOffset ExpiresAt);
+
+/// <summary>
+/// Return mode for a redirect-mode signing session.
+/// </summary>
+public enum RedirectReturnMode
+{
+    /// <summary>Navigate to the callback URL with the result as a query parameter.</summary>
+    Redirect,
+    /// <summary>POST a result form to the callback URL.</summary>
+    Post,
+}

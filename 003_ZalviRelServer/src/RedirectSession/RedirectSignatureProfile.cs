@@ -1,12 +1,26 @@
 namespace ZalviRel.Server.RedirectSession;
 
 /// <summary>The requested AdES signature format.</summary>
-public enum RedirectSignatureFormat { Cades, Xades }
+public enum RedirectSignatureFormat
+{
+    /// <summary>CAdES flow.</summary>
+    Cades,
+    /// <summary>XAdES flow.</summary>
+    Xades,
+}
 
 /// <summary>
 /// The requested AdES conformance level.
 /// </summary>
-public enum RedirectSignatureLevel { Bes, T, EsXLong }
+public enum RedirectSignatureLevel
+{
+    /// <summary>CAdES-BES: no timestamp.</summary>
+    Bes,
+    /// <summary>CAdES-T: requires timestamp.</summary>
+    T,
+    /// <summary>ES-X Long: requires timestamp + Certificate Values + Revocation Values.</summary>
+    EsXLong,
+}
 
 /// <summary>The parsed form of the <c>signatureProfile</c> string ("XAdES-BES", "CAdES-T", ...).</summary>
 public readonly record struct RedirectSignatureProfile(

@@ -80,7 +80,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
         [HttpPost("upload")]
         [Consumes("multipart/form-data")]
         [RequestSizeLimit(62914560L)]
-        public async Task<IActionResult> VerifyUpload(IFormFile file, IFormFile? detached = null, string? expectedFormat = null)
+        public async Task<IActionResult> VerifyUpload(IFormFile file, IFormFile? detached = null, [FromForm] string? expectedFormat = null)
         {
             // A zero-length file gives no first byte for format detection, so it is rejected
             // before any reading.
@@ -239,13 +239,13 @@ namespace ZalviRel.Server.AspNetCore.Controllers
         /// </summary>
         internal static VerifySignerInfo MapSigner(SignerValidationInfo s, VerifyPdfSignatureInfo? pdf = null) =>
             new(
-                SignerCertSubject: s.SignerCertificate.Subject,
-                SignerCertIssuer: s.SignerCertificate.Issuer,
-                SignerCertSerial: s.SignerCertificate.SerialNumber,
-                SignerCertThumbprint: s.SignerCertificate.Thumbprint,
-                SigningTimeAlgorithm: s.DigestAlgorithm.Name ?? "",
-                SignerCertNotBefore: new System.DateTimeOffset(s.SignerCertificate.NotBefore.ToUniversalTime(), System.TimeSpan.Zero),
-                SignerCertNotAfter: new System.DateTimeOffset(s.SignerCertificate.NotAfter.ToUniversalTime(), System.TimeSpan.Zero),
+                SubjectName: s.SignerCertificate.Subject,
+                IssuerName: s.SignerCertificate.Issuer,
+                SerialNumber: s.SignerCertificate.SerialNumber,
+                Thumbprint: s.SignerCertificate.Thumbprint,
+                DigestAlgorithm: s.DigestAlgorithm.Name ?? "",
+                NotBefore: new System.DateTimeOffset(s.SignerCertificate.NotBefore.ToUniversalTime(), System.TimeSpan.Zero),
+                NotAfter: new System.DateTimeOffset(s.SignerCertificate.NotAfter.ToUniversalTime(), System.TimeSpan.Zero),
                 SignatureValid: s.SignatureValid,
                 MessageDigestValid: s.MessageDigestValid,
                 SigningCertificateReferenceValid: s.SigningCertificateReferenceValid,
@@ -255,12 +255,12 @@ namespace ZalviRel.Server.AspNetCore.Controllers
                     s.Timestamp.TsaCertificate?.Subject,
                     s.Timestamp.MessageImprintValid,
                     s.Timestamp.TsaSignatureValid),
-                SignerCertificateB64: System.Convert.ToBase64String(s.SignerCertificate.RawData),
+                CertificateBase64Der: System.Convert.ToBase64String(s.SignerCertificate.RawData),
                 LongTerm: s.LongTermData == null ? null : new VerifySignerLongTermInfo(
                     EmbeddedCertificateCount: s.LongTermData.EmbeddedCertificates.Count,
                     EmbeddedCrlCount: s.LongTermData.EmbeddedCrlCount,
                     EmbeddedOcspResponseCount: s.LongTermData.EmbeddedOcspResponseCount,
-                    SignerRevocationStatus: s.LongTermData.SignerRevocationStatus.ToString()),
+                    RevocationStatus: s.LongTermData.SignerRevocationStatus.ToString()),
                 Pdf: pdf);
 
         /// <summary>Discrete content-type indicator used by the dispatcher.</summary>

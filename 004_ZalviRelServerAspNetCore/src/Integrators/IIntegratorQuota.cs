@@ -30,8 +30,3 @@ public enum IntegratorQuotaStatus
     /// <summary>No quota configured; the request may proceed.</summary>
     Unlimited,
 }
-
-/// <summary>Result of a quota check.</summary>
-/// <param name="Status">Outcome.</param>
-/// <param name="Remaining">Calls left under the quota.</param>
-public readonly record struct IntegratorQuotaResult(IntegratorQuotaStatus Status, int Remaining);

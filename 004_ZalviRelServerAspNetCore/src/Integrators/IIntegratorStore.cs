@@ -14,6 +14,7 @@ public sealed record IntegratorRecord(
     IReadOnlyList<string> RedirectDomainAllow,
     IntegratorTimestampConfig? Tsa = null);
 
+/// <summary>Result of a quota check.</summary>
 public sealed record IntegratorQuotaResult(
     IntegratorQuotaStatus Status,
     int Used,

@@ -14,8 +14,8 @@ public sealed class UnlimitedIntegratorQuota : IIntegratorQuota
         // supplied so callers always get a usable date.
         return Task.FromResult(new IntegratorQuotaResult(
             IntegratorQuotaStatus.Unlimited,
-            current: 0,
-            limit: 0,
-            nextPeriodResetUtc: IntegratorQuotaPeriod.NextMonthUtc()));
+            Used: 0,
+            Quota: 0,
+            PeriodResetUtc: IntegratorQuotaPeriod.NextMonthUtc()));
     }
 }
