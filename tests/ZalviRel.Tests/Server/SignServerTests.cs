@@ -5,6 +5,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using ZalviRel.Cades;
+using ZalviRel.Stubs.TrustServices;
+using ZalviRel.Tests.Timestamping;
 using ZalviRel.Xades;
 
 namespace ZalviRel.Tests.Server;
@@ -30,6 +32,24 @@ public class SignServerTests
         stranger.DefaultRequestHeaders.Add("X-ZalviRel-Api-Key", "wrong-key");
         var refused = await stranger.PostAsJsonAsync("/v1/sign/cades", new { content = Convert.ToBase64String(Content) });
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task Cades_t_and_esxlong_carry_the_stand_in_tsa_timestamp()
+    {
+        using var host = WithStandIn();
+        var client = host.CreateClient();
+
+        foreach (var profile in new[] { "T", "ESXLong" })
+        {
+            var signed = await PostOk(client, "/v1/sign/cades", new { content = Convert.ToBase64String(Content), profile });
+
+            var result = new CadesVerifier().Verify(Bytes(signed, "signedContent"));
+            Assert.True(result.IsValid, result.ErrorMessage);
+            var signer = Assert.Single(result.Signers);
+            Assert.Equal(Pki.Tsa.Thumbprint, signer.Timestamp?.TsaCertificate?.Thumbprint);
+            Assert.Equal(profile == "ESXLong", signer.LongTermData is not null);
+        }
     }
 
     [Fact]
@@ -64,6 +84,20 @@ public class SignServerTests
 
         var noUri = await client.PostAsJsonAsync("/v1/sign/xades", new { content = Convert.ToBase64String(Xml), variant = "Detached" });
         Assert.Equal(HttpStatusCode.BadRequest, noUri.StatusCode);
+    }
+
+    [Fact]
+    public async Task Timestamp_turns_a_cades_bes_into_cades_t()
+    {
+        using var host = WithStandIn();
+        var bes = new CadesSigner().Sign(Content, Pki.Signer);
+
+        var stamped = await PostOk(host.CreateClient(), "/v1/sign/timestamp", new { cadesBes = Convert.ToBase64String(bes) });
+
+        Assert.Equal("CAdES-T", stamped.GetProperty("profile").GetString());
+        var result = new CadesVerifier().Verify(Bytes(stamped, "cadesT"));
+        Assert.True(result.IsValid, result.ErrorMessage);
+        Assert.True(Assert.Single(result.Signers).Timestamp?.MessageImprintValid);
     }
 
     [Fact]
@@ -108,27 +142,38 @@ public class SignServerTests
     [Fact]
     public async Task Hash_only_prepare_sign_outside_complete_gives_a_valid_cms_and_an_unknown_session_is_refused()
     {
-        using var host = new SignServerFactory();
+        using var host = WithStandIn();
         var client = host.CreateClient();
+        using var key = Pki.Signer.GetRSAPrivateKey()!;
 
-        var prepared = await PostOk(client, "/v1/sign/hash/prepare", new
+        foreach (var algorithm in new[] { "CAdES-BES", "CAdES-T" })
         {
-            algorithm = "CAdES-BES",
-            content = Convert.ToBase64String(Content),
-            signerCertificate = Convert.ToBase64String(TestCertificates.Signer.RawData),
-        });
-        using var key = TestCertificates.Signer.GetRSAPrivateKey()!;
-        var raw = key.SignData(Bytes(prepared, "dataToSign"), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var sessionId = prepared.GetProperty("sessionId").GetString();
-        var completed = await PostOk(client, "/v1/sign/hash/complete", new { sessionId, rawSignature = Convert.ToBase64String(raw) });
+            var prepared = await PostOk(client, "/v1/sign/hash/prepare", new
+            {
+                algorithm,
+                content = Convert.ToBase64String(Content),
+                signerCertificate = Convert.ToBase64String(Pki.Signer.RawData),
+            });
+            var raw = key.SignData(Bytes(prepared, "dataToSign"), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var sessionId = prepared.GetProperty("sessionId").GetString();
+            var completed = await PostOk(client, "/v1/sign/hash/complete", new { sessionId, rawSignature = Convert.ToBase64String(raw) });
 
-        var result = new CadesVerifier().Verify(Bytes(completed, "signedCms"));
-        Assert.True(result.IsValid, result.ErrorMessage);
-        Assert.Equal(Convert.ToBase64String(TestCertificates.Signer.RawData), completed.GetProperty("signerCertificate").GetString());
-        var again = await client.PostAsJsonAsync("/v1/sign/hash/complete", new { sessionId, rawSignature = Convert.ToBase64String(raw) });
-        Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
-        Assert.Equal("SESSION_NOT_FOUND", (await again.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+            var result = new CadesVerifier().Verify(Bytes(completed, "signedCms"));
+            Assert.True(result.IsValid, result.ErrorMessage);
+            Assert.Equal(algorithm == "CAdES-T", Assert.Single(result.Signers).Timestamp is not null);
+            Assert.Equal(Convert.ToBase64String(Pki.Signer.RawData), completed.GetProperty("signerCertificate").GetString());
+            var again = await client.PostAsJsonAsync("/v1/sign/hash/complete", new { sessionId, rawSignature = Convert.ToBase64String(raw) });
+            Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+            Assert.Equal("SESSION_NOT_FOUND", (await again.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        }
     }
+
+    private static TestPki Pki => TrustServicesStandIn.Pki;
+
+    /// <summary>The host signing with the stand-in PKI's signer and timestamping at the stand-in TSA.</summary>
+    private static SignServerFactory WithStandIn() => new(
+        ("CERTS_PATH", Pki.Folder), ("CERT_PASSWORD:SIGNER", TestPki.PfxPassword), ("DEFAULT_ALIAS", "signer"),
+        ("TSA_URI", TrustServicesStandIn.Server.TsaUrl.AbsoluteUri));
 
     private static async Task<JsonElement> PostOk(HttpClient client, string path, object body)
     {
