@@ -4,6 +4,7 @@
 using Microsoft.AspNetCore.Authentication;
 using ZalviRel.Server.AspNetCore.Authentication;
 using ZalviRel.Server.AspNetCore.Extensions;
+using ZalviRel.Server.AspNetCore.Pades;
 
 var builder = WebApplication.CreateBuilder(args);
 var cfg = builder.Configuration.GetSection("ZALVIREL");
@@ -35,6 +36,7 @@ builder.Services.AddZalviRelServer(o =>
     c.DemoSignsPerHourPerIp = cfg.GetValue("DEMO_SIGNS_PER_HOUR_PER_IP", c.DemoSignsPerHourPerIp);
 });
 builder.Services.AddZalviRelRedirectSession();
+builder.Services.AddZalviRelPadesVerification();
 
 // The controllers read User themselves, so the API-key scheme must be the default one.
 builder.Services.AddAuthentication(ApiKeyAuthenticationHandler.SchemeName)

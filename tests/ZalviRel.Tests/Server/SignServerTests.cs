@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using ZalviRel.Cades;
+using ZalviRel.Pades;
 using ZalviRel.Stubs.TrustServices;
 using ZalviRel.Tests.Timestamping;
 using ZalviRel.Xades;
@@ -108,9 +109,16 @@ public class SignServerTests
         var cms = new CadesSigner().Sign(Content, TestCertificates.Signer);
         var xades = new XadesSigner().Sign(Xml, new Abstractions.X509CertificateSigner(TestCertificates.Signer));
 
-        var json = await PostOk(client, "/v1/verify", new { content = Convert.ToBase64String(cms) });
-        Assert.True(json.GetProperty("isValid").GetBoolean());
-        Assert.Equal("CAdES", json.GetProperty("format").GetString());
+        using var pdf = new MemoryStream();
+        new PadesSigner(new PadesSignerOptions()).Sign(new MemoryStream(PdfComposer.ComposeFromText("Test", "İmza")), pdf,
+            new Abstractions.X509CertificateSigner(TestCertificates.Signer));
+
+        foreach (var (signed, format) in new[] { (cms, "CAdES"), (pdf.ToArray(), "PAdES") })
+        {
+            var json = await PostOk(client, "/v1/verify", new { content = Convert.ToBase64String(signed) });
+            Assert.True(json.GetProperty("isValid").GetBoolean(), json.ToString());
+            Assert.Equal(format, json.GetProperty("format").GetString());
+        }
 
         using var form = new MultipartFormDataContent
         {
