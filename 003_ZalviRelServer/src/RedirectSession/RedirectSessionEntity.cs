@@ -42,3 +42,29 @@ public sealed record RedirectSessionResult(
     string? ContentType = null,
     string? FileExtension = null,
     bool Timestamped = false);
+
+/// <summary>
+/// One redirect-sign session as <see cref="RedirectSessionStore"/> keeps it; changed under a lock on
+/// the instance.
+/// </summary>
+internal sealed class RedirectSessionEntity(
+    string sessionId,
+    RedirectSessionRequest request,
+    RedirectSignatureProfile profile,
+    DateTimeOffset expiresAt)
+{
+    public string SessionId { get; } = sessionId;
+    public RedirectSessionRequest Request { get; } = request;
+    public RedirectSignatureProfile Profile { get; } = profile;
+    public DateTimeOffset ExpiresAt { get; } = expiresAt;
+    public RedirectSessionStatus Status { get; set; } = RedirectSessionStatus.Pending;
+
+    /// <summary>Set when the session ends: completed results and final states are kept until then.</summary>
+    public DateTimeOffset? RetainUntil { get; set; }
+    public string? HashSessionId { get; set; }
+    public RedirectSessionDesktopData? DesktopData { get; set; }
+    public byte[]? SignerCertDer { get; set; }
+    public byte[]? SignedContent { get; set; }
+    public DateTimeOffset? CompletedAt { get; set; }
+    public bool PostDeliveryConsumed { get; set; }
+}

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 
 namespace ZalviRel.Server.RedirectSession;
@@ -70,3 +71,58 @@ public sealed record RedirectSessionCallback(
     string? SignerCertificateBase64,
     DateTimeOffset CompletedAt,
     string? ErrorReason = null);
+
+/// <summary>
+/// In-memory store of the redirect-sign sessions by id. A session ends as Expired once its TTL is
+/// up; an ended session is dropped once its retention is over.
+/// </summary>
+internal sealed class RedirectSessionStore
+{
+    private readonly ConcurrentDictionary<string, RedirectSessionEntity> _sessions = new(StringComparer.Ordinal);
+
+    public void Add(RedirectSessionEntity entity)
+    {
+        if (!_sessions.TryAdd(entity.SessionId, entity))
+        {
+            throw new RedirectSessionConflictException(entity.SessionId, $"Redirect-sign session '{entity.SessionId}' already exists.");
+        }
+    }
+
+    /// <summary>The session after its expiry check, or null when it is unknown or dropped.</summary>
+    public RedirectSessionEntity? Find(string sessionId, TimeSpan retention, Action<RedirectSessionEntity> onExpired)
+    {
+        if (!_sessions.TryGetValue(sessionId, out var entity))
+        {
+            return null;
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        lock (entity)
+        {
+            if (entity.RetainUntil is null && entity.Status != RedirectSessionStatus.Signing && now > entity.ExpiresAt)
+            {
+                entity.Status = RedirectSessionStatus.Expired;
+                entity.RetainUntil = now + retention;
+                onExpired(entity);
+            }
+
+            if (now <= entity.RetainUntil || entity.RetainUntil is null)
+            {
+                return entity;
+            }
+        }
+
+        _sessions.TryRemove(sessionId, out _);
+        return null;
+    }
+
+    /// <summary>Runs the expiry check over every session.</summary>
+    public void Sweep(TimeSpan retention, Action<RedirectSessionEntity> onExpired)
+    {
+        foreach (var id in _sessions.Keys)
+        {
+            Find(id, retention, onExpired);
+        }
+    }
+}
+

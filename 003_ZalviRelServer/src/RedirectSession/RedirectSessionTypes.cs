@@ -9,7 +9,7 @@ namespace ZalviRel.Server.RedirectSession;
 /// </summary>
 public sealed record RedirectSessionRequest(
     byte[] DocumentBytes,
-    string CallbackUrl,
+    string? CallbackUrl,
     string SuccessRedirectUrl,
     string Nonce,
     X509Certificate2? SignerCertificateHint = null,
@@ -25,7 +25,7 @@ public sealed record RedirectSessionRequest(
     IntegratorTimestampConfig? Timestamp = null);
 
 /// <summary>
-/// Result of <see cref="RedirectSessionService.CreateSessionAsync"/>.
+/// Result of <see cref="IRedirectSignSession.CreateSessionAsync"/>.
 /// </summary>
 public sealed record RedirectSessionCreateResult(
     string SessionId,

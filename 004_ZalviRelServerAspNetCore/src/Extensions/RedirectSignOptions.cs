@@ -10,7 +10,7 @@ namespace ZalviRel.Server.AspNetCore.Extensions;
 public sealed class RedirectSignOptions
 {
     /// <summary>
-    /// Secret used to derive <c>WSSess_&lt;id&gt;</c> tokens. Must be at
+    /// Secret used to derive the session ids (letters and digits). Must be at
     /// least 16 bytes of cryptographic randomness; the registration
     /// extension generates a fresh value when configuration leaves this
     /// null or too short.

@@ -66,6 +66,9 @@ public static class RedirectSignServiceCollectionExtensions
             ? opts.SessionIdSecret
             : RandomNumberGenerator.GetBytes(32);
 
+        // Per-integrator TSA clients, built once per configuration and disposed with the container.
+        services.AddSingleton<IntegratorTimestampClientCache>();
+
         // Copied out of opts so the factory does not capture the whole options object.
         HttpClient? callbackHttp = opts.CallbackHttpClient;
         // This is deferred to first resolution because HashOnlySessionRegistry comes from
@@ -77,7 +80,8 @@ public static class RedirectSignServiceCollectionExtensions
                 signRegistry.Session,
                 sessionOptions,
                 idSecret,
-                callbackHttp);
+                callbackHttp,
+                sp.GetRequiredService<IntegratorTimestampClientCache>());
         });
 
         return services;
