@@ -1,10 +1,14 @@
 // Example host for the ZalviRel server library: the host's part (configuration, authentication,
 // body limit, routing) and no more. Settings come from configuration; as environment variables
 // they are ZALVIREL__<KEY>, e.g. ZALVIREL__TSA_URI or ZALVIREL__CERT_PASSWORD__<ALIAS>.
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.AspNetCore.Authentication;
 using ZalviRel.Server.AspNetCore.Authentication;
 using ZalviRel.Server.AspNetCore.Extensions;
+using ZalviRel.Server.AspNetCore.Integrators;
 using ZalviRel.Server.AspNetCore.Pades;
+using ZalviRel.Server.RedirectSession;
 
 var builder = WebApplication.CreateBuilder(args);
 var cfg = builder.Configuration.GetSection("ZALVIREL");
@@ -35,7 +39,27 @@ builder.Services.AddZalviRelServer(o =>
     c.EnableDemoPublicSign = cfg.GetValue("ENABLE_DEMO_PUBLIC_SIGN", false);
     c.DemoSignsPerHourPerIp = cfg.GetValue("DEMO_SIGNS_PER_HOUR_PER_IP", c.DemoSignsPerHourPerIp);
 });
-builder.Services.AddZalviRelRedirectSession();
+builder.Services.AddZalviRelRedirectSession(r =>
+{
+    r.SessionBaseUrl = cfg["SESSION_BASE_URL"] ?? r.SessionBaseUrl;
+    r.SessionIdSecret = cfg["SESSION_ID_SECRET"] is { } idSecret ? Convert.FromBase64String(idSecret) : null;
+    // One section per integrator: ZALVIREL__INTEGRATORS__<ID>__API_KEY, __HMAC_SECRET (at least 32
+    // bytes of text), __CALLBACK_DOMAINS and __REDIRECT_DOMAINS (comma-separated), optional __NAME
+    // and __TSA_URL (with __TSA_USERNAME, __TSA_PASSWORD, __TSA_POLICY_OID).
+    foreach (var integrator in cfg.GetSection("INTEGRATORS").GetChildren())
+    {
+        r.Integrators.Add(new IntegratorRecord(
+            integrator.Key,
+            integrator["NAME"] ?? integrator.Key,
+            integrator["API_KEY"] ?? "",
+            Encoding.UTF8.GetBytes(integrator["HMAC_SECRET"] ?? ""),
+            Domains(integrator["CALLBACK_DOMAINS"]),
+            Domains(integrator["REDIRECT_DOMAINS"]),
+            integrator["TSA_URL"] is { } tsaUrl
+                ? new IntegratorTimestampConfig(tsaUrl, integrator["TSA_USERNAME"], integrator["TSA_PASSWORD"], integrator["TSA_POLICY_OID"], HashAlgorithmName.SHA256)
+                : null));
+    }
+});
 builder.Services.AddZalviRelPadesVerification();
 
 // The controllers read User themselves, so the API-key scheme must be the default one.
@@ -48,3 +72,5 @@ app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
 app.Run();
+
+static string[] Domains(string? list) => (list ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

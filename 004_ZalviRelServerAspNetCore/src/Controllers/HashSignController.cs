@@ -52,13 +52,7 @@ public sealed class HashSignController : ControllerBase
                 $"Unknown algorithm '{request.Algorithm}'. Allowed: CAdES-BES, CAdES-T, CAdES-ESXLong, XAdES-B-B, XAdES-ESXLong."));
         }
 
-        HashAlgorithmName? digest = (request.DigestAlgorithm ?? "SHA256").Trim().ToUpperInvariant().Replace("-", "") switch
-        {
-            "SHA256" => HashAlgorithmName.SHA256,
-            "SHA384" => HashAlgorithmName.SHA384,
-            "SHA512" => HashAlgorithmName.SHA512,
-            _ => null,
-        };
+        var digest = ParseDigest(request.DigestAlgorithm);
         if (digest is null)
         {
             return BadRequest(new HashSignErrorResponse(
@@ -126,6 +120,15 @@ public sealed class HashSignController : ControllerBase
             Convert.ToBase64String(prepared.DataToSign),
             (int)_registry.SessionTtl.TotalSeconds));
     }
+
+    /// <summary>SHA256 (also when null), SHA384 or SHA512, with or without the hyphen; null for anything else.</summary>
+    internal static HashAlgorithmName? ParseDigest(string? value) => (value ?? "SHA256").Trim().ToUpperInvariant().Replace("-", "") switch
+    {
+        "SHA256" => HashAlgorithmName.SHA256,
+        "SHA384" => HashAlgorithmName.SHA384,
+        "SHA512" => HashAlgorithmName.SHA512,
+        _ => null,
+    };
 
     /// <summary>
     /// Body <see cref="HashSignCompleteRequest"/>: the prepare call's <c>sessionId</c> and the raw
