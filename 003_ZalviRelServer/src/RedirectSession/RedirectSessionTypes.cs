@@ -9,7 +9,7 @@ namespace ZalviRel.Server.RedirectSession;
 /// </summary>
 public sealed record RedirectSessionRequest(
     byte[] DocumentBytes,
-    string CallbackUrl,
+    string? CallbackUrl,
     string SuccessRedirectUrl,
     string Nonce,
     X509Certificate2? SignerCertificateHint = null,
@@ -25,9 +25,20 @@ public sealed record RedirectSessionRequest(
     IntegratorTimestampConfig? Timestamp = null);
 
 /// <summary>
-/// Result of <see cref="RedirectSessionService.CreateSessionAsync"/>.
+/// Result of <see cref="IRedirectSignSession.CreateSessionAsync"/>.
 /// </summary>
 public sealed record RedirectSessionCreateResult(
     string SessionId,
     string RedirectUrl,
     DateTimeOffset ExpiresAt);
+
+/// <summary>
+/// Return mode for a redirect-mode signing session.
+/// </summary>
+public enum RedirectReturnMode
+{
+    /// <summary>Navigate to the callback URL with the result as a query parameter.</summary>
+    Redirect,
+    /// <summary>POST a result form to the callback URL.</summary>
+    Post,
+}
