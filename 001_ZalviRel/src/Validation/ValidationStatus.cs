@@ -10,7 +10,6 @@ public enum ValidationStatus
     ContentMismatch,
     SignatureInvalid,
     SigningCertificateReferenceMismatch,
-    Indeterminate,
 }
 
 /// <summary>Revocation verdict for a signer certificate.</summary>

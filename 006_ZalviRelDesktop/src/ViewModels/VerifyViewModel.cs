@@ -195,7 +195,7 @@ public partial class VerifyViewModel : ViewModelBase
     internal static string BuildPdfSummary(PadesValidationResult result)
     {
         // With no signatures parsed, the document-level error is the whole report.
-        if (result.Status == ValidationStatus.Indeterminate && result.Signatures.Count == 0)
+        if (result.Status == ValidationStatus.Malformed && result.Signatures.Count == 0)
             return result.ErrorMessage ?? "PDF doğrulanamadı.";
 
         var sb = new System.Text.StringBuilder();
