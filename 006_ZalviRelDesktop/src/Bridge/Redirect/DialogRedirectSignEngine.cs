@@ -85,7 +85,9 @@ public sealed class DialogRedirectSignEngine : IRedirectSignEngine
                 return RedirectResult.Completed(outcome.SuccessRedirectUrl);
             }
             // Only the exact "user_cancelled" error counts as a cancel; a null error becomes
-            // SIGN_FAILED.
+            // SIGN_FAILED. A cancel also cancels the server's session, so the integrator learns of it.
+            if (outcome.Error == "user_cancelled")
+                await CancelOnServerAsync(client, sessionId).ConfigureAwait(false);
             return outcome.Error == "user_cancelled"
                 ? RedirectResult.Cancelled()
                 : RedirectResult.Fail(outcome.Error ?? "SIGN_FAILED", "İmza tamamlanamadı.");
@@ -93,6 +95,19 @@ public sealed class DialogRedirectSignEngine : IRedirectSignEngine
         finally
         {
             client.Dispose();
+        }
+    }
+
+    /// <summary>A failed server cancel is only logged: the user's cancel stands either way.</summary>
+    private static async Task CancelOnServerAsync(Services.RedirectSignClient client, string sessionId)
+    {
+        try
+        {
+            await client.CancelAsync(sessionId).ConfigureAwait(false);
+        }
+        catch (Services.RedirectSignClientException ex)
+        {
+            DesktopLog.Warn("redirect.cancel on server failed sid=" + LogRedaction.SessionId(sessionId) + ": " + ex.Message);
         }
     }
 }

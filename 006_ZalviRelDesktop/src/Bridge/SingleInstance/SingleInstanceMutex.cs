@@ -1,11 +1,13 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Net.Sockets;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using ZalviRel.Desktop.Diagnostics;
 
 namespace ZalviRel.Desktop.Bridge.SingleInstance;
 
@@ -232,11 +234,80 @@ public sealed class SingleInstanceMutex : IDisposable
 
     private void StartUnixSocketListener()
     {
+        // This copy holds the lock, so a socket file left at the path is from a copy that ended
+        // without Dispose.
+        try { File.Delete(_socketPath); }
+        catch { }
+
+        var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        try
+        {
+            listener.Bind(new UnixDomainSocketEndPoint(_socketPath));
+            listener.Listen(4);
+        }
+        catch (SocketException ex)
+        {
+            // The program still runs, only a second start cannot hand its arguments over.
+            listener.Dispose();
+            DesktopLog.Warn("single-instance socket listener failed: " + ex.Message);
+            return;
+        }
+
+        _listenerCts = new CancellationTokenSource();
+        var ct = _listenerCts.Token;
+
+        _listenerTask = Task.Run(async () =>
+        {
+            using (listener)
+            {
+                while (!ct.IsCancellationRequested)
+                {
+                    try
+                    {
+                        using var connection = await listener.AcceptAsync(ct).ConfigureAwait(false);
+                        using var stream = new NetworkStream(connection, ownsSocket: false);
+                        using var reader = new StreamReader(stream, Encoding.UTF8);
+                        // As on Windows, one message per connection: the sender shuts down its
+                        // side after writing, which ends the read.
+                        var json = await reader.ReadToEndAsync(ct).ConfigureAwait(false);
+                        var args = ParseMessage(json);
+
+                        if (args != null)
+                            IncomingArgs?.Invoke(args);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
+                    catch (Exception)
+                    {
+                        // The pause keeps repeated socket failures from spinning the loop.
+                        await Task.Delay(500, ct).ConfigureAwait(false);
+                    }
+                }
+            }
+        }, ct);
     }
 
     private bool ForwardUnix(string message)
     {
-        return false;
+        try
+        {
+            using var client = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            client.SendTimeout = client.ReceiveTimeout = (int)PipeConnectTimeout.TotalMilliseconds;
+            // Throws at once when no copy listens on the path, which leads to a false return.
+            client.Connect(new UnixDomainSocketEndPoint(_socketPath));
+            client.Send(Encoding.UTF8.GetBytes(message));
+            client.Shutdown(SocketShutdown.Send);
+            // The listener closes the connection once it has read the message, so waiting for that
+            // lets the sending process exit without the message being lost.
+            client.Receive(new byte[1]);
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
     }
 
     // -----------------------------------------------------------------
