@@ -162,14 +162,7 @@ public sealed class SingleInstanceMutex : IDisposable
 
                     await server.WaitForConnectionAsync(ct).ConfigureAwait(false);
 
-                    using var reader = new StreamReader(server, Encoding.UTF8, leaveOpen: true);
-                    // The client sends one message per connection, so reading to end waits until
-                    // the sender closes its side.
-                    var json = await reader.ReadToEndAsync(ct).ConfigureAwait(false);
-                    var args = ParseMessage(json);
-
-                    if (args != null)
-                        IncomingArgs?.Invoke(args);
+                    await ReceiveMessageAsync(server, ct).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
                 {
@@ -266,14 +259,7 @@ public sealed class SingleInstanceMutex : IDisposable
                     {
                         using var connection = await listener.AcceptAsync(ct).ConfigureAwait(false);
                         using var stream = new NetworkStream(connection, ownsSocket: false);
-                        using var reader = new StreamReader(stream, Encoding.UTF8);
-                        // As on Windows, one message per connection: the sender shuts down its
-                        // side after writing, which ends the read.
-                        var json = await reader.ReadToEndAsync(ct).ConfigureAwait(false);
-                        var args = ParseMessage(json);
-
-                        if (args != null)
-                            IncomingArgs?.Invoke(args);
+                        await ReceiveMessageAsync(stream, ct).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException)
                     {
@@ -313,6 +299,18 @@ public sealed class SingleInstanceMutex : IDisposable
     // -----------------------------------------------------------------
     //  Shared helpers
     // -----------------------------------------------------------------
+
+    private async Task ReceiveMessageAsync(Stream connection, CancellationToken ct)
+    {
+        using var reader = new StreamReader(connection, Encoding.UTF8, leaveOpen: true);
+        // The client sends one message per connection, so reading to end waits until
+        // the sender closes its side.
+        var json = await reader.ReadToEndAsync(ct).ConfigureAwait(false);
+        var args = ParseMessage(json);
+
+        if (args != null)
+            IncomingArgs?.Invoke(args);
+    }
 
     private static string BuildMessage(string[] args)
     {
