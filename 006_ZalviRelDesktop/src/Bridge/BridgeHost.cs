@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Reflection;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -8,6 +9,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ZalviRel.Desktop.Bridge.Webhook;
+using ZalviRel.Server.AspNetCore.Controllers;
+using ZalviRel.Server.AspNetCore.Pades;
 
 namespace ZalviRel.Desktop.Bridge;
 
@@ -101,12 +104,15 @@ public sealed class BridgeHost : IBridgeService, IAsyncDisposable
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
-        // Only this assembly's controllers: the server library's controllers stay out.
+        // This assembly's controllers and, of the server library's, only its VerifyController
+        // (POST /v1/verify, with 005's PAdES verification), as the developer page says.
         builder.Services.AddControllers().ConfigureApplicationPartManager(m =>
         {
             m.ApplicationParts.Clear();
             m.ApplicationParts.Add(new AssemblyPart(typeof(BridgeHost).Assembly));
+            m.ApplicationParts.Add(new TypesPart(typeof(VerifyController)));
         });
+        builder.Services.AddZalviRelPadesVerification();
         builder.Services.AddSingleton(_options);
         builder.Services.AddSingleton(_webhookQueue);
         builder.Services.AddSingleton(_audit);
@@ -137,6 +143,14 @@ public sealed class BridgeHost : IBridgeService, IAsyncDisposable
             _audit.Record(new BridgeAuditEntry(DateTimeOffset.Now, request.Method, request.Path.Value ?? "",
                 origin, ctx.Response.StatusCode, sw.ElapsedMilliseconds));
         }
+    }
+
+    /// <summary>An application part holding the given controller types only.</summary>
+    private sealed class TypesPart(params Type[] types) : ApplicationPart, IApplicationPartTypeProvider
+    {
+        public override string Name => "BridgeHostedControllers";
+
+        public IEnumerable<TypeInfo> Types => types.Select(t => t.GetTypeInfo());
     }
 
     private sealed class EmbeddedLifetime : IHostLifetime
