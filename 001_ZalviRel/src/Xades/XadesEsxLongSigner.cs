@@ -493,7 +493,7 @@ public sealed class XadesEsxLongSigner
         return signatureProperties;
     }
 
-    private static string DigestMethodUri(HashAlgorithmName hash) => hash.Name switch
+    internal static string DigestMethodUri(HashAlgorithmName hash) => hash.Name switch
     {
         "SHA256" => "http://www.w3.org/2001/04/xmlenc#sha256",
         "SHA384" => "http://www.w3.org/2001/04/xmldsig-more#sha384",

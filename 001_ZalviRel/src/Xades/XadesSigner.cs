@@ -4,6 +4,7 @@ using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using ZalviRel.Abstractions;
+using ZalviRel.Internal;
 
 namespace ZalviRel.Xades;
 
@@ -106,9 +107,9 @@ public sealed class XadesSigner
             DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         var cert = AppendXades(AppendXades(signedSignatureProperties, "SigningCertificate"), "Cert");
         var certDigest = AppendXades(cert, "CertDigest");
-        AppendDs(certDigest, "DigestMethod").SetAttribute("Algorithm", DigestMethodUri(_options.CertDigestAlgorithm));
+        AppendDs(certDigest, "DigestMethod").SetAttribute("Algorithm", XadesEsxLongSigner.DigestMethodUri(_options.CertDigestAlgorithm));
         AppendDs(certDigest, "DigestValue").InnerText =
-            Convert.ToBase64String(Hash(certificate.RawData, _options.CertDigestAlgorithm));
+            Convert.ToBase64String(BouncyCastleInterop.ComputeHash(certificate.RawData, _options.CertDigestAlgorithm));
         var issuerSerial = AppendXades(cert, "IssuerSerial");
         AppendDs(issuerSerial, "X509IssuerName").InnerText = certificate.Issuer;
         AppendDs(issuerSerial, "X509SerialNumber").InnerText =
@@ -118,7 +119,7 @@ public sealed class XadesSigner
             "http://uri.etsi.org/01903#SignedProperties", ExcC14N);
 
         signatureValue.InnerText = Convert.ToBase64String(
-            signer.Sign(Canonicalize(signedInfo), HashFromSignatureMethod(_options.SignatureMethod)));
+            signer.Sign(Canonicalize(signedInfo), XadesVerifier.HashFromSignatureMethod(_options.SignatureMethod)));
 
         using var output = new MemoryStream();
         using (var writer = XmlWriter.Create(output, new XmlWriterSettings
@@ -155,7 +156,7 @@ public sealed class XadesSigner
         AppendDs(reference, "DigestValue").InnerText = Convert.ToBase64String(digest);
     }
 
-    private byte[] Digest(byte[] data) => Hash(data, _options.DigestMethod switch
+    private byte[] Digest(byte[] data) => BouncyCastleInterop.ComputeHash(data, _options.DigestMethod switch
     {
         "http://www.w3.org/2001/04/xmldsig-more#sha384" => HashAlgorithmName.SHA384,
         "http://www.w3.org/2001/04/xmlenc#sha512" => HashAlgorithmName.SHA512,
@@ -172,42 +173,19 @@ public sealed class XadesSigner
         return (XmlElement)parent.AppendChild(doc.CreateElement(prefix, name, ns))!;
     }
 
-    /// <summary>Exclusive C14N (without comments) of a whole document or of one element in isolation.</summary>
+    /// <summary>Exclusive C14N (without comments) of a whole document, or of one element in isolation.</summary>
     private static byte[] Canonicalize(XmlNode node)
     {
-        var isolated = node as XmlDocument;
-        if (isolated is null)
+        if (node is XmlElement element)
         {
-            isolated = new XmlDocument { PreserveWhitespace = true };
-            isolated.AppendChild(isolated.ImportNode(node, deep: true));
+            return XadesTSigner.CanonicalizeElement(element);
         }
 
         var transform = new XmlDsigExcC14NTransform();
-        transform.LoadInput(isolated);
+        transform.LoadInput(node);
         using var output = (Stream)transform.GetOutput(typeof(Stream));
         using var ms = new MemoryStream();
         output.CopyTo(ms);
         return ms.ToArray();
     }
-
-    private static HashAlgorithmName HashFromSignatureMethod(string signatureMethod) => signatureMethod switch
-    {
-        "http://www.w3.org/2001/04/xmldsig-more#rsa-sha384" => HashAlgorithmName.SHA384,
-        "http://www.w3.org/2001/04/xmldsig-more#rsa-sha512" => HashAlgorithmName.SHA512,
-        _ => HashAlgorithmName.SHA256,
-    };
-
-    private static string DigestMethodUri(HashAlgorithmName hash) => hash.Name switch
-    {
-        "SHA384" => "http://www.w3.org/2001/04/xmldsig-more#sha384",
-        "SHA512" => "http://www.w3.org/2001/04/xmlenc#sha512",
-        _ => "http://www.w3.org/2001/04/xmlenc#sha256",
-    };
-
-    private static byte[] Hash(byte[] data, HashAlgorithmName hash) => hash.Name switch
-    {
-        "SHA384" => SHA384.HashData(data),
-        "SHA512" => SHA512.HashData(data),
-        _ => SHA256.HashData(data),
-    };
 }

@@ -120,7 +120,7 @@ public static class XadesTSigner
 
     // ── C14N / hash helpers ───────────────────────────────────────────────────
 
-    private static byte[] CanonicalizeElement(XmlElement element)
+    internal static byte[] CanonicalizeElement(XmlElement element)
     {
         // Isolate the element in a fresh document so exclusive C14N can resolve
         // inherited namespace declarations correctly.

@@ -141,7 +141,7 @@ public sealed class XadesVerifier
         return text is not null && text.Length > 0 && DateTimeOffset.TryParse(text, out var t) ? t : null;
     }
 
-    private static HashAlgorithmName HashFromSignatureMethod(string signatureMethod) =>
+    internal static HashAlgorithmName HashFromSignatureMethod(string signatureMethod) =>
         signatureMethod switch
         {
             "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256" => HashAlgorithmName.SHA256,

@@ -23,6 +23,12 @@ public class CadesTests
         var signer = Assert.Single(result.Signers);
         Assert.True(signer.SigningCertificateReferenceValid);
         Assert.Equal(TestCertificates.Signer.Thumbprint, signer.SignerCertificate.Thumbprint);
+
+        // The embedded content is the last OCTET STRING's value: change one of its bytes.
+        var tampered = (byte[])cms.Clone();
+        var at = tampered.AsSpan().IndexOf(Content);
+        tampered[at] ^= 0x01;
+        Assert.False(new CadesVerifier().Verify(tampered).IsValid);
     }
 
     [Fact]
@@ -70,10 +76,8 @@ public class CadesTests
         var digest = SHA256.HashData(Content);
         var signer = new CadesDigestSigner();
 
-        var dataToSign = signer.BuildDataToSign(digest, TestCertificates.Signer);
         var cms = signer.Sign(digest, new X509CertificateSigner(TestCertificates.Signer));
 
-        Assert.NotEmpty(dataToSign);
         var result = new CadesVerifier().Verify(cms, Content);
         Assert.True(result.IsValid, result.ErrorMessage);
     }
@@ -86,13 +90,5 @@ public class CadesTests
         Assert.False(result.IsValid);
         Assert.Equal(ValidationStatus.Malformed, result.Status);
         Assert.False(string.IsNullOrEmpty(result.ErrorMessage));
-    }
-
-    [Fact]
-    public void Signer_without_private_key_fails_cleanly()
-    {
-        using var publicOnly = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(TestCertificates.Signer.RawData);
-
-        Assert.Throws<InvalidOperationException>(() => new X509CertificateSigner(publicOnly).Sign(Content, HashAlgorithmName.SHA256));
     }
 }

@@ -29,14 +29,19 @@ public class XadesTests
     }
 
     [Fact]
-    public void Enveloping_and_detached_signatures_carry_the_signer()
+    public void Enveloping_and_detached_signatures_cover_their_content()
     {
         var enveloping = new XadesSigner().SignEnveloping(Encoding.UTF8.GetBytes("plain text"), Signer);
         Assert.Single(new XadesVerifier().Verify(enveloping).Signers);
+        Assert.True(CheckSignatureOnly(enveloping));
 
         var detached = new XadesSigner().SignDetached(Xml, "invoice.xml", Signer);
-        Assert.Contains("URI=\"invoice.xml\"", Encoding.UTF8.GetString(detached));
-        Assert.Contains("SignedProperties", Encoding.UTF8.GetString(detached));
+        var doc = new XmlDocument();
+        doc.LoadXml(Encoding.UTF8.GetString(detached));
+        var ns = new XmlNamespaceManager(doc.NameTable);
+        ns.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
+        var digest = doc.SelectSingleNode("//ds:Reference[@URI='invoice.xml']/ds:DigestValue", ns)!.InnerText;
+        Assert.Equal(Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(Xml)), digest);
     }
 
     [Fact]
