@@ -91,7 +91,7 @@ public class PdfDocument : IDisposable
 
     /// <summary>
     /// Where each revision ends: after every <c>%%EOF</c> marker and its line end. An incremental
-    /// update adds one.
+    /// update adds one; the first-page trailer of a linearized file (<c>startxref 0</c>) ends none.
     /// </summary>
     internal IReadOnlyList<long> GetRevisionEnds()
     {
@@ -105,7 +105,12 @@ public class PdfDocument : IDisposable
                 end++;
             }
 
-            ends.Add(end);
+            int startxref = Bytes.AsSpan(0, at).LastIndexOf("startxref"u8);
+            if (startxref < 0 || System.Text.Encoding.ASCII.GetString(Bytes, startxref + 9, at - startxref - 9).Trim() != "0")
+            {
+                ends.Add(end);
+            }
+
             int next = Bytes.AsSpan(at + marker.Length).IndexOf(marker);
             at = next < 0 ? -1 : at + marker.Length + next;
         }
