@@ -135,7 +135,17 @@ public sealed class HashOnlySignSession : IHashOnlySignSession
             throw new KeyNotFoundException($"Hash-only session '{sessionId}' not found, expired, or already completed.");
         }
 
-        session.Signer.CompleteWith(rawSignature);
+        try
+        {
+            session.Signer.CompleteWith(rawSignature);
+        }
+        catch
+        {
+            // The id is gone, so nothing else would release the waiting signer.
+            session.Signer.Cancel();
+            throw;
+        }
+
         return await session.Signing.WaitAsync(cancellationToken).ConfigureAwait(false);
     }
 

@@ -59,6 +59,11 @@ public sealed class SessionRelayController : ControllerBase
     [HttpPost("complete")]
     public async Task<IActionResult> Complete(string id, [FromBody] RedirectSignCompleteRequest request)
     {
+        if (string.IsNullOrWhiteSpace(request?.RawSignature))
+        {
+            return Error(this, StatusCodes.Status400BadRequest, "INVALID_BODY", "JSON body must include 'rawSignature' (Base64).");
+        }
+
         byte[] rawSignature;
         try
         {
@@ -116,6 +121,10 @@ public sealed class SessionRelayController : ControllerBase
         catch (RedirectSessionConflictException ex)
         {
             return Error(controller, StatusCodes.Status409Conflict, "SESSION_CONFLICT", ex.Message);
+        }
+        catch (ArgumentException ex)
+        {
+            return Error(controller, StatusCodes.Status400BadRequest, "INVALID_REQUEST", ex.Message);
         }
         catch (Exception ex) when (ex is CryptographicException or InvalidOperationException or KeyNotFoundException or TimeoutException)
         {

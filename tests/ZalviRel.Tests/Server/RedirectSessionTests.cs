@@ -82,9 +82,12 @@ public sealed class RedirectSessionTests : IDisposable
     }
 
     [Fact]
-    public async Task Cancel_wrong_key_unknown_id_and_a_foreign_callback_are_answered_as_errors()
+    public async Task Empty_signature_cancel_wrong_key_unknown_id_and_a_foreign_callback_are_answered_as_errors()
     {
         var id = (await Create(_receiver.Url)).GetProperty("sessionId").GetString()!;
+        await _desktop.PostAsJsonAsync($"/session/{id}/prepare", new { signerCertificate = Convert.ToBase64String(TestCertificates.Signer.RawData) });
+        var empty = await _desktop.PostAsJsonAsync($"/session/{id}/complete", new { rawSignature = "" });
+        Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
 
         var cancelled = await _integrator.PostAsync($"/api/v1/sessions/{id}/cancel", null);
         Assert.Equal("Cancelled", (await cancelled.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("status").GetString());
