@@ -15,9 +15,10 @@ namespace ZalviRel.Server.AspNetCore.Controllers;
 /// <c>POST /v1/sign/hash/prepare</c> returns the bytes to sign under a session id, the caller signs
 /// them (RSA PKCS#1 v1.5, e.g. through the desktop bridge's <c>/v1/tokens/sign-hash</c>), and
 /// <c>POST /v1/sign/hash/complete</c> turns the raw signature into the finished CAdES/XAdES.
+/// Like the other signing endpoints, both need the server's API key when one is set.
 /// </summary>
 [ApiController]
-[AllowAnonymous]
+[Authorize]
 [Route("v1/sign/hash")]
 public sealed class HashSignController : ControllerBase
 {
@@ -52,12 +53,9 @@ public sealed class HashSignController : ControllerBase
                 $"Unknown algorithm '{request.Algorithm}'. Allowed: CAdES-BES, CAdES-T, CAdES-ESXLong, XAdES-B-B, XAdES-ESXLong."));
         }
 
-        var digest = ParseDigest(request.DigestAlgorithm);
-        if (digest is null)
+        if (!SignController.TryParseDigest(request.DigestAlgorithm, out var digest, out var digestError))
         {
-            return BadRequest(new HashSignErrorResponse(
-                "INVALID_DIGEST_ALGORITHM",
-                $"Unknown digest '{request.DigestAlgorithm}'. Allowed: SHA256, SHA384, SHA512."));
+            return BadRequest(new HashSignErrorResponse(digestError!.Error, digestError.Message));
         }
 
         byte[] content;
@@ -95,9 +93,9 @@ public sealed class HashSignController : ControllerBase
         try
         {
             prepared = profile is HashSignProfile.XadesBb or HashSignProfile.XadesEsxLong
-                ? await session.PrepareXadesDataToSignAsync(content, certificate, new XadesHashOnlyOptions(digest.Value),
+                ? await session.PrepareXadesDataToSignAsync(content, certificate, new XadesHashOnlyOptions(digest),
                     applyLongTerm: longTerm, cancellationToken: HttpContext.RequestAborted).ConfigureAwait(false)
-                : await session.PrepareDataToSignAsync(content, certificate, new CadesSignerOptions { DigestAlgorithm = digest.Value },
+                : await session.PrepareDataToSignAsync(content, certificate, new CadesSignerOptions { DigestAlgorithm = digest },
                     applyTimestamp: timestamped, applyLongTerm: longTerm, cancellationToken: HttpContext.RequestAborted).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is CryptographicException or System.Xml.XmlException)
@@ -120,15 +118,6 @@ public sealed class HashSignController : ControllerBase
             Convert.ToBase64String(prepared.DataToSign),
             (int)_registry.SessionTtl.TotalSeconds));
     }
-
-    /// <summary>SHA256 (also when null), SHA384 or SHA512, with or without the hyphen; null for anything else.</summary>
-    internal static HashAlgorithmName? ParseDigest(string? value) => (value ?? "SHA256").Trim().ToUpperInvariant().Replace("-", "") switch
-    {
-        "SHA256" => HashAlgorithmName.SHA256,
-        "SHA384" => HashAlgorithmName.SHA384,
-        "SHA512" => HashAlgorithmName.SHA512,
-        _ => null,
-    };
 
     /// <summary>
     /// Body <see cref="HashSignCompleteRequest"/>: the prepare call's <c>sessionId</c> and the raw

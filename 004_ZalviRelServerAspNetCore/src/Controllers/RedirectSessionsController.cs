@@ -67,8 +67,7 @@ public sealed class RedirectSessionsController : ControllerBase
             return Error(StatusCodes.Status400BadRequest, "INVALID_RETURN_MODE", "returnMode must be Redirect or Post.");
         }
 
-        var digest = HashSignController.ParseDigest(request.DigestAlgorithm);
-        if (digest is null) return Error(StatusCodes.Status400BadRequest, "INVALID_DIGEST_ALGORITHM", "digestAlgorithm must be SHA256, SHA384 or SHA512.");
+        if (!SignController.TryParseDigest(request.DigestAlgorithm, out var digest, out _)) return Error(StatusCodes.Status400BadRequest, "INVALID_DIGEST_ALGORITHM", "digestAlgorithm must be SHA256, SHA384 or SHA512.");
 
         if ((UrlError(request.SuccessRedirectUrl, integrator.RedirectDomainAllow) ??
              UrlError(request.CancelRedirectUrl, integrator.RedirectDomainAllow) ??
@@ -95,7 +94,7 @@ public sealed class RedirectSessionsController : ControllerBase
                 request.CallbackUrl,
                 request.SuccessRedirectUrl,
                 request.Nonce,
-                Options: new CadesSignerOptions { DigestAlgorithm = digest.Value },
+                Options: new CadesSignerOptions { DigestAlgorithm = digest },
                 SignatureProfile: request.SignatureProfile,
                 DocumentDisplayName: request.DocumentName,
                 TtlMinutes: request.TtlMinutes ?? 0,

@@ -180,7 +180,9 @@ public sealed class SignController : ControllerBase
                 using var ocspClient = new ZalviRel.Revocation.HttpOcspClient();
                 var collector = new ZalviRel.Revocation.HttpRevocationCollector(crlClient, ocspClient);
 
-                var esxLong = new CadesEsxLongSigner(resolver, collector, BuildTsaClient(), signerOptions);
+                var tsaClient = BuildTsaClient();
+                using var tsaLifetime = tsaClient as IDisposable;
+                var esxLong = new CadesEsxLongSigner(resolver, collector, tsaClient, signerOptions);
                 // Passing RequestAborted lets a client disconnect cancel the TSA and revocation
                 // calls. A cancellation exception is not a CryptographicException, so the catch
                 // below does not handle it.
@@ -188,7 +190,9 @@ public sealed class SignController : ControllerBase
             }
             else if (profile == CadesProfile.T)
             {
-                var signerT = new CadesTSigner(BuildTsaClient(), signerOptions);
+                var tsaClient = BuildTsaClient();
+                using var tsaLifetime = tsaClient as IDisposable;
+                var signerT = new CadesTSigner(tsaClient, signerOptions);
                 cms = await signerT.SignAsync(content, cert, HttpContext.RequestAborted).ConfigureAwait(false);
             }
             else
@@ -402,6 +406,7 @@ public sealed class SignController : ControllerBase
             // BuildTsaClient can throw InvalidOperationException when the KamuSM username is not
             // numeric. The general catch below reports that as a 500 TIMESTAMP_FAILED response.
             var tsaClient = BuildTsaClient();
+            using var tsaLifetime = tsaClient as IDisposable;
             var stamped = await ZalviRel.Cades.CadesTSigner
                 .AddTimestampAsync(
                     cadesBesBytes,
@@ -567,7 +572,7 @@ public sealed class SignController : ControllerBase
         }
     }
 
-    private static bool TryParseDigest(string? value, out HashAlgorithmName algorithm, out SignErrorResponse? error)
+    internal static bool TryParseDigest(string? value, out HashAlgorithmName algorithm, out SignErrorResponse? error)
     {
         // A missing digest defaults to SHA-256. Both the hyphenated and bare spellings are
         // accepted in any case.

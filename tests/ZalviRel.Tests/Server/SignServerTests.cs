@@ -71,7 +71,7 @@ public class SignServerTests
     [Fact]
     public async Task Xades_signs_in_each_variant_and_detached_needs_a_document_uri()
     {
-        using var host = new SignServerFactory();
+        using var host = WithStandIn();
         var client = host.CreateClient();
 
         foreach (var variant in new[] { "Enveloped", "Enveloping", "Detached" })
@@ -79,8 +79,13 @@ public class SignServerTests
             var signed = await PostOk(client, "/v1/sign/xades",
                 new { content = Convert.ToBase64String(Xml), variant, documentUri = "invoice.xml" });
             Assert.Equal(variant, signed.GetProperty("variant").GetString());
-            var signer = Assert.Single(new XadesVerifier().Verify(Bytes(signed, "signedContent")).Signers);
-            Assert.Equal(TestCertificates.Signer.Thumbprint, signer.SignerCertificate.Thumbprint);
+            // The verifier cannot fetch a detached signature's document, so only the other two verify here.
+            if (variant != "Detached")
+            {
+                var result = new XadesVerifier().Verify(Bytes(signed, "signedContent"));
+                Assert.True(result.IsValid, result.ErrorMessage);
+                Assert.Equal(Pki.Signer.Thumbprint, Assert.Single(result.Signers).SignerCertificate.Thumbprint);
+            }
         }
 
         var noUri = await client.PostAsJsonAsync("/v1/sign/xades", new { content = Convert.ToBase64String(Xml), variant = "Detached" });
@@ -148,10 +153,11 @@ public class SignServerTests
     }
 
     [Fact]
-    public async Task Hash_only_prepare_sign_outside_complete_gives_a_valid_cms_and_an_unknown_session_is_refused()
+    public async Task Hash_only_prepare_sign_outside_complete_gives_a_valid_cms_and_an_unknown_session_or_a_missing_key_is_refused()
     {
-        using var host = WithStandIn();
+        using var host = WithStandIn(("API_KEY", "test-key"));
         var client = host.CreateClient();
+        client.DefaultRequestHeaders.Add("X-ZalviRel-Api-Key", "test-key");
         using var key = Pki.Signer.GetRSAPrivateKey()!;
 
         foreach (var algorithm in new[] { "CAdES-BES", "CAdES-T" })
@@ -174,14 +180,18 @@ public class SignServerTests
             Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
             Assert.Equal("SESSION_NOT_FOUND", (await again.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
         }
+
+        var anonymous = await host.CreateClient().PostAsJsonAsync("/v1/sign/hash/prepare",
+            new { algorithm = "CAdES-T", content = Convert.ToBase64String(Content), signerCertificate = Convert.ToBase64String(Pki.Signer.RawData) });
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
     }
 
     private static TestPki Pki => TrustServicesStandIn.Pki;
 
     /// <summary>The host signing with the stand-in PKI's signer and timestamping at the stand-in TSA.</summary>
-    private static SignServerFactory WithStandIn() => new(
+    private static SignServerFactory WithStandIn(params (string Key, string Value)[] settings) => new([
         ("CERTS_PATH", Pki.Folder), ("CERT_PASSWORD:SIGNER", TestPki.PfxPassword), ("DEFAULT_ALIAS", "signer"),
-        ("TSA_URI", TrustServicesStandIn.Server.TsaUrl.AbsoluteUri));
+        ("TSA_URI", TrustServicesStandIn.Server.TsaUrl.AbsoluteUri), .. settings]);
 
     private static async Task<JsonElement> PostOk(HttpClient client, string path, object body)
     {
