@@ -23,9 +23,9 @@ public sealed class ZalviRelServerOptions
 
     /// <summary>
     /// HTTP authentication scheme for the timestamp authority. Any value other than
-    /// <c>"KamuSM"</c> (including null) uses the standard RFC 3161 HTTP client with
-    /// optional basic-auth credentials. <c>"KamuSM"</c> uses the KamuSM timestamp
-    /// client, with a numeric customer id in <see cref="TimestampUsername"/> and the
+    /// <c>"KamuSM"</c>, <c>"Kamu-SM"</c> or <c>"Tubitak"</c> (including null) uses the standard
+    /// RFC 3161 HTTP client with optional basic-auth credentials. Those three use the KamuSM
+    /// timestamp client, with a numeric customer id in <see cref="TimestampUsername"/> and the
     /// key in <see cref="TimestampPassword"/>.
     /// </summary>
     public string? TimestampAuthScheme { get; set; }
@@ -112,9 +112,9 @@ public static class SignServerServiceCollectionExtensions
             return (null, null);
         }
 
-        // The scheme match is case-insensitive; null or any other value selects the plain HTTP
-        // client.
-        bool isKamuSm = string.Equals(opts.TimestampAuthScheme, "KamuSM", StringComparison.OrdinalIgnoreCase);
+        // The scheme match is case-insensitive and takes the same aliases as SignController; null
+        // or any other value selects the plain HTTP client.
+        bool isKamuSm = (opts.TimestampAuthScheme ?? "").Trim().ToUpperInvariant() is "KAMUSM" or "KAMU-SM" or "TUBITAK";
         // An explicit algorithm overrides the scheme default. ParseHash runs before the KamuSM
         // credential checks, so a bad hash name is reported first.
         HashAlgorithmName effectiveAlgorithm = ParseHash(opts.TimestampHashAlgorithm)
