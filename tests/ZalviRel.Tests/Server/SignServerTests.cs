@@ -186,6 +186,27 @@ public class SignServerTests
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
     }
 
+    [Fact]
+    public async Task Hash_only_cades_t_takes_the_kamu_sm_client_under_the_tubitak_scheme_alias()
+    {
+        using var host = WithStandIn(("TSA_URI", TrustServicesStandIn.Server.KamuSmTsaUrl.AbsoluteUri), ("TSA_AUTH_SCHEME", "Tubitak"),
+            ("TSA_USERNAME", "100001"), ("TSA_PASSWORD", "kamusm-password"));
+        var client = host.CreateClient();
+        using var key = Pki.Signer.GetRSAPrivateKey()!;
+
+        var prepared = await PostOk(client, "/v1/sign/hash/prepare", new
+        {
+            algorithm = "CAdES-T",
+            content = Convert.ToBase64String(Content),
+            signerCertificate = Convert.ToBase64String(Pki.Signer.RawData),
+        });
+        var raw = key.SignData(Bytes(prepared, "dataToSign"), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var completed = await PostOk(client, "/v1/sign/hash/complete",
+            new { sessionId = prepared.GetProperty("sessionId").GetString(), rawSignature = Convert.ToBase64String(raw) });
+
+        Assert.NotNull(Assert.Single(new CadesVerifier().Verify(Bytes(completed, "signedCms")).Signers).Timestamp);
+    }
+
     private static TestPki Pki => TrustServicesStandIn.Pki;
 
     /// <summary>The host signing with the stand-in PKI's signer and timestamping at the stand-in TSA.</summary>
