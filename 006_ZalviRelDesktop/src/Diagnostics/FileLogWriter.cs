@@ -32,7 +32,7 @@ internal sealed class FileLogWriter
 
     public static string DefaultDirectory()
     {
-        string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         return Path.Combine(appData, "DorsaFen", "Sign", "logs");
     }
 

@@ -17,7 +17,7 @@ public sealed class HistoryService
     public HistoryService(SettingsService settings)
     {
         _settings = settings;
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DorsaFen", "Sign");
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "DorsaFen", "Sign");
         Directory.CreateDirectory(dir);
         _filePath = Path.Combine(dir, "history.json");
         // Loaded entries aren't trimmed until the next Add.

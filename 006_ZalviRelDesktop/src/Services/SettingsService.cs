@@ -19,7 +19,7 @@ public sealed class SettingsService
     public SettingsService()
     {
         var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "DorsaFen", "Sign");
 
         Directory.CreateDirectory(dir);

@@ -17,7 +17,7 @@ public sealed class WebhookQueue
 
     public WebhookQueue()
     {
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DorsaFen", "Sign");
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "DorsaFen", "Sign");
         Directory.CreateDirectory(dir);
         _filePath = Path.Combine(dir, "webhook-jobs.json");
     }
