@@ -207,7 +207,7 @@ public partial class App : Application
             BridgeAudit,
             configureServices: services =>
             {
-                // RedirectSignService for /v1/sign-sessions.
+                // RedirectSignService for /v1/redirect/sign.
                 services.AddSingleton<Bridge.Redirect.IRedirectSignService>(_redirect!);
 
                 // Host diagnostics → same log file when the writer exists.
@@ -829,7 +829,7 @@ public partial class App : Application
 
     /// <summary>
     /// Runs the redirect-session flow for a single
-    /// <c>zalvirel:redirect-session:{uuid}</c> arg. Fire-and-forget — the
+    /// <c>zalvirel://session/{id}</c> arg. Fire-and-forget — the
     /// single-instance callback must not block.
     /// </summary>
     private void StartRedirectSession(string sessionId)
