@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using ZalviRel.Desktop.Diagnostics;
+using ZalviRel.Server.AspNetCore.Models;
 
 namespace ZalviRel.Desktop.Services;
 
@@ -25,7 +26,7 @@ public sealed class RedirectSignClient : IDisposable
 
     public async Task<RedirectSessionInfoResult> GetSessionInfoAsync(string sessionId, CancellationToken ct)
     {
-        var info = await SendAsync<StatusResponse>(HttpMethod.Get, sessionId, "", null, ct).ConfigureAwait(false);
+        var info = await SendAsync<RedirectSignStatusResponse>(HttpMethod.Get, sessionId, "", null, ct).ConfigureAwait(false);
         return new RedirectSessionInfoResult(info.SessionId, info.Status, info.DocumentName, info.Origin,
             info.SuccessRedirectUrl ?? "", info.CancelRedirectUrl ?? "");
     }
@@ -33,8 +34,8 @@ public sealed class RedirectSignClient : IDisposable
     public async Task<RedirectPrepareResult> PrepareAsync(string sessionId, byte[] signerCertificateDer, CancellationToken ct = default)
     {
         var watch = Stopwatch.StartNew();
-        var prepared = await SendAsync<PrepareResponse>(HttpMethod.Post, sessionId, "/prepare",
-            new { signerCertificate = Convert.ToBase64String(signerCertificateDer) }, ct).ConfigureAwait(false);
+        var prepared = await SendAsync<RedirectSignPrepareResponse>(HttpMethod.Post, sessionId, "/prepare",
+            new RedirectSignPrepareRequest(Convert.ToBase64String(signerCertificateDer)), ct).ConfigureAwait(false);
         DesktopLog.RedirectPrepareDone(sessionId, watch.ElapsedMilliseconds, prepared.Algorithm);
         _sincePrepare.Restart();
         return new RedirectPrepareResult(Convert.FromBase64String(prepared.DataToSign), prepared.Algorithm,
@@ -46,15 +47,15 @@ public sealed class RedirectSignClient : IDisposable
         // The token signs between the prepare answer and this call.
         DesktopLog.RedirectTokenSignDone(sessionId, _sincePrepare.ElapsedMilliseconds);
         var watch = Stopwatch.StartNew();
-        var completed = await SendAsync<CompleteResponse>(HttpMethod.Post, sessionId, "/complete",
-            new { rawSignature = Convert.ToBase64String(rawSignature) }, ct).ConfigureAwait(false);
+        var completed = await SendAsync<RedirectSignCompleteResponse>(HttpMethod.Post, sessionId, "/complete",
+            new RedirectSignCompleteRequest(Convert.ToBase64String(rawSignature)), ct).ConfigureAwait(false);
         DesktopLog.RedirectCompleteDone(sessionId, watch.ElapsedMilliseconds);
         return new RedirectCompleteResult(completed.Status, completed.SuccessRedirectUrl);
     }
 
     /// <summary>Cancels the session on the server, which tells the integrator.</summary>
     public Task CancelAsync(string sessionId, CancellationToken ct = default) =>
-        SendAsync<JsonElement>(HttpMethod.Post, sessionId, "/cancel", new { }, ct);
+        SendAsync<RedirectSignCancelResponse>(HttpMethod.Post, sessionId, "/cancel", new { }, ct);
 
     /// <summary>
     /// One call; a server error, an unreachable server or an unreadable answer becomes a
@@ -92,11 +93,11 @@ public sealed class RedirectSignClient : IDisposable
         }
     }
 
-    private static async Task<ErrorResponse?> ReadErrorAsync(HttpResponseMessage response, CancellationToken ct)
+    private static async Task<RedirectSignErrorResponse?> ReadErrorAsync(HttpResponseMessage response, CancellationToken ct)
     {
         try
         {
-            return await response.Content.ReadFromJsonAsync<ErrorResponse>(ct).ConfigureAwait(false);
+            return await response.Content.ReadFromJsonAsync<RedirectSignErrorResponse>(ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is JsonException or NotSupportedException)
         {
@@ -108,15 +109,6 @@ public sealed class RedirectSignClient : IDisposable
     {
         _http.Dispose();
     }
-
-    private sealed record StatusResponse(string SessionId, string Status, string DocumentName, string Origin,
-        string? SuccessRedirectUrl, string? CancelRedirectUrl);
-
-    private sealed record PrepareResponse(string DataToSign, string Algorithm, string DocumentName, string Origin);
-
-    private sealed record CompleteResponse(string Status, string SuccessRedirectUrl);
-
-    private sealed record ErrorResponse(string? Error, string? Message);
 }
 
 /// <summary>An HTTP or API failure of <see cref="RedirectSignClient"/>, with a message for the user.</summary>
