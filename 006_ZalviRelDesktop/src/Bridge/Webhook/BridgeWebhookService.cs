@@ -13,7 +13,7 @@ public sealed class BridgeWebhookService
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
-    /// <summary>One delivery attempt; transport failures come back as an unsuccessful result with status 0.</summary>
+    /// <summary>One delivery attempt; transport failures and a spec whose headers cannot be set come back as an unsuccessful result with status 0.</summary>
     public async Task<WebhookDeliveryResult> DeliverAsync(
         HttpClient http, WebhookSpec spec, string format, string signedContentBase64,
         WebhookDeliveryContext context, CancellationToken ct)
@@ -24,21 +24,21 @@ public sealed class BridgeWebhookService
         {
             Content = new StringContent(body, Encoding.UTF8, "application/json"),
         };
-        AddAuth(request, spec.Auth, context);
-        // Lower-case hex HMAC-SHA256 of the body under the spec's secret.
-        if (spec.Signing is { } signing)
-            request.Headers.TryAddWithoutValidation(signing.HeaderName, Convert.ToHexStringLower(
-                HMACSHA256.HashData(Encoding.UTF8.GetBytes(signing.HmacSecret), Encoding.UTF8.GetBytes(body))));
 
         try
         {
+            AddAuth(request, spec.Auth, context);
+            // Lower-case hex HMAC-SHA256 of the body under the spec's secret.
+            if (spec.Signing is { } signing)
+                request.Headers.TryAddWithoutValidation(signing.HeaderName, Convert.ToHexStringLower(
+                    HMACSHA256.HashData(Encoding.UTF8.GetBytes(signing.HmacSecret), Encoding.UTF8.GetBytes(body))));
             using var response = await http.SendAsync(request, ct).ConfigureAwait(false);
             var status = (int)response.StatusCode;
             var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             var error = CheckResponse(spec.ExpectedResponse, status, text, context.JobId);
             return new WebhookDeliveryResult(error is null, status, sw.ElapsedMilliseconds, error);
         }
-        catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !ct.IsCancellationRequested))
+        catch (Exception ex) when (ex is HttpRequestException or ArgumentException || (ex is TaskCanceledException && !ct.IsCancellationRequested))
         {
             return new WebhookDeliveryResult(false, 0, sw.ElapsedMilliseconds, ex.Message);
         }
