@@ -415,6 +415,11 @@ public partial class SignViewModel : ViewModelBase
             });
             _setStatus("İmzalama tamamlandı.");
         }
+        catch (Exception ex)
+        {
+            // A wrong PIN or an unreachable card stops the batch before any item; it shows as status.
+            _setStatus("Hata: " + ex.Message);
+        }
         finally
         {
             (tsaClient as IDisposable)?.Dispose();
