@@ -19,27 +19,24 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     {
         Settings = new SettingsService();
         Settings.ApplyTheme();
-        History = new HistoryService(Settings);
+        var history = new HistoryService(Settings);
         TokenDiscovery = new TokenDiscoveryService();
-        Shell = new ShellIntegration();
 
-        _sign = new SignViewModel(TokenDiscovery, History, Settings, SetStatus, OpenVerify);
+        _sign = new SignViewModel(TokenDiscovery, history, Settings, SetStatus, OpenVerify);
         _verify = new VerifyViewModel(SetStatus);
         Pages =
         [
             new NavPage("İmzala", "Sign", "\uE8AC", _sign),
             new NavPage("Doğrula", "Verify", "\uE73E", _verify),
             new NavPage("Kartlar", "Tokens", "\uE8C7", new TokensViewModel(TokenDiscovery, SetStatus)),
-            new NavPage("Tarihçe", "History", "\uE81C", new HistoryViewModel(History, SetStatus)),
-            new NavPage("Ayarlar", "Settings", "\uE713", new SettingsViewModel(Settings, Shell, SetStatus)),
+            new NavPage("Tarihçe", "History", "\uE81C", new HistoryViewModel(history, SetStatus)),
+            new NavPage("Ayarlar", "Settings", "\uE713", new SettingsViewModel(Settings, new ShellIntegration(), SetStatus)),
         ];
         SelectedPage = Pages[0];
     }
 
     public SettingsService Settings { get; }
-    public HistoryService History { get; }
     public TokenDiscoveryService TokenDiscovery { get; }
-    public ShellIntegration Shell { get; }
     public IReadOnlyList<NavPage> Pages { get; }
 
     public void SetStatus(string message) => StatusText = message;

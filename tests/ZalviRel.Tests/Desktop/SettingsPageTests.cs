@@ -52,9 +52,10 @@ public sealed class SettingsPageTests
             var active = restarted.Settings.GetActiveTsa()!;
             Assert.Equal(("Yerel TSA", "kullanici", "gizli-parola"), (active.Name, active.Username, active.GetPassword()));
 
-            restarted.History.Add(new HistoryEntry { InputPath = "a.txt" });
-            restarted.History.Add(new HistoryEntry { InputPath = "b.txt" });
-            Assert.Equal("b.txt", Assert.Single(restarted.History.Entries).InputPath);
+            var history = new HistoryService(restarted.Settings);
+            history.Add(new HistoryEntry { InputPath = "a.txt" });
+            history.Add(new HistoryEntry { InputPath = "b.txt" });
+            Assert.Equal("b.txt", Assert.Single(history.Entries).InputPath);
 
             var settings = (SettingsViewModel)restarted.Pages.Single(p => p.Tag == "Settings").View;
             settings.SelectedTsa = settings.TimestampAuthorities.Single(e => e.Config.Name == "Yerel TSA");
