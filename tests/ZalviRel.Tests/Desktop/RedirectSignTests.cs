@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -30,21 +29,20 @@ public sealed class RedirectSignTests : IDisposable
     private const string ApiKey = "shop-key";
     private const string Label = "ZalviRel Test";
 
-    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
     private readonly SignServerFactory _host = new(
         ("INTEGRATORS:shop:API_KEY", ApiKey),
         ("INTEGRATORS:shop:HMAC_SECRET", "shop-hmac-secret-0123456789abcdefghij"),
         ("INTEGRATORS:shop:REDIRECT_DOMAINS", "shop.example"));
     private readonly HttpClient _integrator;
     private readonly string _serverUrl;
+    private readonly IDisposable _workDirectory;
 
     public RedirectSignTests()
     {
         // The host finds its content root from the test's directory, so it starts before the move.
         _host.UseKestrel(k => k.Listen(IPAddress.Loopback, 0));
         _host.StartServer();
-        Directory.SetCurrentDirectory(Environment.GetEnvironmentVariable("ZALVIREL_TOKEN_WORKDIR")
-            ?? throw new InvalidOperationException("Run stubs/token/setup.sh and source its env.sh first."));
+        _workDirectory = TestEnvironment.EnterTokenWorkDirectory();
         _serverUrl = _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         _integrator = new HttpClient { BaseAddress = new Uri(_serverUrl) };
         _integrator.DefaultRequestHeaders.Add("X-ZalviRel-Api-Key", ApiKey);
@@ -54,7 +52,7 @@ public sealed class RedirectSignTests : IDisposable
     {
         _integrator.Dispose();
         _host.Dispose();
-        Directory.SetCurrentDirectory(_previousDirectory);
+        _workDirectory.Dispose();
     }
 
     [Fact]
@@ -99,7 +97,7 @@ public sealed class RedirectSignTests : IDisposable
     [Fact]
     public async Task Bridge_redirect_route_runs_the_session_against_the_server_it_names()
     {
-        var options = new BridgeOptions { PortRange = [FreePort()], RedirectAllowedServerHosts = ["localhost"] };
+        var options = new BridgeOptions { PortRange = [TestEnvironment.FreePort()], RedirectAllowedServerHosts = ["localhost"] };
         var coordinator = new RedirectSignCoordinator(options, new DialogRedirectSignEngine(() => null));
         await using var bridge = new BridgeHost(options, new WebhookQueue(), BridgeRuntime.Audit,
             services => services.AddSingleton<IRedirectSignService>(coordinator));
@@ -144,13 +142,4 @@ public sealed class RedirectSignTests : IDisposable
 
     private static async Task<(HttpStatusCode, string?)> ErrorAsync(HttpResponseMessage response) =>
         (response.StatusCode, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 }

@@ -17,14 +17,10 @@ public class TokenTests : IDisposable
 {
     private const string Pin = "123456";
 
-    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
-
     /// <summary>The program starts in the prepared working directory, where the driver link is.</summary>
-    public TokenTests() => Directory.SetCurrentDirectory(
-        Environment.GetEnvironmentVariable("ZALVIREL_TOKEN_WORKDIR")
-        ?? throw new InvalidOperationException("Run stubs/token/setup.sh and source its env.sh first."));
+    private readonly IDisposable _workDirectory = TestEnvironment.EnterTokenWorkDirectory();
 
-    public void Dispose() => Directory.SetCurrentDirectory(_previousDirectory);
+    public void Dispose() => _workDirectory.Dispose();
 
     private static string FindDriver()
     {
