@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
-using Avalonia.Threading;
+using Avalonia.Controls;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -33,27 +33,14 @@ public sealed class BridgeTests : IDisposable
 {
     private const string Portal = "https://portal.example";
 
-    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
+    private readonly IDisposable _workDirectory = TestEnvironment.EnterTokenWorkDirectory();
 
-    public BridgeTests() => Directory.SetCurrentDirectory(
-        Environment.GetEnvironmentVariable("ZALVIREL_TOKEN_WORKDIR")
-        ?? throw new InvalidOperationException("Run stubs/token/setup.sh and source its env.sh first."));
-
-    public void Dispose() => Directory.SetCurrentDirectory(_previousDirectory);
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
+    public void Dispose() => _workDirectory.Dispose();
 
     private static async Task<(BridgeHost Host, HttpClient Http)> StartBridgeAsync(BridgeOptions? options = null, WebhookQueue? queue = null)
     {
         options ??= new BridgeOptions();
-        options.PortRange = [FreePort()];
+        options.PortRange = [TestEnvironment.FreePort()];
         var host = new BridgeHost(options, queue ?? new WebhookQueue(), App.BridgeAudit);
         await host.StartAsync();
         return (host, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{host.Port}") });
@@ -72,6 +59,31 @@ public sealed class BridgeTests : IDisposable
         request.Headers.Add("Origin", origin);
         return request;
     }
+
+    /// <summary>
+    /// Sends a signing request and answers the approval dialog the running program opens for it:
+    /// the token with its PIN, or closing the dialog.
+    /// </summary>
+    private static async Task<HttpResponseMessage> AnswerInDialogAsync(Task<HttpResponseMessage> request, bool approve = true)
+    {
+        BridgeSigningDialog? dialog = null;
+        using var opened = Control.LoadedEvent.AddClassHandler<BridgeSigningDialog>((d, _) => dialog = d);
+        await DesktopSession.UntilAsync(() => dialog?.DataContext is BridgeSigningDialogViewModel { IsBusy: false, Tokens.Count: > 0 });
+        var vm = (BridgeSigningDialogViewModel)dialog!.DataContext!;
+        if (approve)
+        {
+            vm.SelectedToken = vm.Tokens.Single(t => t.Raw.Slot.Token?.Label == "ZalviRel Test");
+            vm.Pin = "123456";
+            await vm.SignCommand.ExecuteAsync(null);
+        }
+        else
+        {
+            dialog.Close();
+        }
+        return await request;
+    }
+
+    private static SettingsViewModel ProgramSettings => (SettingsViewModel)DesktopSession.Program.Pages.Single(p => p.Tag == "Settings").View;
 
     [Fact]
     public Task Bridge_answers_status_whoami_and_signs_on_the_token_with_cades_xades_and_sign_hash() => DesktopSession.RunAsync(async () =>
@@ -118,60 +130,27 @@ public sealed class BridgeTests : IDisposable
     [Fact]
     public Task Bridge_sign_asks_in_the_approval_dialog_and_answers_the_signed_content_or_user_rejected() => DesktopSession.RunAsync(async () =>
     {
-        using var main = new MainWindowViewModel();
+        var main = DesktopSession.Program;
         main.Settings.AddOrUpdateTsa(new TimestampAuthorityConfig { Name = "Stand-in TSA", Url = TrustServicesStandIn.Server.TsaUrl.ToString() });
         main.Settings.Current.ActiveTimestampAuthority = "Stand-in TSA";
-        var approve = true;
-        // As App.HandleBridgeIntent: the dialog on the UI thread, its outcome back to the intent.
-        void OnIntent(SignIntent intent) => Dispatcher.UIThread.Post(async () =>
-        {
-            var vm = new BridgeSigningDialogViewModel(main.TokenDiscovery, main.Settings, intent);
-            var dialog = new BridgeSigningDialog { DataContext = vm };
-            dialog.Show();
-            await DesktopSession.UntilAsync(() => vm.Tokens.Count > 0 && !vm.IsBusy);
-            if (approve)
-            {
-                vm.SelectedToken = vm.Tokens.Single(t => t.Raw.Slot.Token?.Label == "ZalviRel Test");
-                vm.Pin = "123456";
-                await vm.SignCommand.ExecuteAsync(null);
-            }
-            else
-            {
-                dialog.Close();
-            }
-            var outcome = await vm.Result;
-            if (dialog.IsVisible) dialog.Close();
-            intent.Tcs.TrySetResult(outcome.Success
-                ? SignIntentResult.Approve(outcome.SignedContentBase64!)
-                : SignIntentResult.Reject(outcome.Error ?? "user_cancelled"));
-        });
-
-        App.BridgeIntent.IntentReceived += OnIntent;
         var (host, http) = await StartBridgeAsync();
-        try
-        {
-            var text = Convert.ToBase64String("Bridge ile imzalanacak metin"u8);
-            var pdf = Convert.ToBase64String(PdfComposer.ComposeFromText("Rapor", "Bridge"));
-            var xml = Convert.ToBase64String("<belge>Bridge</belge>"u8);
-            foreach (var (format, content, verified) in new[] { ("cades", text, "CAdES"), ("cades-t", text, "CAdES"), ("pades", pdf, "PAdES"), ("xades", xml, "XAdES") })
-            {
-                var signed = await JsonAsync(await http.PostAsJsonAsync("/api/sign", new { contentBase64 = content, format }));
-                var verdict = await JsonAsync(await http.PostAsJsonAsync("/v1/verify", new { content = signed.GetProperty("signedContentBase64").GetString() }));
-                Assert.Equal((true, verified), (verdict.GetProperty("isValid").GetBoolean(), verdict.GetProperty("format").GetString()));
-                Assert.Equal(format == "cades-t", verdict.GetProperty("signers")[0].GetProperty("timestamp").ValueKind == JsonValueKind.Object);
-            }
+        await using var _ = host;
 
-            approve = false;
-            var rejected = await JsonAsync(await http.PostAsJsonAsync("/api/sign", new { contentBase64 = text, format = "cades" }), HttpStatusCode.Forbidden);
-            Assert.Equal("user_rejected", rejected.GetProperty("error").GetString());
-            var bad = await JsonAsync(await http.PostAsJsonAsync("/api/sign", new { contentBase64 = "not base64!", format = "cades" }), HttpStatusCode.BadRequest);
-            Assert.Equal("invalid_base64", bad.GetProperty("error").GetString());
-        }
-        finally
+        var text = Convert.ToBase64String("Bridge ile imzalanacak metin"u8);
+        var pdf = Convert.ToBase64String(PdfComposer.ComposeFromText("Rapor", "Bridge"));
+        var xml = Convert.ToBase64String("<belge>Bridge</belge>"u8);
+        foreach (var (format, content, verified) in new[] { ("cades", text, "CAdES"), ("cades-t", text, "CAdES"), ("pades", pdf, "PAdES"), ("xades", xml, "XAdES") })
         {
-            App.BridgeIntent.IntentReceived -= OnIntent;
-            await host.DisposeAsync();
+            var signed = await JsonAsync(await AnswerInDialogAsync(http.PostAsJsonAsync("/api/sign", new { contentBase64 = content, format })));
+            var verdict = await JsonAsync(await http.PostAsJsonAsync("/v1/verify", new { content = signed.GetProperty("signedContentBase64").GetString() }));
+            Assert.Equal((true, verified), (verdict.GetProperty("isValid").GetBoolean(), verdict.GetProperty("format").GetString()));
+            Assert.Equal(format == "cades-t", verdict.GetProperty("signers")[0].GetProperty("timestamp").ValueKind == JsonValueKind.Object);
         }
+
+        var rejected = await JsonAsync(await AnswerInDialogAsync(http.PostAsJsonAsync("/api/sign", new { contentBase64 = text, format = "cades" }), approve: false), HttpStatusCode.Forbidden);
+        Assert.Equal("user_rejected", rejected.GetProperty("error").GetString());
+        var bad = await JsonAsync(await http.PostAsJsonAsync("/api/sign", new { contentBase64 = "not base64!", format = "cades" }), HttpStatusCode.BadRequest);
+        Assert.Equal("invalid_base64", bad.GetProperty("error").GetString());
     });
 
     /// <summary>
@@ -197,7 +176,7 @@ public sealed class BridgeTests : IDisposable
             using var issued = request.Create(root, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1), RandomNumberGenerator.GetBytes(16));
             var certificate = X509CertificateLoader.LoadPkcs12(issued.CopyWithPrivateKey(key).Export(X509ContentType.Pfx), null);
 
-            Port = FreePort();
+            Port = TestEnvironment.FreePort();
             var builder = WebApplication.CreateSlimBuilder();
             builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, Port, o => o.UseHttps(certificate)));
             _app = builder.Build();
@@ -237,10 +216,6 @@ public sealed class BridgeTests : IDisposable
     public Task Webhook_delivery_posts_the_signed_content_with_hmac_retries_fails_and_survives_a_restart() => DesktopSession.RunAsync(async () =>
     {
         await using var receiver = new WebhookReceiver();
-        var signed = Convert.ToBase64String(new CadesSigner().Sign("webhook"u8.ToArray(), new X509CertificateSigner(TestCertificates.Signer)));
-        void OnIntent(SignIntent intent) => intent.Tcs.TrySetResult(SignIntentResult.Approve(signed));
-        App.BridgeIntent.IntentReceived += OnIntent;
-
         var queue = new WebhookQueue();
         var failures = new List<WebhookJob>();
         var dispatcher = new BridgeWebhookDispatcher(queue, new BridgeWebhookService(), null, _ => { }, failures.Add);
@@ -253,7 +228,7 @@ public sealed class BridgeTests : IDisposable
                 var request = FromOrigin(HttpMethod.Post, $"/api/sign?delivery=webhook&discovery={receiver.Origin}/{spec}", receiver.Origin,
                     new { contentBase64 = Convert.ToBase64String("webhook"u8), format = "cades" });
                 request.Headers.Authorization = new("Bearer", "portal-session");
-                var accepted = await JsonAsync(await http.SendAsync(request), HttpStatusCode.Accepted);
+                var accepted = await JsonAsync(await AnswerInDialogAsync(http.SendAsync(request)), HttpStatusCode.Accepted);
                 return accepted.GetProperty("jobId").GetString()!;
             }
 
@@ -272,17 +247,22 @@ public sealed class BridgeTests : IDisposable
             var delivered = await EnqueueAsync("spec");
             await StatusAsync(delivered, "delivered");
             var (body, signature, authorization) = Assert.Single(receiver.Received);
-            Assert.Equal(signed, JsonDocument.Parse(body).RootElement.GetProperty("signedContentBase64").GetString());
+            Assert.True(new CadesVerifier().Verify(Convert.FromBase64String(JsonDocument.Parse(body).RootElement.GetProperty("signedContentBase64").GetString()!)).IsValid);
             Assert.Equal(Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(WebhookReceiver.HmacSecret), Encoding.UTF8.GetBytes(body))), signature);
             Assert.Equal("Bearer portal-session", authorization);
+
+            // A spec whose HMAC section lacks its secret fails its attempts like a failing receiver; delivery goes on.
+            var spec = queue.Load(delivered)!.Spec with { Signing = new WebhookSigning(null!, "X-Webhook-Signature") };
+            queue.Enqueue(new WebhookJob { JobId = "no-secret", Spec = spec, WebhookUrl = spec.WebhookUrl });
+            await DesktopSession.UntilAsync(() => failures.Count == 1);
 
             var failing = await EnqueueAsync("spec-fail");
             var failed = await StatusAsync(failing, "failed");
             Assert.Equal((2, 500), (failed.GetProperty("attempts").GetInt32(), failed.GetProperty("lastResponseStatus").GetInt32()));
-            await DesktopSession.UntilAsync(() => failures.Count == 1);
-            Assert.Equal(failing, failures[0].JobId);
-            Assert.Equal("queued", (await JsonAsync(await http.PostAsync("/api/sign/retry?jobId=" + failing, null))).GetProperty("status").GetString());
             await DesktopSession.UntilAsync(() => failures.Count == 2);
+            Assert.Equal(failing, failures[1].JobId);
+            Assert.Equal("queued", (await JsonAsync(await http.PostAsync("/api/sign/retry?jobId=" + failing, null))).GetProperty("status").GetString());
+            await DesktopSession.UntilAsync(() => failures.Count == 3);
 
             var restarted = new WebhookQueue();
             Assert.Equal(0, restarted.RestoreFromDisk());
@@ -290,7 +270,6 @@ public sealed class BridgeTests : IDisposable
         }
         finally
         {
-            App.BridgeIntent.IntentReceived -= OnIntent;
             await host.DisposeAsync();
             await dispatcher.DisposeAsync();
         }
@@ -350,19 +329,13 @@ public sealed class BridgeTests : IDisposable
     {
         var (host, http) = await StartBridgeAsync(new BridgeOptions { RateLimitPerMinute = 1 });
         await using var _ = host;
-        var developerMode = typeof(App).GetProperty(nameof(App.DeveloperMode))!;
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/dev/playground")).StatusCode);
-        try
-        {
-            // As App sets it from the Settings' developer mode.
-            developerMode.SetValue(null, true);
-            for (var i = 0; i < 2; i++)
-                Assert.Contains("/v1/verify", await (await http.GetAsync("/dev/playground")).Content.ReadAsStringAsync());
-        }
-        finally
-        {
-            developerMode.SetValue(null, false);
-        }
+        ProgramSettings.DeveloperMode = true;
+        await DesktopSession.UntilAsync(() => App.DeveloperMode);
+        for (var i = 0; i < 2; i++)
+            Assert.Contains("/v1/verify", await (await http.GetAsync("/dev/playground")).Content.ReadAsStringAsync());
+        ProgramSettings.DeveloperMode = false;
+        await DesktopSession.UntilAsync(() => !App.DeveloperMode);
 
         var pdf = PdfComposer.ComposeFromText("Rapor", "Bridge");
         using var input = new MemoryStream(pdf);
@@ -376,18 +349,21 @@ public sealed class BridgeTests : IDisposable
     public Task Bridge_stops_and_starts_again_on_its_port_and_the_settings_activity_list_shows_its_requests() => DesktopSession.RunAsync(async () =>
     {
         App.BridgeAudit.Clear();
-        using var main = new MainWindowViewModel();
-        var settings = (SettingsViewModel)main.Pages.Single(p => p.Tag == "Settings").View;
-        settings.DeveloperMode = true;
-        var (host, http) = await StartBridgeAsync();
-        await using var _ = host;
-        var port = host.Port;
+        var settings = ProgramSettings;
+        var port = DesktopSession.Program.Settings.Current.Bridge.PortRange[0];
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        bool Listening()
+        {
+            using var probe = new TcpClient();
+            try { probe.Connect(IPAddress.Loopback, port); return true; }
+            catch (SocketException) { return false; }
+        }
 
-        await host.StopAsync();
-        Assert.Null(host.Port);
-        await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("/api/status"));
-        await host.StartAsync();
-        Assert.Equal(port, host.Port);
+        await DesktopSession.UntilAsync(Listening);
+        settings.BridgeEnabled = false;
+        await DesktopSession.UntilAsync(() => !Listening());
+        settings.BridgeEnabled = true;
+        await DesktopSession.UntilAsync(Listening);
         await JsonAsync(await http.SendAsync(FromOrigin(HttpMethod.Get, "/api/whoami", Portal)));
 
         await DesktopSession.UntilAsync(() => settings.BridgeAuditEntries.Count > 0);

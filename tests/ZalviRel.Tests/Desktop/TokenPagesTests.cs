@@ -2,7 +2,6 @@ using Avalonia.Threading;
 using ZalviRel.Cades;
 using ZalviRel.Desktop.ViewModels;
 using ZalviRel.Desktop.Views;
-using ZalviRel.Exceptions;
 using ZalviRel.Pades;
 using ZalviRel.Tests.Timestamping;
 
@@ -18,13 +17,9 @@ public sealed class TokenPagesTests : IDisposable
 {
     private const string Label = "ZalviRel Test";
 
-    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
+    private readonly IDisposable _workDirectory = TestEnvironment.EnterTokenWorkDirectory();
 
-    public TokenPagesTests() => Directory.SetCurrentDirectory(
-        Environment.GetEnvironmentVariable("ZALVIREL_TOKEN_WORKDIR")
-        ?? throw new InvalidOperationException("Run stubs/token/setup.sh and source its env.sh first."));
-
-    public void Dispose() => Directory.SetCurrentDirectory(_previousDirectory);
+    public void Dispose() => _workDirectory.Dispose();
 
     private static T Page<T>(MainWindowViewModel main, string tag) where T : ViewModelBase =>
         (T)main.Pages.Single(p => p.Tag == tag).View;
@@ -77,9 +72,12 @@ public sealed class TokenPagesTests : IDisposable
         sign.Pin = "000000";
         await sign.LoadCertificatesCommand.ExecuteAsync(null);
         Assert.Contains("CKR_PIN_INCORRECT", main.StatusText);
-        await Assert.ThrowsAsync<TokenAccessException>(() => sign.SignAllCommand.ExecuteAsync(null));
+        main.SetStatus("");
+        await sign.SignAllCommand.ExecuteAsync(null);
+        Assert.Contains("CKR_PIN_INCORRECT", main.StatusText);
         Assert.False(File.Exists(txt + ".p7s"));
-        Assert.Empty(main.History.Entries);
+        var history = Page<HistoryViewModel>(main, "History");
+        Assert.Empty(history.Entries);
 
         sign.Pin = "123456";
         await sign.LoadCertificatesCommand.ExecuteAsync(null);
@@ -129,7 +127,7 @@ public sealed class TokenPagesTests : IDisposable
         await VerifyOutputAsync(0);
         Assert.Equal(2, verify.Signers.Count);
 
-        Assert.Equal(5, main.History.Entries.Count(e => e.Success));
+        await DesktopSession.UntilAsync(() => history.Entries.Count(e => e.Success) == 5);
         window.Close();
     });
 }
