@@ -788,6 +788,8 @@ public partial class App : Application
         MainWindowViewModel vm)
     {
         var parsed = ZalviRelProtocolArgs.Parse(args);
+        DesktopLog.ProtocolArgs(parsed.Action.ToString(),
+            parsed.SessionId is not null ? LogRedaction.SessionId(parsed.SessionId) : LogRedaction.FileName(parsed.Path));
         // Each recognised protocol action returns early. Any other action falls through, and the
         // raw args are treated as file paths.
         switch (parsed.Action)

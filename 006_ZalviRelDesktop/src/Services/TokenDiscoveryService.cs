@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ZalviRel.Desktop.Diagnostics;
 using ZalviRel.Exceptions;
 using ZalviRel.Pkcs11;
 namespace ZalviRel.Desktop.Services;
@@ -106,8 +107,9 @@ public sealed class TokenDiscoveryService : IDisposable
                 if (!_moduleCache.TryGetValue(path, out var module))
                 {
                     try { module = Pkcs11Module.Load(path); }
-                    catch
+                    catch (Exception ex)
                     {
+                        DesktopLog.TokenError("load", ex);
                         _failedPaths.Add(path);
                         continue;
                     }
@@ -122,10 +124,11 @@ public sealed class TokenDiscoveryService : IDisposable
                     foreach (var s in module.EnumerateSlots(onlyWithTokenPresent: true))
                         tokens.Add(new DiscoveredToken(module, s, name, path));
                 }
-                catch (TokenAccessException) { }
-                catch { }
+                catch (TokenAccessException ex) { DesktopLog.TokenError("slots", ex); }
+                catch (Exception ex) { DesktopLog.TokenError("slots", ex); }
             }
 
+            DesktopLog.TokensDiscovered(_moduleCache.Count, tokens.Count);
             return new DiscoveryResult(_moduleCache.Values.ToArray(), tokens);
         }
     }

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalviRel.Abstractions;
 using ZalviRel.Cades;
+using ZalviRel.Desktop.Diagnostics;
 using ZalviRel.Desktop.Services;
 using ZalviRel.Pades;
 using ZalviRel.Pkcs11;
@@ -325,6 +326,7 @@ public partial class SignViewModel : ViewModelBase
         }
 
         IsBusy = true;
+        DesktopLog.SignQueueStart(Items.Count, string.Join(",", Items.Select(i => i.Format).Distinct()));
         try
         {
             await Task.Run(() =>
@@ -373,6 +375,8 @@ public partial class SignViewModel : ViewModelBase
                     {
                         // A failure is recorded per item and the loop continues, so one bad file
                         // does not stop the rest.
+                        var elapsed = System.Diagnostics.Stopwatch.StartNew();
+                        DesktopLog.SignFileStart(item.Path, new FileInfo(item.Path).Length);
                         var output = SignOne(item, signer, CoSignMode, tsaClient);
                         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         {
@@ -383,6 +387,7 @@ public partial class SignViewModel : ViewModelBase
                         var fmtLabel = item.Format.ToString()
                                        + (CoSignMode ? " (co-sign)" : "")
                                        + (tsaClient is not null ? " +T" : "");
+                        DesktopLog.SignFileDone(item.Path, elapsed.ElapsedMilliseconds, fmtLabel);
                         _history.Add(new HistoryEntry
                         {
                             Timestamp = DateTime.UtcNow,
@@ -396,6 +401,7 @@ public partial class SignViewModel : ViewModelBase
                     }
                     catch (Exception ex)
                     {
+                        DesktopLog.SignFileFailed(item.Path, ex);
                         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                             item.Status = "✗ " + ex.Message);
                         // A failed entry has no OutputPath, and its Format carries no co-sign or
@@ -418,6 +424,7 @@ public partial class SignViewModel : ViewModelBase
         catch (Exception ex)
         {
             // A wrong PIN or an unreachable card stops the batch before any item; it shows as status.
+            foreach (var item in Items) DesktopLog.SignFileFailed(item.Path, ex);
             _setStatus("Hata: " + ex.Message);
         }
         finally

@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Threading;
 using ZalviRel.Desktop;
 using ZalviRel.Desktop.Bridge.SingleInstance;
+using ZalviRel.Desktop.Diagnostics;
 using ZalviRel.Desktop.Services;
 using ZalviRel.Desktop.ViewModels;
 
@@ -60,15 +61,16 @@ public static class DesktopSession
 }
 
 /// <summary>
-/// The program's App, started as Program starts it: a desktop lifetime with a <c>zalvirel://show</c>
-/// argument and the single-instance guard, in its own settings folder whose settings.json puts the
-/// bridge on a free port.
+/// The program's App, started as Program starts it: the file log, a desktop lifetime with a
+/// <c>zalvirel://show</c> argument and the single-instance guard, in its own settings folder whose
+/// settings.json puts the bridge on a free port.
 /// </summary>
 public sealed class ProgramApp : App
 {
     public override void RegisterServices()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("zalvirel-program-").FullName);
+        DesktopLog.Initialize();
         var settings = new SettingsService();
         settings.Current.Bridge.PortRange = [TestEnvironment.FreePort()];
         settings.Save();

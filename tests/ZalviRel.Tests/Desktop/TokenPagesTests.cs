@@ -1,5 +1,6 @@
 using Avalonia.Threading;
 using ZalviRel.Cades;
+using ZalviRel.Desktop.Diagnostics;
 using ZalviRel.Desktop.ViewModels;
 using ZalviRel.Desktop.Views;
 using ZalviRel.Pades;
@@ -34,6 +35,26 @@ public sealed class TokenPagesTests : IDisposable
 
         Assert.Equal("AKİS (TÜBİTAK)", Assert.Single(tokens.Drivers).Name);
         Assert.Contains(tokens.LiveTokens, t => t.Label == Label && t.DriverName == "AKİS (TÜBİTAK)");
+    });
+
+    [Fact]
+    public Task Sign_all_in_the_running_program_logs_each_file_start_and_done() => DesktopSession.RunAsync(async () =>
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "logged.txt");
+        File.WriteAllText(file, "ZalviRel log");
+        var main = DesktopSession.Program;
+        var sign = Page<SignViewModel>(main, "Sign");
+        main.OpenFilesForSigning([file]);
+        await sign.RefreshTokensCommand.ExecuteAsync(null);
+        sign.SelectedToken = sign.Tokens.Single(t => t.Raw.Slot.Token?.Label == Label);
+        sign.Pin = "123456";
+        await sign.SignAllCommand.ExecuteAsync(null);
+
+        Assert.True(File.Exists(file + ".p7s"), main.StatusText);
+        var log = string.Concat(Directory.GetFiles(DesktopLog.Directory).Select(File.ReadAllText));
+        Assert.Contains("sign.file start name=logged.txt bytes=12", log);
+        Assert.Contains("sign.file done name=logged.txt format=Cades", log);
+        sign.ClearAllCommand.Execute(null);
     });
 
     [Fact]
