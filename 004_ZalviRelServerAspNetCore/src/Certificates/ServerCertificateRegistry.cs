@@ -151,7 +151,7 @@ public sealed class ServerCertificateRegistry : IServerCertificateRegistry
                     "Failed to load PFX '{Alias}' ({Path}). Is the password (ZALVIREL__CERT_PASSWORD__{ALIAS}) correct?",
                     alias, pfxPath, alias.ToUpperInvariant());
             }
-            catch (IOException ioex)
+            catch (Exception ioex) when (ioex is IOException or UnauthorizedAccessException)
             {
                 _logger?.LogError(ioex, "Cannot read PFX file {Path}", pfxPath);
             }
