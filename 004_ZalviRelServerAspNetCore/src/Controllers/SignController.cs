@@ -350,9 +350,9 @@ public sealed class SignController : ControllerBase
                 "JSON body must include a non-empty 'cadesBes' field (Base64 CMS bytes)."));
         }
 
-        // Timestamp upgrade doesn't sign anything itself. Use "demo" as the
-        // alias for quota purposes.
-        if (RequireAuthOrDemoQuota(DemoAlias) is { } rejection)
+        // Timestamp upgrade doesn't sign anything itself. An anonymous caller uses "demo" as the
+        // alias for quota purposes; an authenticated one is not held to the demo quota.
+        if (User?.Identity?.IsAuthenticated != true && RequireAuthOrDemoQuota(DemoAlias) is { } rejection)
             return rejection;
 
         if (_serverOptions.TimestampAuthorityUri is null)

@@ -93,12 +93,15 @@ public class SignServerTests
     }
 
     [Fact]
-    public async Task Timestamp_turns_a_cades_bes_into_cades_t()
+    public async Task Timestamp_turns_a_cades_bes_into_cades_t_and_an_api_key_caller_is_not_held_to_the_demo_quota()
     {
-        using var host = WithStandIn();
+        using var host = WithStandIn(("API_KEY", "test-key"), ("ENABLE_DEMO_PUBLIC_SIGN", "true"), ("DEMO_SIGNS_PER_HOUR_PER_IP", "1"));
+        var client = host.CreateClient();
+        client.DefaultRequestHeaders.Add("X-ZalviRel-Api-Key", "test-key");
         var bes = new CadesSigner().Sign(Content, Pki.Signer);
 
-        var stamped = await PostOk(host.CreateClient(), "/v1/sign/timestamp", new { cadesBes = Convert.ToBase64String(bes) });
+        await PostOk(client, "/v1/sign/timestamp", new { cadesBes = Convert.ToBase64String(bes) });
+        var stamped = await PostOk(client, "/v1/sign/timestamp", new { cadesBes = Convert.ToBase64String(bes) });
 
         Assert.Equal("CAdES-T", stamped.GetProperty("profile").GetString());
         var result = new CadesVerifier().Verify(Bytes(stamped, "cadesT"));
