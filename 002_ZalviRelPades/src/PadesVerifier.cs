@@ -238,7 +238,7 @@ public sealed class PadesVerifier
 
         // Runs before the CMS is trimmed so that bytes hidden in an unsigned gap fail the
         // signature regardless of whether the CMS parses.
-        string? gapError = ValidateGapHoldsOnlyContents(pdf, gapStart, gapEnd);
+        string? gapError = ValidateGapHoldsOnlyContents(pdf, gapStart, gapEnd, contents.GetValueBytes());
         if (gapError is not null)
         {
             return (null, null, gapError);
@@ -264,14 +264,14 @@ public sealed class PadesVerifier
 
     /// <summary>
     /// Between /ByteRange segment 1 and segment 2 there may be only whitespace and the
-    /// /Contents value. Returns an error message, or null when the gap is clean.
+    /// /Contents value <paramref name="contents"/>. Returns an error message, or null when the gap is clean.
     /// </summary>
     /// <remarks>
     /// Whitespace at either end of the gap is insignificant to PDF but lies outside the
     /// hashed region, so it is trimmed before the remaining bytes are required to begin
     /// and end like a single <c>&lt;hex&gt;</c> or (literal) value.
     /// </remarks>
-    private static string? ValidateGapHoldsOnlyContents(byte[] pdf, long gapStart, long gapEnd)
+    private static string? ValidateGapHoldsOnlyContents(byte[] pdf, long gapStart, long gapEnd, byte[] contents)
     {
         long start = gapStart;
         // The gap is half-open, so the last byte inside it is gapEnd - 1.
@@ -294,9 +294,13 @@ public sealed class PadesVerifier
 
         byte first = pdf[start];
         byte last = pdf[end];
-        // Only the first and last non-whitespace bytes are inspected; the bytes between them are
-        // not checked to form a single value.
-        bool looksLikeContents = (first == (byte)'<' && last == (byte)'>')
+        // A <hex> value must hold the parsed /Contents value's digits and only whitespace besides;
+        // of a (literal) value only the first and last non-whitespace bytes are inspected.
+        string digits = first == (byte)'<' && last == (byte)'>'
+            ? string.Concat(System.Text.Encoding.ASCII.GetString(pdf, (int)start + 1, (int)(end - start - 1)).Where(c => !IsPdfWhitespace((byte)c)))
+            : string.Empty;
+        bool looksLikeContents = (first == (byte)'<' && last == (byte)'>'
+                                  && string.Equals(digits.Length % 2 == 0 ? digits : digits + "0", Convert.ToHexString(contents), StringComparison.OrdinalIgnoreCase))
                               || (first == (byte)'(' && last == (byte)')');
 
         if (!looksLikeContents)

@@ -94,6 +94,21 @@ public class PadesTests
     }
 
     [Fact]
+    public void Unsigned_entry_after_the_contents_value_inside_the_byte_range_gap_is_malformed()
+    {
+        var signed = Sign(Unsigned);
+        // The placeholder's last zero padding becomes a further entry: /Contents <...00>/Note(unsigned)/X<<>>
+        var extra = ">/Note(unsigned)/X<<>"u8;
+        int contentsAt = signed.AsSpan().IndexOf("/Contents <"u8);
+        int closing = signed.AsSpan(contentsAt).IndexOf((byte)'>') + contentsAt;
+        extra.CopyTo(signed.AsSpan(closing - extra.Length));
+
+        var result = new PadesVerifier().Verify(signed);
+
+        Assert.Equal(ValidationStatus.Malformed, result.Status);
+    }
+
+    [Fact]
     public void Bytes_that_are_not_a_pdf_and_an_unsigned_pdf_are_malformed_with_a_reason()
     {
         var notPdf = new PadesVerifier().Verify(Encoding.UTF8.GetBytes("plain text, not a PDF"));
