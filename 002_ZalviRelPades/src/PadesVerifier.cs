@@ -476,19 +476,20 @@ public sealed class PadesVerifier
         IReadOnlyList<PadesDocumentTimestampInfo> timestamps,
         PadesDssInfo? dss)
     {
-        // Checked in descending order: any document timestamp gives LTA, else any DSS gives LT,
-        // else an embedded signature timestamp gives T.
-        if (timestamps.Count > 0)
+        bool anyTimestampToken = signatures.Any(s => s.Cms?.Signers.Any(x => x.Timestamp is not null) == true);
+
+        // Checked in descending order: an embedded signature timestamp gives T, with a DSS LT,
+        // and with a document timestamp besides LTA.
+        if (timestamps.Count > 0 && dss is not null && anyTimestampToken)
         {
             return "PAdES-B-LTA";
         }
 
-        if (dss is not null)
+        if (dss is not null && anyTimestampToken)
         {
             return "PAdES-B-LT";
         }
 
-        bool anyTimestampToken = signatures.Any(s => s.Cms?.Signers.Any(x => x.Timestamp is not null) == true);
         return anyTimestampToken ? "PAdES-B-T" : "PAdES-B-B";
     }
 
