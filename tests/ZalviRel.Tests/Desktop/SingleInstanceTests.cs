@@ -33,6 +33,8 @@ public sealed class SingleInstanceTests
                 "zalvirel://sign?path=" + dir + "/%252e%252e/a%20b.txt",
                 "zalvirel://open?path=" + Uri.EscapeDataString(file),
                 "zalvirel://session/..%2F..%2Fetc",
+                // A network share's form (//host/share/...) is refused before the file is looked for.
+                "zalvirel://sign?path=" + Uri.EscapeDataString("/" + other),
             ];
             Assert.All(refused, arg => Assert.True(second.ForwardToRunningInstance([arg])));
             // The links are handed over one after another, so once this one is queued the refused ones are done.

@@ -134,6 +134,11 @@ public sealed class ZalviRelProtocolArgs
         if (ContainsTraversal(pathVal))
             return new ZalviRelProtocolArgs(ProtocolAction.Unknown);
 
+        // A link may not name a network share: looking for the file there would send the user's
+        // credentials to that host before anything is confirmed.
+        if (IsNetworkPath(pathVal))
+            return new ZalviRelProtocolArgs(ProtocolAction.Unknown);
+
         string resolved;
         try
         {
@@ -181,6 +186,13 @@ public sealed class ZalviRelProtocolArgs
 
         return new ZalviRelProtocolArgs(ProtocolAction.FilePath, path: resolved);
     }
+
+    /// <summary>
+    /// \\host\share and //host/share, and the device forms \\?\, \\.\ and \??\ that can name one, start
+    /// with two separators or a separator and '?'.
+    /// </summary>
+    private static bool IsNetworkPath(string path)
+        => path.Length > 1 && (path[0] is '\\' or '/') && (path[1] is '\\' or '/' or '?');
 
     /// <summary>
     /// Matches ".." anywhere, so a legitimate name such as "a..b.pdf" is also rejected; encoded
