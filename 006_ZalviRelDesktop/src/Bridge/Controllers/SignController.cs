@@ -60,6 +60,12 @@ public sealed class SignController : ControllerBase
             return BadRequest(new { error = "invalid_base64" });
         }
 
+        // Both deliveries require documentUri for xades-detached, before the user is asked.
+        if ((request.Format ?? "").Trim().ToLowerInvariant() == "xades-detached" && string.IsNullOrWhiteSpace(request.DocumentUri))
+        {
+            return BadRequest(new { error = "missing_document_uri", message = "'xades-detached' biçimi için JSON gövdesinde 'documentUri' alanı zorunludur." });
+        }
+
         if ((delivery ?? "sync").Trim().ToLowerInvariant() == "webhook")
         {
             return await HandleWebhookDeliveryAsync(request, discovery).ConfigureAwait(false);
@@ -69,13 +75,6 @@ public sealed class SignController : ControllerBase
 
     private async Task<IActionResult> HandleSyncDeliveryAsync(SignRequest request)
     {
-        // Only the sync path requires documentUri for xades-detached; the webhook path does not
-        // check for it.
-        if ((request.Format ?? "").Trim().ToLowerInvariant() == "xades-detached" && string.IsNullOrWhiteSpace(request.DocumentUri))
-        {
-            return BadRequest(new { error = "missing_document_uri", message = "'xades-detached' biçimi için JSON gövdesinde 'documentUri' alanı zorunludur." });
-        }
-
         var originHeader = HttpContext.Request.Headers.Origin.FirstOrDefault();
         var (intent, timedOut) = await RequestUserSignedBlobAsync(request, originHeader).ConfigureAwait(false);
         if (timedOut)
@@ -120,6 +119,12 @@ public sealed class SignController : ControllerBase
             return StatusCode(StatusCodes.Status502BadGateway, new { error = "discovery_failed", message = ex.Message });
         }
 
+        // The queue is checked before the user is asked, so no signature is made only to be thrown away.
+        if (_webhookQueue is null)
+        {
+            return StatusCode(StatusCodes.Status503ServiceUnavailable, new { error = "webhook_queue_unavailable" });
+        }
+
         var origin = HttpContext.Request.Headers.Origin.FirstOrDefault();
         var (intent, timedOut) = await RequestUserSignedBlobAsync(request, origin).ConfigureAwait(false);
         if (timedOut)
@@ -130,13 +135,6 @@ public sealed class SignController : ControllerBase
         if (!intent!.Approved)
         {
             return StatusCode(StatusCodes.Status403Forbidden, new { error = intent.Error ?? "user_rejected" });
-        }
-
-        // The queue is checked only after the user has approved. If it is missing, the user's
-        // signature is thrown away and 503 is returned.
-        if (_webhookQueue is null)
-        {
-            return StatusCode(StatusCodes.Status503ServiceUnavailable, new { error = "webhook_queue_unavailable" });
         }
 
         // The caller's Authorization header is stored with the job so that later webhook delivery
