@@ -46,8 +46,9 @@ public sealed class BridgePinCache
                 pin = entry.Pin;
                 return true;
             }
-            // Expired — removing the entry counts as a change too.
-            if (_cache.TryRemove(key, out _)) Changed?.Invoke();
+            // Expired — removing the entry counts as a change too. Only this stale entry is removed,
+            // not one that a concurrent Set has just put under the key.
+            if (_cache.TryRemove(new KeyValuePair<string, CachedPin>(key, entry))) Changed?.Invoke();
         }
         // On a miss or an expired entry the pin is the empty string, so callers must rely on the
         // return value.
