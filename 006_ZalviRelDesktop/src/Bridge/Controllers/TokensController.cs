@@ -347,13 +347,14 @@ public sealed class TokensController : ControllerBase
 
     /// <summary>
     /// Matching is by message text only and ignores the exception type. Any exception whose
-    /// lowercased message contains one of these words is answered as PIN_INVALID with status 401.
+    /// lowercased message contains "pin" not inside a longer word (CKR_PIN_INCORRECT counts) or one
+    /// of the other words is answered as PIN_INVALID with status 401.
     /// </summary>
     private static bool IsPinError(Exception ex)
     {
         // PKCS#11 hataları ve yerel PIN uyumsuzlukları genellikle mesajla belli olur.
         var message = (ex.Message ?? string.Empty).ToLowerInvariant();
-        return message.Contains("pin")
+        return System.Text.RegularExpressions.Regex.IsMatch(message, "(?<![a-z])pin(?![a-z])")
             || message.Contains("ckr_user_not_logged_in")
             || message.Contains("authentication");
     }
