@@ -343,9 +343,9 @@ public sealed class CadesVerifier
                 crlCount = crls.Length;
                 ocspCount = ocsps.Length;
 
-                // Only CRLs whose signature checks against a certificate with a matching subject
-                // count toward revocation; OCSP responses are counted but not evaluated.
-                var verifiedCrls = crls.Where(c => IsCrlSignedByIssuer(c, crlIssuerCandidates)).ToArray();
+                // Only CRLs whose signature checks against the key that signed the signer's
+                // certificate count toward revocation; OCSP responses are counted but not evaluated.
+                var verifiedCrls = crls.Where(c => IsCrlSignedByIssuer(c, signerBcCert, crlIssuerCandidates)).ToArray();
                 revocationStatus = DetermineRevocationStatus(signerBcCert, verifiedCrls);
             }
             catch
@@ -379,7 +379,10 @@ public sealed class CadesVerifier
         return hadIssuerMatch ? RevocationStatus.Good : RevocationStatus.Unknown;
     }
 
-    private static bool IsCrlSignedByIssuer(CertificateList crlAsn1, IEnumerable<BcX509.X509Certificate> issuers)
+    private static bool IsCrlSignedByIssuer(
+        CertificateList crlAsn1,
+        BcX509.X509Certificate signerCert,
+        IEnumerable<BcX509.X509Certificate> issuers)
     {
         try
         {
@@ -387,11 +390,14 @@ public sealed class CadesVerifier
             foreach (var issuer in issuers)
             {
                 // Several certificates may share a subject, for example after a CA key renewal, so
-                // each one is tried until a signature verifies.
+                // each one is tried until one verifies both signatures. A certificate that only
+                // carries the issuer's name proves nothing: its key must also have signed the
+                // signer's certificate.
                 if (!issuer.SubjectDN.Equivalent(crl.IssuerDN, false))
                     continue;
                 try
                 {
+                    signerCert.Verify(issuer.GetPublicKey());
                     crl.Verify(issuer.GetPublicKey());
                     return true;
                 }
