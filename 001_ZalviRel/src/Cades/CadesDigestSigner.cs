@@ -85,11 +85,13 @@ public sealed class CadesDigestSigner
             new DerObjectIdentifier(ZalviRel.Internal.BouncyCastleInterop.GetDigestOid(_options.DigestAlgorithm)),
             DerNull.Instance);
 
-        // The signature algorithm is fixed to rsaEncryption, so the signer is expected to produce
-        // an RSA PKCS#1 v1.5 signature.
-        var signatureAlgorithm = new AlgorithmIdentifier(
-            new DerObjectIdentifier("1.2.840.113549.1.1.1"), // rsaEncryption
-            DerNull.Instance);
+        // The signature algorithm is rsaEncryption, so the signer is expected to produce an RSA
+        // PKCS#1 v1.5 signature, unless the certificate holds an elliptic-curve key: then it is
+        // ecdsa-with-SHA*, and the signer produces an ECDSA signature.
+        var signatureAlgorithm = ZalviRel.Internal.BouncyCastleInterop.GetEcdsaSignatureAlgorithm(signer.Certificate, _options.DigestAlgorithm)
+            ?? new AlgorithmIdentifier(
+                new DerObjectIdentifier("1.2.840.113549.1.1.1"), // rsaEncryption
+                DerNull.Instance);
 
         // The signer is identified by issuer and serial, the same pair that the
         // signing-certificate-v2 ESSCertIDv2 references.

@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.X9;
 using ZalviRel.Exceptions;
 
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
@@ -31,6 +33,19 @@ internal static class BouncyCastleInterop
         "SHA512" => "2.16.840.1.101.3.4.2.3",
         _ => throw new SignApiException($"Unsupported hash algorithm: {hash.Name}"),
     };
+
+    /// <summary>
+    /// ecdsa-with-SHA256/384/512, parameters absent (RFC 5758), when the certificate holds an
+    /// elliptic-curve key; null for any other key.
+    /// </summary>
+    public static AlgorithmIdentifier? GetEcdsaSignatureAlgorithm(X509Certificate2 cert, HashAlgorithmName hash) =>
+        cert.PublicKey.Oid.Value != "1.2.840.10045.2.1" ? null : new AlgorithmIdentifier(hash.Name switch
+        {
+            "SHA256" => X9ObjectIdentifiers.ECDsaWithSha256,
+            "SHA384" => X9ObjectIdentifiers.ECDsaWithSha384,
+            "SHA512" => X9ObjectIdentifiers.ECDsaWithSha512,
+            _ => throw new SignApiException($"Unsupported hash algorithm: {hash.Name}"),
+        });
 
     public static byte[] ComputeHash(byte[] data, HashAlgorithmName hash)
     {

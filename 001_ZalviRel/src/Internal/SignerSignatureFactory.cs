@@ -27,10 +27,12 @@ internal sealed class SignerSignatureFactory : ISignatureFactory
         _signer = signer;
         _hash = hash;
         // Parameters are DER NULL, as PKCS#1 v1.5 RSA with SHA identifiers expect. The signer must
-        // therefore produce RSA PKCS#1 v1.5 signatures for the declared OID to hold.
-        _algorithmIdentifier = new AlgorithmIdentifier(
-            new DerObjectIdentifier(GetSignatureAlgorithmOid(hash)),
-            DerNull.Instance);
+        // therefore produce RSA PKCS#1 v1.5 signatures for the declared OID to hold, or ECDSA ones
+        // when the certificate holds an elliptic-curve key and ecdsa-with-SHA* is declared.
+        _algorithmIdentifier = BouncyCastleInterop.GetEcdsaSignatureAlgorithm(signer.Certificate, hash)
+            ?? new AlgorithmIdentifier(
+                new DerObjectIdentifier(GetSignatureAlgorithmOid(hash)),
+                DerNull.Instance);
     }
 
     public object AlgorithmDetails => _algorithmIdentifier;

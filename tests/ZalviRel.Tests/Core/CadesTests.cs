@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ZalviRel.Abstractions;
 using ZalviRel.Cades;
@@ -83,6 +84,21 @@ public class CadesTests
     }
 
     [Fact]
+    public void Elliptic_curve_signer_gives_cms_that_verifies()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var cert = new CertificateRequest("CN=ZalviRel EC Signer", key, HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
+        var signer = new EcdsaSigner(cert, key);
+
+        var hashOnly = new CadesDigestSigner().Sign(SHA256.HashData(Content), signer);
+        var attached = new CadesSigner().Sign(Content, signer);
+
+        Assert.True(new CadesVerifier().Verify(hashOnly, Content).IsValid);
+        Assert.True(new CadesVerifier().Verify(attached).IsValid);
+    }
+
+    [Fact]
     public void Random_bytes_are_reported_malformed()
     {
         var result = new CadesVerifier().Verify(RandomNumberGenerator.GetBytes(200));
@@ -90,5 +106,13 @@ public class CadesTests
         Assert.False(result.IsValid);
         Assert.Equal(ValidationStatus.Malformed, result.Status);
         Assert.False(string.IsNullOrEmpty(result.ErrorMessage));
+    }
+
+    private sealed class EcdsaSigner(X509Certificate2 certificate, ECDsa key) : ISigner
+    {
+        public X509Certificate2 Certificate => certificate;
+
+        public byte[] Sign(byte[] dataToBeSigned, HashAlgorithmName hashAlgorithm) =>
+            key.SignData(dataToBeSigned, hashAlgorithm, DSASignatureFormat.Rfc3279DerSequence);
     }
 }
