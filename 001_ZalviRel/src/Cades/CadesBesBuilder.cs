@@ -40,7 +40,17 @@ internal static class CadesBesBuilder
                 new DerSet(new Org.BouncyCastle.Asn1.Cms.Time(DateTime.UtcNow))));
         }
 
-        return new DefaultSignedAttributeTableGenerator(new AttributeTable(extra));
+        // The default generator adds a signing-time of its own when none is given, so with the
+        // option off that one is removed again.
+        return options.IncludeSigningTime
+            ? new DefaultSignedAttributeTableGenerator(new AttributeTable(extra))
+            : new WithoutSigningTimeGenerator(new AttributeTable(extra));
+    }
+
+    private sealed class WithoutSigningTimeGenerator(AttributeTable extra) : DefaultSignedAttributeTableGenerator(extra)
+    {
+        public override AttributeTable GetAttributes(IDictionary<CmsAttributeTableParameter, object> parameters)
+            => base.GetAttributes(parameters).Remove(CmsAttributes.SigningTime);
     }
 }
 

@@ -72,6 +72,19 @@ public class CadesTests
     }
 
     [Fact]
+    public void Signing_time_is_left_out_of_sign_and_co_sign_when_switched_off()
+    {
+        var options = new CadesSignerOptions { IncludeSigningTime = false };
+        var cms = new CadesSigner(options).Sign(Content, TestCertificates.Signer);
+
+        var result = new CadesVerifier().Verify(new CadesCoSigner(options).CoSign(cms, TestCertificates.Signer));
+
+        Assert.True(result.IsValid, result.ErrorMessage);
+        Assert.Equal(2, result.Signers.Count);
+        Assert.All(result.Signers, s => Assert.Null(s.SigningTime));
+    }
+
+    [Fact]
     public void Hash_only_signature_verifies_against_original_content()
     {
         var digest = SHA256.HashData(Content);
