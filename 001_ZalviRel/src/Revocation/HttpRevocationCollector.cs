@@ -43,9 +43,9 @@ public sealed class HttpRevocationCollector : IRevocationCollector
 
         var crls = new List<byte[]>();
         var ocsps = new List<byte[]>();
-        // One set holds both kinds, prefixed "ocsp:" and "crl:", so a URL shared by two
-        // certificates is fetched only once per kind, and a URL that differs only in case counts
-        // as the same one.
+        // One set holds both kinds, prefixed "ocsp:" and "crl:", so a CRL URL shared by two
+        // certificates is fetched only once, and a URL that differs only in case counts as the
+        // same one. An OCSP answer is about one certificate, so its key also names the certificate.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         for (int i = 0; i < chain.Certificates.Count; i++)
@@ -66,9 +66,8 @@ public sealed class HttpRevocationCollector : IRevocationCollector
             {
                 foreach (var url in cert.GetOcspResponderUrls())
                 {
-                    // A URL already tried for an earlier certificate is skipped even if that
-                    // attempt returned nothing.
-                    if (!seen.Add($"ocsp:{url}"))
+                    // A URL already tried for this certificate is skipped.
+                    if (!seen.Add($"ocsp:{cert.Thumbprint}:{url}"))
                     {
                         continue;
                     }

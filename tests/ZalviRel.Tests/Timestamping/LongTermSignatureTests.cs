@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Org.BouncyCastle.Ocsp;
@@ -101,6 +102,26 @@ public sealed class LongTermSignatureTests : IDisposable
         }
 
         Assert.Contains("RevocationValues", Encoding.UTF8.GetString(upgradedXl));
+    }
+
+    [Fact]
+    public async Task Ocsp_is_collected_for_each_certificate_of_a_chain_sharing_one_responder()
+    {
+        var ocsp = new Uri(Pki.BaseUrl, "ocsp").AbsoluteUri;
+        var now = DateTimeOffset.UtcNow.AddMinutes(-5);
+        using var key = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=ZalviRel Test Intermediate CA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension([ocsp], null));
+        using var caPublic = caRequest.Create(Pki.Root, now, now.AddDays(1), [0x01, 0x02]);
+        using var ca = caPublic.CopyWithPrivateKey(key);
+        var leafRequest = new CertificateRequest("CN=ZalviRel Test Leaf", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        leafRequest.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension([ocsp], null));
+        using var leaf = leafRequest.Create(ca, now, now.AddDays(1), [0x01, 0x03]);
+
+        var data = await _collector.CollectAsync(new CertificateChain([leaf, ca, Pki.Root]));
+
+        Assert.Equal(2, data.OcspResponses.Count);
     }
 
     [Fact]
