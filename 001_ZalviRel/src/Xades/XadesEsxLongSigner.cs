@@ -326,7 +326,7 @@ public sealed class XadesEsxLongSigner
                 var issueTime = doc.CreateElement("xades", "IssueTime", XadesNs);
                 // The time is written as UTC with seconds precision and a literal Z, so sub-second
                 // parts of ThisUpdate are dropped.
-                issueTime.InnerText = list.ThisUpdate.ToDateTime().ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+                issueTime.InnerText = list.ThisUpdate.ToDateTime().ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
                 identifier.AppendChild(issueTime);
             }
         }
@@ -343,7 +343,7 @@ public sealed class XadesEsxLongSigner
                 ocspRef.AppendChild(identifier);
                 identifier.AppendChild(BuildResponderId(doc, basic.TbsResponseData.ResponderID));
                 var producedAt = doc.CreateElement("xades", "ProducedAt", XadesNs);
-                producedAt.InnerText = basic.TbsResponseData.ProducedAt.ToDateTime().ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+                producedAt.InnerText = basic.TbsResponseData.ProducedAt.ToDateTime().ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
                 identifier.AppendChild(producedAt);
                 // The digest covers the OCSPResponse container, not the bare BasicOCSPResponse, so
                 // it matches the bytes written into EncapsulatedOCSPValue by
