@@ -29,8 +29,8 @@ namespace ZalviRel.Xades;
 
 /// <summary>
 /// Produces XAdES-EPES-T (signature + signature timestamp) and upgrades it to XAdES-X-L by
-/// collecting the full certificate chain, CRLs and OCSP responses and embedding them in the
-/// unsigned properties. Either <c>SignAsync</c> runs the whole flow, or <c>UpgradeAsync</c>
+/// collecting the full certificate chain, CRLs and OCSP responses, referencing them under a
+/// SigAndRefsTimeStamp and embedding them in the unsigned properties. Either <c>SignAsync</c> runs the whole flow, or <c>UpgradeAsync</c>
 /// upgrades an existing signature.
 /// </summary>
 public sealed class XadesEsxLongSigner
@@ -168,10 +168,12 @@ public sealed class XadesEsxLongSigner
         }
 
         // These elements are always appended. Running the upgrade twice on the same document adds
-        // a second set of refs and values. Reference elements come before value elements here.
+        // a second set of refs and values. Reference elements come before value elements here,
+        // with the SigAndRefsTimeStamp over them (XAdES-X) between the two.
         var unsigned = FindOrCreateUnsignedSignatureProperties(doc);
-        unsigned.AppendChild(BuildCompleteCertificateRefs(doc, certsToEmbed));
-        unsigned.AppendChild(BuildCompleteRevocationRefs(doc, usedCrls, usedOcsps));
+        var certificateRefs = unsigned.AppendChild(BuildCompleteCertificateRefs(doc, certsToEmbed))!;
+        var revocationRefs = unsigned.AppendChild(BuildCompleteRevocationRefs(doc, usedCrls, usedOcsps))!;
+        unsigned.AppendChild(await BuildSigAndRefsTimeStampAsync(doc, certificateRefs, revocationRefs, cancellationToken).ConfigureAwait(false));
         unsigned.AppendChild(BuildCertificateValues(doc, certsToEmbed));
         unsigned.AppendChild(BuildRevocationValues(doc, usedCrls, usedOcsps));
 
@@ -403,6 +405,37 @@ public sealed class XadesEsxLongSigner
         }
 
         return values;
+    }
+
+    /// <summary>
+    /// XAdES-X (ETSI TS 101 903 §7.5.1): a timestamp over the exclusive canonical forms of
+    /// ds:SignatureValue, every SignatureTimeStamp and the two reference elements, concatenated in
+    /// that order.
+    /// </summary>
+    private async Task<XmlElement> BuildSigAndRefsTimeStampAsync(
+        XmlDocument doc, XmlNode certificateRefs, XmlNode revocationRefs, CancellationToken cancellationToken)
+    {
+        using var input = new MemoryStream();
+        var covered = doc.GetElementsByTagName("SignatureValue", Ds).OfType<XmlElement>().Take(1)
+            .Concat(doc.GetElementsByTagName("SignatureTimeStamp", XadesNs).OfType<XmlElement>())
+            .Append((XmlElement)certificateRefs)
+            .Append((XmlElement)revocationRefs);
+        foreach (var element in covered)
+        {
+            input.Write(XadesTSigner.CanonicalizeElement(element));
+        }
+
+        var token = await _timestampClient
+            .RequestTokenAsync(ComputeHash(input.ToArray(), _timestampImprintHash), _timestampImprintHash, cancellationToken)
+            .ConfigureAwait(false);
+        var timeStamp = doc.CreateElement("xades", "SigAndRefsTimeStamp", XadesNs);
+        var method = doc.CreateElement("ds", "CanonicalizationMethod", Ds);
+        method.SetAttribute("Algorithm", "http://www.w3.org/2001/10/xml-exc-c14n#");
+        timeStamp.AppendChild(method);
+        var encapsulated = doc.CreateElement("xades", "EncapsulatedTimeStamp", XadesNs);
+        encapsulated.InnerText = Convert.ToBase64String(token);
+        timeStamp.AppendChild(encapsulated);
+        return timeStamp;
     }
 
     private XmlElement BuildDigestAlgAndValue(XmlDocument doc, string elementName, byte[] data)

@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Xml;
 using Org.BouncyCastle.Ocsp;
 using ZalviRel.Abstractions;
 using ZalviRel.Cades;
@@ -102,6 +104,32 @@ public sealed class LongTermSignatureTests : IDisposable
         }
 
         Assert.Contains("RevocationValues", Encoding.UTF8.GetString(upgradedXl));
+    }
+
+    [Fact]
+    public async Task Xades_x_l_under_a_buddhist_calendar_has_gregorian_ref_times_and_a_sig_and_refs_timestamp()
+    {
+        var previous = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        byte[] xl;
+        try
+        {
+            xl = await new XadesEsxLongSigner(_resolver, _collector, _tsa).SignAsync(Xml, new X509CertificateSigner(Pki.Signer));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
+
+        var doc = new XmlDocument();
+        doc.LoadXml(Encoding.UTF8.GetString(xl));
+        const string xades = "http://uri.etsi.org/01903/v1.3.2#";
+        var times = doc.GetElementsByTagName("IssueTime", xades).Cast<XmlNode>()
+            .Concat(doc.GetElementsByTagName("ProducedAt", xades).Cast<XmlNode>()).ToList();
+        Assert.NotEmpty(times);
+        Assert.All(times, t => Assert.InRange(XmlConvert.ToDateTime(t.InnerText, XmlDateTimeSerializationMode.Utc),
+            DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1)));
+        Assert.Single(doc.GetElementsByTagName("SigAndRefsTimeStamp", xades).Cast<XmlNode>());
     }
 
     [Fact]
