@@ -244,10 +244,14 @@ public sealed class CadesVerifier
             return null;
 
         TimeStampToken? token;
+        HashAlgorithmName hashName;
         try
         {
             var inner = new CmsSignedData(ContentInfo.GetInstance(tsAttr.AttrValues[0]));
             token = new TimeStampToken(inner);
+            // An imprint hash outside SHA-256/384/512 cannot be checked, like a token that
+            // cannot be parsed.
+            hashName = HashNameFromOid(token.TimeStampInfo.HashAlgorithm.Algorithm.Id);
         }
         catch
         {
@@ -255,7 +259,6 @@ public sealed class CadesVerifier
         }
 
         var tsInfo = token.TimeStampInfo;
-        var hashName = HashNameFromOid(tsInfo.HashAlgorithm.Algorithm.Id);
 
         var expectedImprint = tsInfo.GetMessageImprintDigest();
         // The imprint must cover this SignerInfo's signature value, which is the same input

@@ -3,7 +3,12 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Ocsp;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tsp;
 using ZalviRel.Abstractions;
 using ZalviRel.Cades;
 using ZalviRel.Revocation;
@@ -48,6 +53,25 @@ public sealed class LongTermSignatureTests : IDisposable
             Assert.True(timestamp.MessageImprintValid && timestamp.TsaSignatureValid);
             Assert.Equal(Pki.Tsa.Thumbprint, timestamp.TsaCertificate?.Thumbprint);
         }
+    }
+
+    [Fact]
+    public void Sha1_signature_timestamp_gives_a_result_instead_of_an_exception()
+    {
+        var bes = new CmsSignedData(new CadesSigner().Sign(Content, Pki.Signer));
+        var signerInfo = bes.GetSignerInfos().GetSigners().Single();
+        var token = new TimeStampTokenGenerator(DotNetUtilities.GetRsaKeyPair(Pki.Tsa.GetRSAPrivateKey()!).Private,
+                DotNetUtilities.FromX509Certificate(Pki.Tsa), TspAlgorithms.Sha256, "1.2.3.4")
+            .Generate(new TimeStampRequestGenerator().Generate(TspAlgorithms.Sha1, SHA1.HashData(signerInfo.GetSignature())),
+                Org.BouncyCastle.Math.BigInteger.One, DateTime.UtcNow);
+        var unsigned = new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector())
+            .Add(PkcsObjectIdentifiers.IdAASignatureTimeStampToken, token.ToCmsSignedData().ContentInfo);
+        var cms = CmsSignedData.ReplaceSigners(bes,
+            new SignerInformationStore(SignerInformation.ReplaceUnsignedAttributes(signerInfo, unsigned))).GetEncoded();
+
+        var result = new CadesVerifier().Verify(cms);
+
+        Assert.True(result.IsValid, result.ErrorMessage);
     }
 
     [Fact]
