@@ -30,8 +30,8 @@ public sealed class CadesSigner
     }
 
     /// <summary>
-    /// Produces a detached-content CAdES-BES SignedData, DER-encoded.
-    /// The caller keeps the original content; embed it in your PDF/XML/etc.
+    /// Produces a CAdES-BES SignedData, DER-encoded, with the content embedded; with
+    /// <see cref="CadesSignerOptions.Detached"/> the content is left out and the caller keeps it.
     /// </summary>
     public byte[] Sign(byte[] content, X509Certificate2 signerCertificate)
         => Sign(content, signerCertificate, Array.Empty<X509Certificate2>());

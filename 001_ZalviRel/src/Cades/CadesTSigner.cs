@@ -53,7 +53,8 @@ public sealed class CadesTSigner
     }
 
     /// <summary>
-    /// Produces a detached-content CAdES-T SignedData, DER-encoded.
+    /// Produces a CAdES-T SignedData, DER-encoded, with the content embedded unless
+    /// <see cref="CadesSignerOptions.Detached"/> is set.
     /// </summary>
     public Task<byte[]> SignAsync(
         byte[] content,
