@@ -145,10 +145,12 @@ public sealed class CadesCoSigner
         if (!alreadyContainsSigner)
             certificates.Add(bcCert);
 
-        // AddCertificates is called through the base generator type.
+        // AddCertificates is called through the base generator type. The parent's CRLs are
+        // carried over as well.
         global::Org.BouncyCastle.Cms.CmsSignedGenerator signedGenerator = generator;
         signedGenerator.AddCertificates(
             global::Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(certificates));
+        signedGenerator.AddCrls(parsed.GetCrls());
 
         global::Org.BouncyCastle.Cms.CmsProcessable? content;
         bool encapsulate;
