@@ -120,7 +120,7 @@ public sealed class HttpCertificateResolver : ICertificateResolver, IDisposable
             bytes = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
         }
         catch (HttpRequestException) { return null; }
-        catch (TaskCanceledException) { return null; } // HTTP timeout
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested) { return null; } // HTTP timeout
 
         var cert = ParseCertificatePayload(bytes);
         if (cert == null) return null;
