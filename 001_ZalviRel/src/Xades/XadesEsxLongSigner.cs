@@ -30,8 +30,8 @@ namespace ZalviRel.Xades;
 /// <summary>
 /// Produces XAdES-EPES-T (signature + signature timestamp) and upgrades it to XAdES-X-L by
 /// collecting the full certificate chain, CRLs and OCSP responses, referencing them under a
-/// SigAndRefsTimeStamp and embedding them in the unsigned properties. Either <c>SignAsync</c> runs the whole flow, or <c>UpgradeAsync</c>
-/// upgrades an existing signature.
+/// SigAndRefsTimeStamp and embedding them in the unsigned properties. Either <c>SignAsync</c>
+/// runs the whole flow, or <c>UpgradeAsync</c> upgrades an existing signature.
 /// </summary>
 public sealed class XadesEsxLongSigner
 {
