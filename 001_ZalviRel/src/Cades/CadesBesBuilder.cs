@@ -40,7 +40,17 @@ internal static class CadesBesBuilder
                 new DerSet(new Org.BouncyCastle.Asn1.Cms.Time(DateTime.UtcNow))));
         }
 
-        return new DefaultSignedAttributeTableGenerator(new AttributeTable(extra));
+        // The default generator adds a signing-time of its own when none is given, so with the
+        // option off that one is removed again.
+        return options.IncludeSigningTime
+            ? new DefaultSignedAttributeTableGenerator(new AttributeTable(extra))
+            : new WithoutSigningTimeGenerator(new AttributeTable(extra));
+    }
+
+    private sealed class WithoutSigningTimeGenerator(AttributeTable extra) : DefaultSignedAttributeTableGenerator(extra)
+    {
+        public override AttributeTable GetAttributes(IDictionary<CmsAttributeTableParameter, object> parameters)
+            => base.GetAttributes(parameters).Remove(CmsAttributes.SigningTime);
     }
 }
 
@@ -135,10 +145,12 @@ public sealed class CadesCoSigner
         if (!alreadyContainsSigner)
             certificates.Add(bcCert);
 
-        // AddCertificates is called through the base generator type.
+        // AddCertificates is called through the base generator type. The parent's CRLs are
+        // carried over as well.
         global::Org.BouncyCastle.Cms.CmsSignedGenerator signedGenerator = generator;
         signedGenerator.AddCertificates(
             global::Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(certificates));
+        signedGenerator.AddCrls(parsed.GetCrls());
 
         global::Org.BouncyCastle.Cms.CmsProcessable? content;
         bool encapsulate;

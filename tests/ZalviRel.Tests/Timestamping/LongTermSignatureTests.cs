@@ -1,6 +1,14 @@
+using System.Globalization;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Xml;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Ocsp;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tsp;
 using ZalviRel.Abstractions;
 using ZalviRel.Cades;
 using ZalviRel.Revocation;
@@ -45,6 +53,25 @@ public sealed class LongTermSignatureTests : IDisposable
             Assert.True(timestamp.MessageImprintValid && timestamp.TsaSignatureValid);
             Assert.Equal(Pki.Tsa.Thumbprint, timestamp.TsaCertificate?.Thumbprint);
         }
+    }
+
+    [Fact]
+    public void Sha1_signature_timestamp_gives_a_result_instead_of_an_exception()
+    {
+        var bes = new CmsSignedData(new CadesSigner().Sign(Content, Pki.Signer));
+        var signerInfo = bes.GetSignerInfos().GetSigners().Single();
+        var token = new TimeStampTokenGenerator(DotNetUtilities.GetRsaKeyPair(Pki.Tsa.GetRSAPrivateKey()!).Private,
+                DotNetUtilities.FromX509Certificate(Pki.Tsa), TspAlgorithms.Sha256, "1.2.3.4")
+            .Generate(new TimeStampRequestGenerator().Generate(TspAlgorithms.Sha1, SHA1.HashData(signerInfo.GetSignature())),
+                Org.BouncyCastle.Math.BigInteger.One, DateTime.UtcNow);
+        var unsigned = new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector())
+            .Add(PkcsObjectIdentifiers.IdAASignatureTimeStampToken, token.ToCmsSignedData().ContentInfo);
+        var cms = CmsSignedData.ReplaceSigners(bes,
+            new SignerInformationStore(SignerInformation.ReplaceUnsignedAttributes(signerInfo, unsigned))).GetEncoded();
+
+        var result = new CadesVerifier().Verify(cms);
+
+        Assert.True(result.IsValid, result.ErrorMessage);
     }
 
     [Fact]
@@ -101,6 +128,52 @@ public sealed class LongTermSignatureTests : IDisposable
         }
 
         Assert.Contains("RevocationValues", Encoding.UTF8.GetString(upgradedXl));
+    }
+
+    [Fact]
+    public async Task Xades_x_l_under_a_buddhist_calendar_has_gregorian_ref_times_and_a_sig_and_refs_timestamp()
+    {
+        var previous = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        byte[] xl;
+        try
+        {
+            xl = await new XadesEsxLongSigner(_resolver, _collector, _tsa).SignAsync(Xml, new X509CertificateSigner(Pki.Signer));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
+
+        var doc = new XmlDocument();
+        doc.LoadXml(Encoding.UTF8.GetString(xl));
+        const string xades = "http://uri.etsi.org/01903/v1.3.2#";
+        var times = doc.GetElementsByTagName("IssueTime", xades).Cast<XmlNode>()
+            .Concat(doc.GetElementsByTagName("ProducedAt", xades).Cast<XmlNode>()).ToList();
+        Assert.NotEmpty(times);
+        Assert.All(times, t => Assert.InRange(XmlConvert.ToDateTime(t.InnerText, XmlDateTimeSerializationMode.Utc),
+            DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1)));
+        Assert.Single(doc.GetElementsByTagName("SigAndRefsTimeStamp", xades).Cast<XmlNode>());
+    }
+
+    [Fact]
+    public async Task Ocsp_is_collected_for_each_certificate_of_a_chain_sharing_one_responder()
+    {
+        var ocsp = new Uri(Pki.BaseUrl, "ocsp").AbsoluteUri;
+        var now = DateTimeOffset.UtcNow.AddMinutes(-5);
+        using var key = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=ZalviRel Test Intermediate CA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension([ocsp], null));
+        using var caPublic = caRequest.Create(Pki.Root, now, now.AddDays(1), [0x01, 0x02]);
+        using var ca = caPublic.CopyWithPrivateKey(key);
+        var leafRequest = new CertificateRequest("CN=ZalviRel Test Leaf", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        leafRequest.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension([ocsp], null));
+        using var leaf = leafRequest.Create(ca, now, now.AddDays(1), [0x01, 0x03]);
+
+        var data = await _collector.CollectAsync(new CertificateChain([leaf, ca, Pki.Root]));
+
+        Assert.Equal(2, data.OcspResponses.Count);
     }
 
     [Fact]
