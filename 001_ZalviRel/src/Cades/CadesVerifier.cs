@@ -228,7 +228,16 @@ public sealed class CadesVerifier
 
         var first = essCerts[0];
         var hashAlgOid = first.HashAlgorithm?.Algorithm?.Id ?? NistObjectIdentifiers.IdSha256.Id;
-        var hashName = HashNameFromOid(hashAlgOid);
+        HashAlgorithmName hashName;
+        try
+        {
+            hashName = HashNameFromOid(hashAlgOid);
+        }
+        catch (SignatureVerificationException)
+        {
+            // A hash outside SHA-256/384/512 cannot be checked, so the reference does not match.
+            return false;
+        }
 
         var claimedCertHash = first.GetCertHash();
         var actualCertHash = BouncyCastleInterop.ComputeHash(signerCert.GetEncoded(), hashName);
