@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using System.Xml;
 using ZalviRel.Cades;
 using ZalviRel.Desktop.Services;
+using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using ZalviRel.Pades;
 using ZalviRel.Validation;
@@ -241,11 +242,13 @@ public partial class VerifyViewModel : ViewModelBase
 
         var signedXml = new XadesIdResolvingSignedXml(doc);
         signedXml.LoadXml((XmlElement)nodes[0]!);
-        var ok = signedXml.CheckSignatureReturningKey(out _);
+        // The key is the embedded certificate's, and that certificate must chain to a trusted root.
+        var cert = signedXml.KeyInfo.OfType<KeyInfoX509Data>().SelectMany(d => d.Certificates?.OfType<X509Certificate2>() ?? []).FirstOrDefault();
+        var ok = cert is not null && signedXml.CheckSignature(cert, verifySignatureOnly: false);
         Dispatcher.UIThread.Post(() =>
         {
             IsValid = ok;
-            Summary = ok ? "XAdES/XMLDSig imzası geçerli." : "XMLDSig bütünlüğü başarısız.";
+            Summary = ok ? "XAdES/XMLDSig imzası geçerli." : "XMLDSig bütünlüğü veya sertifika zinciri doğrulanamadı.";
         });
     }
 
