@@ -127,7 +127,8 @@ public partial class App : Application
             if (SingleInstance is not null)
                 SingleInstance.IncomingArgs += OnIncomingArgs;
 
-            desktop.Exit += async (_, _) =>
+            // The process ends as soon as this handler returns, so it waits for each asynchronous step.
+            desktop.Exit += (_, _) =>
             {
                 DesktopLog.Shutdown();
                 _redirect?.CancelInFlight();
@@ -139,7 +140,7 @@ public partial class App : Application
                     // still disposed and a staged update is still applied.
                     _webhookCts?.Cancel();
                     if (_webhookDispatcher is not null)
-                        await _webhookDispatcher.DisposeAsync();
+                        WaitOnUiThread(_webhookDispatcher.DisposeAsync());
                     _webhookCts?.Dispose();
                 }
                 catch (Exception ex)
@@ -148,7 +149,7 @@ public partial class App : Application
                 }
 
                 if (_bridgeHost is not null)
-                    await _bridgeHost.DisposeAsync();
+                    WaitOnUiThread(_bridgeHost.DisposeAsync());
 
                 if (_trayIcon is not null)
                     _trayIcon.IsVisible = false;
@@ -166,6 +167,19 @@ public partial class App : Application
         }
 
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// Waits for <paramref name="step"/> while the UI thread runs what is posted to it, such as a
+    /// closed signing dialog's answer that a bridge request awaits.
+    /// </summary>
+    private static void WaitOnUiThread(ValueTask step)
+    {
+        var task = step.AsTask();
+        using var done = new CancellationTokenSource();
+        task.ContinueWith(_ => done.Cancel(), TaskScheduler.Default);
+        Avalonia.Threading.Dispatcher.UIThread.MainLoop(done.Token);
+        task.GetAwaiter().GetResult();
     }
 
     private void ConfigureBridge(SettingsService settings)
