@@ -226,8 +226,10 @@ public partial class SignViewModel : ViewModelBase
             Certificates.Clear();
 
             // Discovery runs off the UI thread, and the collections are touched only after the
-            // await. Exceptions are not caught here, but IsBusy is still reset.
+            // await. Exceptions are not caught here, but IsBusy is still reset. The token watcher may
+            // have filled the list meanwhile, so it is emptied again.
             var result = await Task.Run(() => _tokenDiscovery.DiscoverAllTokens(true));
+            Tokens.Clear();
             foreach (var t in result.Tokens)
             {
                 Tokens.Add(new TokenOption(t));

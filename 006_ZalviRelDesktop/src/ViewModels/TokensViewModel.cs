@@ -60,7 +60,8 @@ public partial class TokensViewModel : ViewModelBase
         try
         {
             // Both lists are emptied first so that a repeated refresh replaces the rows instead of
-            // appending duplicates.
+            // appending duplicates. The tokens are emptied again after the scan: an overlapping
+            // refresh (the constructor's and an activation's) has emptied them before either ended.
             Drivers.Clear();
             LiveTokens.Clear();
 
@@ -73,6 +74,7 @@ public partial class TokensViewModel : ViewModelBase
             // PKCS#11 is synchronous and can take a while; keep the window responsive and
             // force a fresh scan since this is the explicit refresh.
             DiscoveryResult discovery = await Task.Run(() => _tokenDiscovery.DiscoverAllTokens(true));
+            LiveTokens.Clear();
 
             // The await resumes on the captured context, so these additions stay off the worker
             // thread used for the scan.

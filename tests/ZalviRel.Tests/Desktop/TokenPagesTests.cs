@@ -38,6 +38,21 @@ public sealed class TokenPagesTests : IDisposable
     });
 
     [Fact]
+    public Task Token_lists_refreshed_while_another_scan_runs_hold_each_token_once() => DesktopSession.RunAsync(async () =>
+    {
+        using var main = new MainWindowViewModel();
+        // The Sign page is active, and its token watcher's first scan still runs.
+        var sign = Page<SignViewModel>(main, "Sign");
+        await sign.RefreshTokensCommand.ExecuteAsync(null);
+        Assert.Single(sign.Tokens, t => t.Raw.Slot.Token?.Label == Label);
+
+        // Both activations start while the other's scan runs; each scan replaces the rows.
+        var tokens = Page<TokensViewModel>(main, "Tokens");
+        await Task.WhenAll(tokens.OnActivatedAsync(), tokens.OnActivatedAsync());
+        Assert.Single(tokens.LiveTokens, t => t.Label == Label);
+    });
+
+    [Fact]
     public Task Sign_all_in_the_running_program_logs_each_file_start_and_done() => DesktopSession.RunAsync(async () =>
     {
         var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "logged.txt");
