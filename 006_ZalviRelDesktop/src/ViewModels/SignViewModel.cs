@@ -331,7 +331,7 @@ public partial class SignViewModel : ViewModelBase
         DesktopLog.SignQueueStart(Items.Count, string.Join(",", Items.Select(i => i.Format).Distinct()));
         try
         {
-            await Task.Run(() =>
+            var signed = await Task.Run(() =>
             {
                 // The card is opened once with the PIN for the whole batch, and that single signer
                 // signs every item. The session is disposed when the lambda ends.
@@ -341,7 +341,7 @@ public partial class SignViewModel : ViewModelBase
                 {
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         _setStatus("Kartta özel anahtarlı sertifika bulunamadı."));
-                    return;
+                    return false;
                 }
 
                 // The UI selection is matched by thumbprint against this session's keyed
@@ -385,10 +385,12 @@ public partial class SignViewModel : ViewModelBase
                             item.Status = "✓ Tamam";
                             item.OutputPath = output;
                         });
-                        // For example "Pades +T" or "Cades (co-sign)".
+                        // For example "Pades +T" or "Cades (co-sign)": only CAdES is co-signed, and
+                        // a co-signature takes no timestamp.
+                        var coSigned = CoSignMode && item.Format == SignFormat.Cades;
                         var fmtLabel = item.Format.ToString()
-                                       + (CoSignMode ? " (co-sign)" : "")
-                                       + (tsaClient is not null ? " +T" : "");
+                                       + (coSigned ? " (co-sign)" : "")
+                                       + (tsaClient is not null && !coSigned ? " +T" : "");
                         DesktopLog.SignFileDone(item.Path, elapsed.ElapsedMilliseconds, fmtLabel);
                         _history.Add(new HistoryEntry
                         {
@@ -420,8 +422,10 @@ public partial class SignViewModel : ViewModelBase
                         });
                     }
                 }
+                return true;
             });
-            _setStatus("İmzalama tamamlandı.");
+            // Without a keyed certificate nothing was signed, and its message stays.
+            if (signed) _setStatus("İmzalama tamamlandı.");
         }
         catch (Exception ex)
         {
@@ -522,15 +526,16 @@ public partial class SignViewModel : ViewModelBase
 
     private static string SignPades(SignItem item, ISigner signer, ITimestampClient? tsa)
     {
-        // For example, a.pdf becomes a-signed.pdf. File.Create replaces any existing file of that
-        // name.
+        // For example, a.pdf becomes a-signed.pdf. The file is written only once signing has
+        // succeeded, and then replaces any existing file of that name.
         var output = Path.Combine(
             Path.GetDirectoryName(item.Path) ?? ".",
             Path.GetFileNameWithoutExtension(item.Path) + "-signed.pdf");
         using var inStream = File.OpenRead(item.Path);
-        using var outStream = File.Create(output);
+        using var outStream = new MemoryStream();
         var opts = new PadesSignerOptions { TimestampClient = tsa };
         new PadesSigner(opts).Sign(inStream, outStream, signer);
+        File.WriteAllBytes(output, outStream.ToArray());
         return output;
     }
 }
