@@ -12,6 +12,9 @@ public sealed class SettingsService
 
     private readonly string _filePath;
 
+    // Set when the file exists but could not be read, so seeding does not write defaults over it.
+    private bool _loadFailed;
+
     public event Action<AppSettings>? Changed;
 
     public AppSettings Current { get; private set; } = new();
@@ -51,6 +54,7 @@ public sealed class SettingsService
         catch
         {
             Current = new AppSettings();
+            _loadFailed = true;
         }
     }
 
@@ -158,8 +162,9 @@ public sealed class SettingsService
             changed = true;
         }
 
-        // Writes the file only when seeding added something, e.g. on first run.
-        if (changed)
+        // Writes the file only when seeding added something, e.g. on first run, and never over a
+        // file that could not be read.
+        if (changed && !_loadFailed)
             Save();
     }
 

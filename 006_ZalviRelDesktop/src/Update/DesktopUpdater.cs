@@ -141,7 +141,7 @@ internal sealed class DesktopUpdater
         var version = info.TargetFullRelease.Version.ToString();
         DesktopLog.UpdateDownloadStart(version);
         if (!silent) _onStatus($"Yeni sürüm indiriliyor (v{version})…");
-        var lastLogged = -1;
+        var lastLogged = -10;
         _mgr.DownloadUpdatesAsync(info, progress =>
         {
             // Günlüğe her 10 yüzde basamağında bir (başlangıç/bitiş dahil) —
