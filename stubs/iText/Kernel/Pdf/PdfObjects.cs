@@ -1,4 +1,4 @@
-// Stand-in for iText 7 (iText.Kernel.Pdf): the PDF object types that 002_ZalviRelPades calls,
+// Stand-in for iText 7 (iText.Kernel.Pdf): the PDF object types that ZalviRel.Pades calls,
 // wrapping the tokens PdfPig parses. Only the members the callers use are here.
 using UglyToad.PdfPig.Tokenization.Scanner;
 using UglyToad.PdfPig.Tokens;
