@@ -105,7 +105,7 @@ public sealed class BridgeHost : IBridgeService, IAsyncDisposable
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
         // This assembly's controllers and, of the server library's, only its VerifyController
-        // (POST /v1/verify, with 005's PAdES verification), as the developer page says.
+        // (POST /v1/verify, with ZalviRel.Server.AspNetCore.Pades's PAdES verification), as the developer page says.
         builder.Services.AddControllers().ConfigureApplicationPartManager(m =>
         {
             m.ApplicationParts.Clear();
