@@ -6,7 +6,7 @@ using ZalviRel.Timestamping;
 namespace ZalviRel.Server.RedirectSession;
 
 /// <summary>
-/// Entegratör TSA yapılandırması başına <see cref="ITimestampClient"/> önbelleği (ADR-0004).
+/// Entegratör TSA yapılandırması başına <see cref="ITimestampClient"/> önbelleği.
 /// Aynı yapılandırma (URL + kimlik + politika + özet) için istemci yaratılır + ömrü boyunca
 /// yeniden kullanılır. Anahtar: parolanın DEĞİL yalnızca SHA-256 parmak izi.
 /// KamuSm olmayan istemciler HTTP sağlayıcısı ile üretilir.
