@@ -39,7 +39,7 @@ internal sealed class DeferredSigner : ISigner
     }
 
     /// <summary>
-    /// Task that resolves with the raw digest once SignTool has called Sign(). Callers can await this to retrieve the
+    /// Task that resolves with the raw digest once the CAdES/XAdES signer has called Sign(). Callers can await this to retrieve the
     /// value and forward it off-thread.
     /// </summary>
     public Task<byte[]> DataToSignTask => _dataToSignSource.Task;
@@ -48,7 +48,7 @@ internal sealed class DeferredSigner : ISigner
     public TimeSpan SignatureTimeout { get; }
 
     /// <summary>
-    /// Called on SignTool's thread when it needs a signature. Blocks until CompleteWith is called,
+    /// Called on the CAdES/XAdES signer's thread when it needs a signature. Blocks until CompleteWith is called,
     /// which sets the raw signature that Sign() returns.
     /// </summary>
     public byte[] Sign(byte[] dataToBeSigned, HashAlgorithmName hashAlgorithm)
@@ -67,7 +67,7 @@ internal sealed class DeferredSigner : ISigner
         timeoutCts.Token.Register(() =>
             _rawSignatureSource.TrySetException(new TimeoutException($"Hash-only signing session timed out after {SignatureTimeout}. " +
                                                                     "The client agent did not return a raw signature in time.")));
-        // This blocks synchronously because SignTool's callback is synchronous; a failure comes
+        // This blocks synchronously because the CAdES/XAdES signer's callback is synchronous; a failure comes
         // out as the original exception, not an AggregateException.
         return _rawSignatureSource.Task.GetAwaiter().GetResult();
     }
