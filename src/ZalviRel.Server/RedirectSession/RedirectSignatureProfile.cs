@@ -48,8 +48,8 @@ public readonly record struct RedirectSignatureProfile(
     {
         // Null and whitespace-only input both trim to empty, so they succeed with Default instead
         // of failing.
-        var v = (value ?? string.Empty).Trim();
-        if (v.Length == 0)
+        var trimmed = (value ?? string.Empty).Trim();
+        if (trimmed.Length == 0)
         {
             profile = Default;
             return true;
@@ -57,7 +57,7 @@ public readonly record struct RedirectSignatureProfile(
 
         // Matching is on the invariant-uppercased text, so "cades-t" and "CAdES-T" both match.
         // Case labels must stay uppercase or they can never match.
-        switch (v.ToUpperInvariant())
+        switch (trimmed.ToUpperInvariant())
         {
             case "CADES-BES":
                 profile = new RedirectSignatureProfile(RedirectSignatureFormat.Cades, RedirectSignatureLevel.Bes, "CAdES-BES");
