@@ -15,8 +15,8 @@ public interface IHashOnlySignSession
     /// and returns the data the device must sign.
     /// </summary>
     /// <param name="timestampOverride">
-    /// Optional signer-computed digest used when computing the RFC 3161 request.
-    /// When null (default), the container's own digest is used.
+    /// Optional timestamp client, with the hash algorithm of its imprint, used instead of the configured TSA.
+    /// When null (default), the configured TSA is used.
     /// </param>
     /// <param name="applyLongTerm">
     /// When <see langword="true"/>, Certificate Values + Revocation Values are included
