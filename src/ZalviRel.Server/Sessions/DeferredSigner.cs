@@ -9,16 +9,16 @@ namespace ZalviRel.Server.Sessions;
 
 /// <summary>
 /// <see cref="ISigner"/> whose Sign() blocks until an external producer completes it with a pre-computed raw signature.
-/// Used for ZalviRel's hash-only signing flow: the client provides the certificate, Sign() captures the digest,
+/// Used for ZalviRel's hash-only signing flow: the client provides the certificate, Sign() captures the data to sign,
 /// and the caller awaits <see cref="DataToSignTask"/> to retrieve it.
 ///
-/// The DataToSignTask exposes the raw digest (not padded). The raw signature must be supplied through
+/// The DataToSignTask exposes the to-be-signed octets (not hashed, not padded). The raw signature must be supplied through
 /// <see cref="CompleteWith"/> within the configured <see cref="SignatureTimeout"/>.
 /// </summary>
 internal sealed class DeferredSigner : ISigner
 {
     /// <summary>
-    /// Continuations run asynchronously so that awaiters of the digest never run inline on the
+    /// Continuations run asynchronously so that awaiters of the data to sign never run inline on the
     /// thread that stays blocked in Sign().
     /// </summary>
     private readonly TaskCompletionSource<byte[]> _dataToSignSource = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -39,7 +39,7 @@ internal sealed class DeferredSigner : ISigner
     }
 
     /// <summary>
-    /// Task that resolves with the raw digest once the CAdES/XAdES signer has called Sign(). Callers can await this to retrieve the
+    /// Task that resolves with the data to sign once the CAdES/XAdES signer has called Sign(). Callers can await this to retrieve the
     /// value and forward it off-thread.
     /// </summary>
     public Task<byte[]> DataToSignTask => _dataToSignSource.Task;
@@ -55,12 +55,12 @@ internal sealed class DeferredSigner : ISigner
     {
         ArgumentNullException.ThrowIfNull(dataToBeSigned);
 
-        // TrySetResult keeps only the first digest; a later Sign() call on the same instance will
+        // TrySetResult keeps only the first data to sign; a later Sign() call on the same instance will
         // not replace it and gets back the signature that was already completed.
         _dataToSignSource.TrySetResult(dataToBeSigned);
 
         // The timeout starts when Sign() is called, not when the signer is built, so with the
-        // default of five minutes the agent has that long from the moment the digest is published.
+        // default of five minutes the agent has that long from the moment the data to sign is published.
         using var timeoutCts = new CancellationTokenSource(SignatureTimeout);
         // Try-set races safely with CompleteWith and Cancel: whichever completes first wins, and
         // the rest are ignored.
