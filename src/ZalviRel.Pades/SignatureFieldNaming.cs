@@ -18,7 +18,7 @@ internal static class SignatureFieldNaming
     private const int MaxAttempts = 1000;
 
     /// <param name="pdf">The document as written so far.</param>
-    /// <param name="requested">The caller's <c>SignOptions.FieldName</c> base.</param>
+    /// <param name="requested">The caller's <see cref="PadesSignerOptions.FieldName"/> base.</param>
     /// <returns><paramref name="requested"/> when it is free, otherwise the first free <c>base2</c>, <c>base3</c>, ….</returns>
     public static string ResolveFree(byte[] pdf, string requested)
     {
