@@ -87,7 +87,7 @@ internal static class SignatureFieldNaming
         // through "Sig999" are tried.
         for (int i = 2; i < MaxAttempts; i++)
         {
-            string candidate = requested + i.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string candidate = requested + i.ToString(CultureInfo.InvariantCulture);
             if (!taken.Contains(candidate))
             {
                 return candidate;
