@@ -18,7 +18,7 @@ internal static class SignatureFieldNaming
     private const int MaxAttempts = 1000;
 
     /// <param name="pdf">The document as written so far.</param>
-    /// <param name="requested">The caller's <c>SignOptions.FieldName</c> base.</param>
+    /// <param name="requested">The caller's <see cref="PadesSignerOptions.FieldName"/> base.</param>
     /// <returns><paramref name="requested"/> when it is free, otherwise the first free <c>base2</c>, <c>base3</c>, ….</returns>
     public static string ResolveFree(byte[] pdf, string requested)
     {
@@ -87,7 +87,7 @@ internal static class SignatureFieldNaming
         // through "Sig999" are tried.
         for (int i = 2; i < MaxAttempts; i++)
         {
-            string candidate = requested + i.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string candidate = requested + i.ToString(CultureInfo.InvariantCulture);
             if (!taken.Contains(candidate))
             {
                 return candidate;
