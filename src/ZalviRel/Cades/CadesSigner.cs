@@ -6,7 +6,7 @@ using Org.BouncyCastle.Cms;
 namespace ZalviRel.Cades;
 
 /// <summary>
-/// Produces CAdES signatures. Milestone 1 supports CAdES-BES only.
+/// Produces CAdES signatures. It supports CAdES-BES only.
 /// </summary>
 public sealed class CadesSigner
 {
@@ -25,7 +25,7 @@ public sealed class CadesSigner
         // weaker profile than was asked for.
         if (options.Profile != CadesProfile.Bes)
             throw new NotSupportedException(
-                $"CAdES profile '{options.Profile}' is not implemented. Milestone 1 supports CAdES-BES only.");
+                $"CAdES profile '{options.Profile}' is not implemented. CadesSigner supports CAdES-BES only.");
         _options = options;
     }
 
