@@ -339,7 +339,7 @@ public sealed class CadesEsxLongSigner
 
         // IssuerNameHash is checked for SHA-1 and SHA-2 certIDs; any other
         // certID hash algorithm falls back to a serial-only match.
-        var issuerBytes = ((Asn1Encodable)target.Issuer).GetEncoded("DER");
+        var issuerBytes = target.Issuer.GetEncoded("DER");
         byte[]? expectedIssuerHash = certId.HashAlgorithm.Algorithm.Id switch
         {
             "1.3.14.3.2.26" => SHA1.HashData(issuerBytes),

@@ -74,7 +74,7 @@ public sealed class CadesXLSigner
 
         // 1. Certificate Values
         var certificateValues = new CertificateValues(
-            chain.Certificates.Select(c => (X509CertificateStructure)X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(c.RawData))).ToArray());
+            chain.Certificates.Select(c => X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(c.RawData))).ToArray());
         
         // Add returns a new table rather than changing this one, so the result must be reassigned
         // each time.
@@ -83,8 +83,8 @@ public sealed class CadesXLSigner
             certificateValues);
 
         // 2. Revocation Values
-        var crlValues = dataSet.Crls.Select(b => (CertificateList)CertificateList.GetInstance(Asn1Object.FromByteArray(b))).ToArray();
-        var ocspValues = dataSet.OcspResponses.Select(b => (BasicOcspResponse)BasicOcspResponse.GetInstance(Asn1Object.FromByteArray(b))).ToArray();
+        var crlValues = dataSet.Crls.Select(b => CertificateList.GetInstance(Asn1Object.FromByteArray(b))).ToArray();
+        var ocspValues = dataSet.OcspResponses.Select(b => BasicOcspResponse.GetInstance(Asn1Object.FromByteArray(b))).ToArray();
         
         // Empty lists become null so that part is left out of the encoding rather than written as
         // an empty sequence.

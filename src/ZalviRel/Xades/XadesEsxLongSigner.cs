@@ -263,7 +263,7 @@ public sealed class XadesEsxLongSigner
 
         // The hash is taken over the DER of the issuer Name, as the CertID definition requires. An
         // unknown hash OID gives null, so the match fails rather than throwing.
-        var issuerNameEncoded = ((Asn1Encodable)target.Issuer).GetEncoded(Asn1Encodable.Der);
+        var issuerNameEncoded = target.Issuer.GetEncoded(Asn1Encodable.Der);
         var computed = certId.HashAlgorithm.Algorithm.Id switch
         {
             "1.3.14.3.2.26" => SHA1.HashData(issuerNameEncoded),
@@ -457,7 +457,7 @@ public sealed class XadesEsxLongSigner
         var element = doc.CreateElement("xades", "ResponderID", XadesNs);
         // The cast assumes ResponderID always encodes as a tagged CHOICE. Any tag other than 1 is
         // treated as byKey.
-        var obj = (Asn1TaggedObject)((Asn1Encodable)responderId).ToAsn1Object();
+        var obj = (Asn1TaggedObject)responderId.ToAsn1Object();
         // ResponderID CHOICE: [1] byName (context tag 1) / [2] byKey (context tag 2).
         if (obj.TagNo == 1)
         {
@@ -481,7 +481,7 @@ public sealed class XadesEsxLongSigner
         var container = new OcspResponse(
             new OcspResponseStatus(OcspResponseStatus.Successful),
             new ResponseBytes(OcspBasicOid, new DerOctetString(basicOcspResponseDer)));
-        return ((Asn1Encodable)container).GetEncoded(Asn1Encodable.Der);
+        return container.GetEncoded(Asn1Encodable.Der);
     }
 
     private static XmlElement? FindSignatureTimeStamp(XmlDocument doc)
