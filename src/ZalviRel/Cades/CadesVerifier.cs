@@ -97,15 +97,15 @@ public sealed class CadesVerifier
         {
             // A signer whose certificate is not in the pool is counted as failed and skipped, so
             // it adds no entry to the per-signer list.
-            var certSelector = certs.EnumerateMatches(signer.SignerID).FirstOrDefault();
-            if (certSelector is null)
+            var signerBcCert = certs.EnumerateMatches(signer.SignerID).FirstOrDefault();
+            if (signerBcCert is null)
             {
                 allCryptoValid = false;
                 firstFailureStatus = Escalate(firstFailureStatus, ValidationStatus.SigningCertificateMissing);
                 continue;
             }
 
-            X509Certificate2 signerCert = new(certSelector.GetEncoded());
+            X509Certificate2 signerCert = new(signerBcCert.GetEncoded());
             // Unsupported digest OIDs throw here and are not caught, so they leave Verify as an
             // exception instead of a result.
             HashAlgorithmName hashName = HashNameFromOid(signer.DigestAlgOid);
@@ -116,19 +116,19 @@ public sealed class CadesVerifier
             {
                 // Any exception from verification is treated as an invalid signature, not as
                 // malformed input.
-                signatureValid = signer.Verify(certSelector.GetPublicKey());
+                signatureValid = signer.Verify(signerBcCert.GetPublicKey());
             }
             catch
             {
                 signatureValid = false;
             }
 
-            bool signingCertRefValid = VerifySigningCertificateV2(signer, certSelector);
+            bool signingCertRefValid = VerifySigningCertificateV2(signer, signerBcCert);
             DateTimeOffset? signingTime = TryGetSigningTime(signer);
             TimestampValidationInfo? timestampInfo = TryValidateTimestamp(signer);
             // Every certificate in the pool is passed so that a CRL can be checked against an
             // issuer from the pool as well as one from certificate-values.
-            CadesLongTermData? longTermInfo = TryParseLongTermData(signer, certSelector, certs.EnumerateMatches(null));
+            CadesLongTermData? longTermInfo = TryParseLongTermData(signer, signerBcCert, certs.EnumerateMatches(null));
 
             signerInfos.Add(new SignerValidationInfo(
                 signerCert,
@@ -279,13 +279,13 @@ public sealed class CadesVerifier
         bool tsaSignatureValid = false;
         try
         {
-            var storeSelector = token.GetCertificates().EnumerateMatches(token.SignerID).FirstOrDefault();
-            if (storeSelector is not null)
+            var tsaBcCert = token.GetCertificates().EnumerateMatches(token.SignerID).FirstOrDefault();
+            if (tsaBcCert is not null)
             {
-                tsaCert = new X509Certificate2(storeSelector.GetEncoded());
+                tsaCert = new X509Certificate2(tsaBcCert.GetEncoded());
                 // Validate throws on failure, so reaching the next line means the TSA signature
                 // checked out against the embedded TSA certificate.
-                token.Validate(storeSelector);
+                token.Validate(tsaBcCert);
                 tsaSignatureValid = true;
             }
         }
