@@ -138,8 +138,8 @@ public sealed class CadesEsxLongSigner
         // token.
         var timestampToken = unsigned[tsOid].AttrValues[0].ToAsn1Object().GetEncoded();
         var tsaMaterial = await _tsaMaterialCollector.CollectAsync(timestampToken, cancellationToken).ConfigureAwait(false);
-        var dataChain = tsaMaterial.Chain;
-        var dataSet = tsaMaterial.DataSet;
+        var tsaChain = tsaMaterial.Chain;
+        var tsaDataSet = tsaMaterial.DataSet;
 
         var chainHash = _options.DigestAlgorithm;
 
@@ -150,12 +150,12 @@ public sealed class CadesEsxLongSigner
         // deduplicated by DER encoding. This lets one response shared by both paths be referenced
         // and embedded only once.
         var crls = chainDataSet.Crls
-            .Concat(dataSet.Crls)
+            .Concat(tsaDataSet.Crls)
             .Select(b => CertificateList.GetInstance(Asn1Object.FromByteArray(b)))
             .DistinctBy(c => Convert.ToHexString(c.GetEncoded("DER")))
             .ToArray();
         var ocsps = chainDataSet.OcspResponses
-            .Concat(dataSet.OcspResponses)
+            .Concat(tsaDataSet.OcspResponses)
             .Select(b => BasicOcspResponse.GetInstance(Asn1Object.FromByteArray(b)))
             .DistinctBy(o => Convert.ToHexString(o.GetEncoded("DER")))
             .ToArray();
@@ -163,21 +163,21 @@ public sealed class CadesEsxLongSigner
         var chainStructures = chain.Certificates
             .Select(c => X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(c.RawData)))
             .ToArray();
-        var embeddedTspCertificates = ocsps
+        var ocspEmbeddedCertificates = ocsps
             .Where(o => o.Certs is not null)
             .SelectMany(o => o.Certs!.OfType<Asn1Encodable>())
             .Select(e => X509CertificateStructure.GetInstance(e.ToAsn1Object()))
             .Where(rc => !chainStructures.Any(cc => cc.Equals(rc)))
             .DistinctBy(rc => rc.SerialNumber)
             .ToArray();
-        var tspDataChain = dataChain
+        var tspDataChain = tsaChain
             .Select(c => X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(c.RawData)))
             .ToArray();
         // Skip(1) drops the signer certificate, so CompleteCertificateRefs and CertificateValues
         // list only the other path certificates, the TSA certificates and the OCSP responder
         // certificates. Duplicates are removed by their full DER bytes.
         var fullChain = chainStructures.Skip(1)
-            .Concat(embeddedTspCertificates)
+            .Concat(ocspEmbeddedCertificates)
             .Concat(tspDataChain)
             .DistinctBy(c => Convert.ToHexString(c.GetEncoded("DER")))
             .ToArray();
