@@ -125,12 +125,12 @@ public sealed class CadesTSigner
         // The message imprint is computed over the signature value of the SignerInfo being timestamped.
         var imprint = BouncyCastleInterop.ComputeHash(signerInfo.GetSignature(), hash);
 
-        var tspResponseDer = await timestampClient.RequestTokenAsync(imprint, hash, cancellationToken)
+        var timestampToken = await timestampClient.RequestTokenAsync(imprint, hash, cancellationToken)
             .ConfigureAwait(false);
 
         // The response bytes are wrapped as they are, so the client must return the token itself
         // (a ContentInfo), since the verifier parses the attribute value as a ContentInfo.
-        var tsTokenAsn1 = Asn1Object.FromByteArray(tspResponseDer);
+        var tsTokenAsn1 = Asn1Object.FromByteArray(timestampToken);
 
         var tsAttr = new Org.BouncyCastle.Asn1.Cms.Attribute(
             new DerObjectIdentifier(SignatureTimeStampTokenOid),

@@ -82,8 +82,8 @@ public sealed class XadesEsxLongSigner
         var certSnapshot = new X509Certificate2(signer.Certificate.RawData);
         try
         {
-            var detached = new XadesSigner(_options).Sign(xmlContent, signer);
-            return await UpgradeAsync(detached, certSnapshot, cancellationToken).ConfigureAwait(false);
+            var enveloped = new XadesSigner(_options).Sign(xmlContent, signer);
+            return await UpgradeAsync(enveloped, certSnapshot, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
