@@ -141,11 +141,9 @@ public sealed class CadesEsxLongSigner
         var tsaChain = tsaMaterial.Chain;
         var tsaDataSet = tsaMaterial.DataSet;
 
-        var chainHash = _options.DigestAlgorithm;
-
         // This throws NotSupportedException before any attribute is added if the configured digest
         // is not in the SHA-2 set.
-        var refsHashAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier(DigestOidFor(chainHash)));
+        var refsHashAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier(DigestOidFor(_options.DigestAlgorithm)));
         // CRLs and OCSP responses from the signer path and the TSA path are merged and
         // deduplicated by DER encoding. This lets one response shared by both paths be referenced
         // and embedded only once.
