@@ -102,7 +102,7 @@ public sealed class CadesCoSigner
 
         // The existing CMS is parsed once; its signers, certificates and content all come from
         // this parse.
-        var parsed = new global::Org.BouncyCastle.Cms.CmsSignedData(existingCmsBytes);
+        var parsed = new CmsSignedData(existingCmsBytes);
         var bcCert = ZalviRel.Internal.BouncyCastleInterop.ToBcCertificate(signer.Certificate);
 
         var signedAttrGenerator = CadesBesBuilder.CreateSignedAttributesGenerator(
@@ -113,11 +113,11 @@ public sealed class CadesCoSigner
             signer,
             _options.DigestAlgorithm);
 
-        var signerInfoGenerator = new global::Org.BouncyCastle.Cms.SignerInfoGeneratorBuilder()
+        var signerInfoGenerator = new SignerInfoGeneratorBuilder()
             .WithSignedAttributeGenerator(signedAttrGenerator)
             .Build(signatureFactory, bcCert);
 
-        var generator = new global::Org.BouncyCastle.Cms.CmsSignedDataGenerator();
+        var generator = new CmsSignedDataGenerator();
 
         // Preserve all existing signers.
         generator.AddSigners(parsed.GetSignerInfos());
@@ -127,10 +127,10 @@ public sealed class CadesCoSigner
 
         // Preserve certificates from the parent CMS, then make sure the
         // new co-signing certificate is present as well.
-        var certificates = new List<global::Org.BouncyCastle.X509.X509Certificate>();
+        var certificates = new List<Org.BouncyCastle.X509.X509Certificate>();
         // A null selector matches every certificate in the parent store, so all of them are
         // carried over.
-        foreach (global::Org.BouncyCastle.X509.X509Certificate cert in
+        foreach (Org.BouncyCastle.X509.X509Certificate cert in
             parsed.GetCertificates().EnumerateMatches(null))
         {
             certificates.Add(cert);
@@ -147,12 +147,12 @@ public sealed class CadesCoSigner
 
         // AddCertificates is called through the base generator type. The parent's CRLs are
         // carried over as well.
-        global::Org.BouncyCastle.Cms.CmsSignedGenerator signedGenerator = generator;
+        CmsSignedGenerator signedGenerator = generator;
         signedGenerator.AddCertificates(
-            global::Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(certificates));
+            Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(certificates));
         signedGenerator.AddCrls(parsed.GetCrls());
 
-        global::Org.BouncyCastle.Cms.CmsProcessable? content;
+        CmsProcessable? content;
         bool encapsulate;
 
         // Encapsulated content takes priority, and any detachedContent passed in is then ignored.
@@ -166,7 +166,7 @@ public sealed class CadesCoSigner
         {
             // For a detached parent, the caller's bytes are hashed for the new signer but not
             // embedded, so the output stays detached.
-            content = new global::Org.BouncyCastle.Cms.CmsProcessableByteArray(detachedContent);
+            content = new CmsProcessableByteArray(detachedContent);
             encapsulate = false;
         }
         else
