@@ -10,7 +10,7 @@ namespace ZalviRel.Xades;
 /// <summary>
 /// Verifier for XAdES-style signatures produced by <see cref="XadesSigner"/> (or any XAdES enveloped signature).
 /// Reads the standard XMLDSig <c>&lt;Signature&gt;</c> element, verifies it via
-/// <see cref="SignedXml.CheckSignatureReturningKey"/>, and surfaces the embedded XAdES metadata.
+/// <see cref="SignedXml.CheckSignature(System.Security.Cryptography.X509Certificates.X509Certificate2, bool)"/> under its embedded certificate, and surfaces the embedded XAdES metadata.
 /// </summary>
 /// <remarks>
 /// <para>
