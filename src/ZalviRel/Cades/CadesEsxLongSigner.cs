@@ -138,24 +138,22 @@ public sealed class CadesEsxLongSigner
         // token.
         var timestampToken = unsigned[tsOid].AttrValues[0].ToAsn1Object().GetEncoded();
         var tsaMaterial = await _tsaMaterialCollector.CollectAsync(timestampToken, cancellationToken).ConfigureAwait(false);
-        var dataChain = tsaMaterial.Chain;
-        var dataSet = tsaMaterial.DataSet;
-
-        var chainHash = _options.DigestAlgorithm;
+        var tsaChain = tsaMaterial.Chain;
+        var tsaDataSet = tsaMaterial.DataSet;
 
         // This throws NotSupportedException before any attribute is added if the configured digest
         // is not in the SHA-2 set.
-        var refsHashAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier(DigestOidFor(chainHash)));
+        var refsHashAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier(DigestOidFor(_options.DigestAlgorithm)));
         // CRLs and OCSP responses from the signer path and the TSA path are merged and
         // deduplicated by DER encoding. This lets one response shared by both paths be referenced
         // and embedded only once.
         var crls = chainDataSet.Crls
-            .Concat(dataSet.Crls)
+            .Concat(tsaDataSet.Crls)
             .Select(b => CertificateList.GetInstance(Asn1Object.FromByteArray(b)))
             .DistinctBy(c => Convert.ToHexString(c.GetEncoded("DER")))
             .ToArray();
         var ocsps = chainDataSet.OcspResponses
-            .Concat(dataSet.OcspResponses)
+            .Concat(tsaDataSet.OcspResponses)
             .Select(b => BasicOcspResponse.GetInstance(Asn1Object.FromByteArray(b)))
             .DistinctBy(o => Convert.ToHexString(o.GetEncoded("DER")))
             .ToArray();
@@ -163,21 +161,21 @@ public sealed class CadesEsxLongSigner
         var chainStructures = chain.Certificates
             .Select(c => X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(c.RawData)))
             .ToArray();
-        var embeddedTspCertificates = ocsps
+        var ocspEmbeddedCertificates = ocsps
             .Where(o => o.Certs is not null)
             .SelectMany(o => o.Certs!.OfType<Asn1Encodable>())
             .Select(e => X509CertificateStructure.GetInstance(e.ToAsn1Object()))
             .Where(rc => !chainStructures.Any(cc => cc.Equals(rc)))
             .DistinctBy(rc => rc.SerialNumber)
             .ToArray();
-        var tspDataChain = dataChain
+        var tspDataChain = tsaChain
             .Select(c => X509CertificateStructure.GetInstance(Asn1Object.FromByteArray(c.RawData)))
             .ToArray();
         // Skip(1) drops the signer certificate, so CompleteCertificateRefs and CertificateValues
         // list only the other path certificates, the TSA certificates and the OCSP responder
         // certificates. Duplicates are removed by their full DER bytes.
         var fullChain = chainStructures.Skip(1)
-            .Concat(embeddedTspCertificates)
+            .Concat(ocspEmbeddedCertificates)
             .Concat(tspDataChain)
             .DistinctBy(c => Convert.ToHexString(c.GetEncoded("DER")))
             .ToArray();
@@ -339,7 +337,7 @@ public sealed class CadesEsxLongSigner
 
         // IssuerNameHash is checked for SHA-1 and SHA-2 certIDs; any other
         // certID hash algorithm falls back to a serial-only match.
-        var issuerBytes = ((Asn1Encodable)target.Issuer).GetEncoded("DER");
+        var issuerBytes = target.Issuer.GetEncoded("DER");
         byte[]? expectedIssuerHash = certId.HashAlgorithm.Algorithm.Id switch
         {
             "1.3.14.3.2.26" => SHA1.HashData(issuerBytes),
