@@ -5,7 +5,7 @@ using ZalviRel.Desktop.Diagnostics;
 namespace ZalviRel.Desktop.Update;
 
 /// <summary>
-/// Otomatik güncelleme (desktop-native-ux-plan §16.2).
+/// Otomatik güncelleme.
 /// </summary>
 /// <remarks>
 /// - Feed: <see cref="DefaultFeedUrl"/> (<c>ZALVIREL_UPDATE_FEED</c>
@@ -171,7 +171,7 @@ internal sealed class DesktopUpdater
             return false;
         if (_isBusy())
         {
-            // AKIŞ ANI: iş sürerken kurulum ertelendi — "yeniden başlat" dendi
+            // İş sürerken kurulum ertelendi — "yeniden başlat" dendi
             // ama ertelendi, gerekçesiyle.
             DesktopLog.UpdateDeferredBusy();
             return false;
