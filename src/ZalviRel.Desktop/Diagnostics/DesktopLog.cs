@@ -140,8 +140,8 @@ internal static class DesktopLog
     /// <summary>
     /// Session ids are cut to their first eight characters before logging.
     /// </summary>
-    public static void RedirectStart(string sessionId, string path)
-        => Info("redirect.start sid=" + LogRedaction.SessionId(sessionId) + " via=" + path);
+    public static void RedirectStart(string sessionId, string via)
+        => Info("redirect.start sid=" + LogRedaction.SessionId(sessionId) + " via=" + via);
 
     public static void RedirectValidationFailed(string sessionId, string code)
         => Warn("redirect.validation-failed sid=" + LogRedaction.SessionId(sessionId) + " code=" + code);
