@@ -213,8 +213,8 @@ public sealed class TokensController : ControllerBase
                 var signer = token.CreateSigner(cert);
 
                 byte[] cms;
-                string CmsType;
-                string Variant;
+                string cmsType;
+                string variant;
 
                 var algo = request.Algorithm.Trim().ToUpperInvariant();
                 // Only "XADES" and "XADES-B-B", after trimming and ignoring case, select XAdES.
@@ -237,8 +237,8 @@ public sealed class TokensController : ControllerBase
                         XadesVariant.Detached => xadesSigner.SignDetached(content, request.DocumentUri!, signer),
                         _ => xadesSigner.Sign(content, signer),
                     };
-                    CmsType = "XAdES";
-                    Variant = xadesVariant.ToString();
+                    cmsType = "XAdES";
+                    variant = xadesVariant.ToString();
                 }
                 else
                 {
@@ -246,15 +246,15 @@ public sealed class TokensController : ControllerBase
                     // own variant.
                     var cadesSigner = new CadesSigner(new CadesSignerOptions { Detached = request.Detached });
                     cms = cadesSigner.Sign(content, signer);
-                    CmsType = "CAdES-BES";
-                    Variant = request.Detached ? "Detached" : "Attached";
+                    cmsType = "CAdES-BES";
+                    variant = request.Detached ? "Detached" : "Attached";
                 }
 
                 return Ok(new
                 {
                     signatureBase64 = Convert.ToBase64String(cms),
-                    cmsType = CmsType,
-                    variant = Variant,
+                    cmsType = cmsType,
+                    variant = variant,
                     signerSubject = cert.Certificate.Subject,
                     thumbprint = cert.Certificate.Thumbprint,
                 });
