@@ -76,18 +76,18 @@ public sealed class SignController : ControllerBase
     private async Task<IActionResult> HandleSyncDeliveryAsync(SignRequest request)
     {
         var originHeader = HttpContext.Request.Headers.Origin.FirstOrDefault();
-        var (intent, timedOut) = await RequestUserSignedBlobAsync(request, originHeader).ConfigureAwait(false);
+        var (decision, timedOut) = await RequestUserSignedBlobAsync(request, originHeader).ConfigureAwait(false);
         if (timedOut)
         {
             return StatusCode(StatusCodes.Status504GatewayTimeout, new { error = "user_decision_timeout", message = "Kullanıcı onayı 5 dakika içinde gelmedi." });
         }
 
-        if (!intent!.Approved)
+        if (!decision!.Approved)
         {
-            return StatusCode(StatusCodes.Status403Forbidden, new { error = intent.Error ?? "user_rejected" });
+            return StatusCode(StatusCodes.Status403Forbidden, new { error = decision.Error ?? "user_rejected" });
         }
 
-        return Ok(new { signedContentBase64 = intent.SignedContentBase64, format = request.Format });
+        return Ok(new { signedContentBase64 = decision.SignedContentBase64, format = request.Format });
     }
 
     private async Task<IActionResult> HandleWebhookDeliveryAsync(SignRequest request, string? discovery)
@@ -126,15 +126,15 @@ public sealed class SignController : ControllerBase
         }
 
         var origin = HttpContext.Request.Headers.Origin.FirstOrDefault();
-        var (intent, timedOut) = await RequestUserSignedBlobAsync(request, origin).ConfigureAwait(false);
+        var (decision, timedOut) = await RequestUserSignedBlobAsync(request, origin).ConfigureAwait(false);
         if (timedOut)
         {
             return StatusCode(StatusCodes.Status504GatewayTimeout, new { error = "user_decision_timeout", message = "Kullanıcı onayı 5 dakika içinde gelmedi." });
         }
 
-        if (!intent!.Approved)
+        if (!decision!.Approved)
         {
-            return StatusCode(StatusCodes.Status403Forbidden, new { error = intent.Error ?? "user_rejected" });
+            return StatusCode(StatusCodes.Status403Forbidden, new { error = decision.Error ?? "user_rejected" });
         }
 
         // The caller's Authorization header is stored with the job so that later webhook delivery
@@ -149,7 +149,7 @@ public sealed class SignController : ControllerBase
             WebhookUrl = spec.WebhookUrl,
             Spec = spec,
             Format = request.Format,
-            SignedContentBase64 = intent.SignedContentBase64,
+            SignedContentBase64 = decision.SignedContentBase64,
             DocumentId = null,
             ForwardedAuthorization = forwardedAuthorization,
             Origin = origin,
