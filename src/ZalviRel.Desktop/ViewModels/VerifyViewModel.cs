@@ -39,8 +39,7 @@ public partial class VerifyViewModel : ViewModelBase
         Summary = null;
     }
 
-    /// <summary>Opens the native certificate-details view for a signer
-    /// (desktop-native-ux-plan: "inspect certificate").</summary>
+    /// <summary>Opens the native certificate-details view for a signer.</summary>
     [RelayCommand]
     private void ShowCertificate(VerifySignerInfo? signer)
     {
@@ -102,8 +101,7 @@ public partial class VerifyViewModel : ViewModelBase
         {
             IsBusy = false;
             // Keep the verdict in the sticky status bar
-            // (desktop-native-ux-plan "sonuç kalıcı"), posted behind the verifier's own post of
-            // IsValid so it reads the new verdict.
+            // (posted behind the verifier's own post of IsValid, so it reads the new verdict).
             Dispatcher.UIThread.Post(() =>
                 _setStatus(!HasResult ? "Hazır." : IsValid ? "Doğrulama: geçerli" : "Doğrulama: geçersiz"));
         }
