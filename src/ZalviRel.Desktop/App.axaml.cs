@@ -398,9 +398,8 @@ public partial class App : Application
 
     private static string? ResolvePreferredProtocolHandler()
     {
-        var processPath = Environment.ProcessPath
+        return Environment.ProcessPath
             ?? Process.GetCurrentProcess().MainModule?.FileName;
-        return processPath;
     }
 
     /// <summary>Syncs the autostart entry with the setting.</summary>
@@ -457,17 +456,16 @@ public partial class App : Application
     /// </summary>
     private void OnWebhookTerminalFailure(WebhookJob job)
     {
-        var safeUrl = job.WebhookUrl;
         BridgeAudit.RecordWebhookDelivery(
             job.JobId,
             job.Attempts,
-            safeUrl,
+            job.WebhookUrl,
             job.LastResponseStatus,
             durationMs: 0L,
             success: false,
             terminalFailure: true,
             error: job.LastError);
-        PostStatus($"Webhook gönderimi başarısız: {safeUrl} ({job.Attempts} deneme).");
+        PostStatus($"Webhook gönderimi başarısız: {job.WebhookUrl} ({job.Attempts} deneme).");
     }
 
     // -- Web Bridge native signing dialog -------------------------------------

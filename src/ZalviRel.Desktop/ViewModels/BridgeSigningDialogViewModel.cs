@@ -268,7 +268,6 @@ public sealed partial class BridgeSigningDialogViewModel : ObservableObject
             var contentBytes = Convert.FromBase64String(_intent.ContentBase64);
             // Values are read here, on the UI thread, before the background work starts.
             var capturedPin = Pin;
-            var capturedTsa = tsaClient;
             var preselected = SelectedCertificate?.Thumbprint;
 
             // 1) Sertifikaları çek
@@ -292,7 +291,7 @@ public sealed partial class BridgeSigningDialogViewModel : ObservableObject
                 var padesCert = pades.First(c => c.Certificate.Thumbprint == t.Thumbprint);
                 var signer = token.CreateSigner(padesCert);
                 var signed = await BridgeSigningPipeline.SignAsync(
-                    contentBytes, _intent.Format, signer, capturedTsa, _intent.DocumentUri);
+                    contentBytes, _intent.Format, signer, tsaClient, _intent.DocumentUri);
                 return (opts, signed, t);
             });
 
