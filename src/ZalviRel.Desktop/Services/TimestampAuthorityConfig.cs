@@ -10,5 +10,5 @@ public sealed class TimestampAuthorityConfig
     public string? PasswordObfuscated { get; set; }
     public string? PolicyOid { get; set; }
     public string? GetPassword() => Services.PasswordObfuscator.Deobfuscate(PasswordObfuscated);
-    public void SetPassword(string? p) => PasswordObfuscated = Services.PasswordObfuscator.Obfuscate(p);
+    public void SetPassword(string? password) => PasswordObfuscated = Services.PasswordObfuscator.Obfuscate(password);
 }

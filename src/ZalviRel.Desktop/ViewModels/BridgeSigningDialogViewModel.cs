@@ -159,10 +159,10 @@ public sealed partial class BridgeSigningDialogViewModel : ObservableObject
         var slot = SelectedToken.Raw.Slot;
         var label = slot.Token?.Label?.Trim();
         var serial = slot.Token?.SerialNumber?.Trim();
-        var adı = SelectedToken.Raw.DriverName;
+        var driver = SelectedToken.Raw.DriverName;
         TokenSummary = string.IsNullOrEmpty(label)
-            ? $"{adı}  ·  slot {slot.SlotId}"
-            : $"{label}  ·  {adı}{(string.IsNullOrEmpty(serial) ? "" : "  ·  " + serial)}";
+            ? $"{driver}  ·  slot {slot.SlotId}"
+            : $"{label}  ·  {driver}{(string.IsNullOrEmpty(serial) ? "" : "  ·  " + serial)}";
     }
 
     /// <summary>
@@ -274,10 +274,10 @@ public sealed partial class BridgeSigningDialogViewModel : ObservableObject
             var (certs, sig, target) = await Task.Run(async () =>
             {
                 using var token = SelectedToken!.Raw.Module.OpenToken(SelectedToken.Raw.Slot, capturedPin);
-                var pades = token.GetCertificates().Where(c => c.HasPrivateKey).ToList();
-                if (pades.Count == 0) return (new List<CertOption>(), (byte[]?)null, (CertOption?)null);
+                var certList = token.GetCertificates().Where(c => c.HasPrivateKey).ToList();
+                if (certList.Count == 0) return (new List<CertOption>(), (byte[]?)null, (CertOption?)null);
 
-                var opts = pades.Select(c => new CertOption(c.Certificate.Subject, c.Certificate.Thumbprint, c.Certificate)).ToList();
+                var opts = certList.Select(c => new CertOption(c.Certificate.Subject, c.Certificate.Thumbprint, c.Certificate)).ToList();
                 // With several keyed certificates and none chosen yet, nothing is signed. The
                 // session closes with the using, and the next press reopens the token with the
                 // PIN.
@@ -286,13 +286,13 @@ public sealed partial class BridgeSigningDialogViewModel : ObservableObject
 
                 // A chosen thumbprint that is no longer on the card falls back to the first
                 // certificate.
-                var t = opts.Count == 1 ? opts[0]
+                var chosen = opts.Count == 1 ? opts[0]
                       : opts.FirstOrDefault(c => c.Thumbprint == preselected) ?? opts[0];
-                var padesCert = pades.First(c => c.Certificate.Thumbprint == t.Thumbprint);
-                var signer = token.CreateSigner(padesCert);
+                var pkcs11 = certList.First(c => c.Certificate.Thumbprint == chosen.Thumbprint);
+                var signer = token.CreateSigner(pkcs11);
                 var signed = await BridgeSigningPipeline.SignAsync(
                     contentBytes, _intent.Format, signer, tsaClient, _intent.DocumentUri);
-                return (opts, signed, t);
+                return (opts, signed, chosen);
             });
 
             // 2) Birden fazla sertifika → UI'da seçtir

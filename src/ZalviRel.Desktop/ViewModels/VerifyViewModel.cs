@@ -331,9 +331,9 @@ public sealed class VerifySignerInfo
             ? ZalviRel.Desktop.Services.CertificateDisplay.FriendlyName(Certificate)
             : ZalviRel.Desktop.Services.CertificateDisplay.CommonName(Subject);
 
-    public string TsaSummary => Timestamp();
+    public string TsaSummary => FormatTsaSummary();
 
-    private string Timestamp()
+    private string FormatTsaSummary()
     {
         if (TsaTime is null) return "Zaman damgası yok";
         var validity = TsaValid switch
