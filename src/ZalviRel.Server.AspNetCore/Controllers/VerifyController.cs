@@ -55,9 +55,9 @@ namespace ZalviRel.Server.AspNetCore.Controllers
 
             // The limit applies only to the decoded content; the detached signature is not counted
             // toward it.
-            if ((long)content.Length > 52428800L)
+            if (content.Length > VerifyRequestLimits.MaxContentBytes)
             {
-                return StatusCode(413, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"content exceeds the {52428800L:N0} byte limit."));
+                return StatusCode(413, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"content exceeds the {VerifyRequestLimits.MaxContentBytes:N0} byte limit."));
             }
 
             // Stays null when the field is absent or blank, which VerifyCades reads as an
@@ -91,9 +91,9 @@ namespace ZalviRel.Server.AspNetCore.Controllers
 
             // The request limit above is 62914560 bytes (60 MiB), leaving 10 MiB above this 50 MiB
             // file limit for the detached part and the multipart framing.
-            if (file.Length > 52428800L)
+            if (file.Length > VerifyRequestLimits.MaxContentBytes)
             {
-                return StatusCode(413, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"Uploaded file exceeds the {52428800L:N0} byte limit."));
+                return StatusCode(413, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"Uploaded file exceeds the {VerifyRequestLimits.MaxContentBytes:N0} byte limit."));
             }
 
             byte[] content;
