@@ -57,7 +57,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
             // toward it.
             if (content.Length > VerifyRequestLimits.MaxContentBytes)
             {
-                return StatusCode(413, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"content exceeds the {VerifyRequestLimits.MaxContentBytes:N0} byte limit."));
+                return StatusCode(StatusCodes.Status413PayloadTooLarge, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"content exceeds the {VerifyRequestLimits.MaxContentBytes:N0} byte limit."));
             }
 
             // Stays null when the field is absent or blank, which VerifyCades reads as an
@@ -93,7 +93,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
             // file limit for the detached part and the multipart framing.
             if (file.Length > VerifyRequestLimits.MaxContentBytes)
             {
-                return StatusCode(413, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"Uploaded file exceeds the {VerifyRequestLimits.MaxContentBytes:N0} byte limit."));
+                return StatusCode(StatusCodes.Status413PayloadTooLarge, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"Uploaded file exceeds the {VerifyRequestLimits.MaxContentBytes:N0} byte limit."));
             }
 
             byte[] content;
@@ -144,7 +144,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
             var pades = HttpContext!.RequestServices.GetService<IPadesVerificationService>();
             if (pades == null)
             {
-                return StatusCode(501, new VerifyErrorResponse(
+                return StatusCode(StatusCodes.Status501NotImplemented, new VerifyErrorResponse(
                     "FORMAT_NOT_IMPLEMENTED",
                     "This host was built without PAdES support. " +
                     "Register ZalviRel.Server.AspNetCore.Pades (services.AddZalviRelPadesVerification()) " +
