@@ -24,7 +24,7 @@ public sealed class SignController : ControllerBase
     /// 52428800 is 50 * 1024 * 1024 bytes (50 MiB). It is checked against the decoded byte length,
     /// not the Base64 text, so a request body can be about a third larger than this.
     /// </summary>
-    private const long MaxPayloadBytes = 52428800;
+    private const long MaxPayloadBytes = SignRequestLimits.MaxContentBytes;
     private readonly IServerCertificateRegistry _certs;
     private readonly ZalviRelServerOptions _serverOptions;
     private readonly ServerCertificateOptions _certOptions;
