@@ -60,9 +60,9 @@ public sealed class ZalviRelServerOptions
 public static class SignServerServiceCollectionExtensions
 {
     /// <summary>
-    /// Register the ZalviRel.Sign services needed to expose <c>/api/v1/hashes/sign</c> and
-    /// <c>/api/v1/certificates</c>. HSM type comes from each <c>pkcs11:</c> URI's
-    /// scheme (see <see cref="ServerCertificateOptions.CertificateUris"/>).
+    /// Register the ZalviRel.Sign services needed to expose <c>/v1/sign/*</c> and
+    /// <c>/v1/certs/list</c>. The server certificates are the PFX files under
+    /// <see cref="ServerCertificateOptions.CertsPath"/>.
     /// </summary>
     public static IServiceCollection AddZalviRelServer(
         this IServiceCollection services,

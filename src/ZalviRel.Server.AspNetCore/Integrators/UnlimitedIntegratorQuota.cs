@@ -10,7 +10,7 @@ public sealed class UnlimitedIntegratorQuota : IIntegratorQuota
     /// <inheritdoc />
     public Task<IntegratorQuotaResult> TryConsumeAsync(string integratorId, CancellationToken ct = default)
     {
-        // With Unlimited status, current and limit are 0. A real next-month reset is still
+        // With Unlimited status, Used and Quota are 0. A real next-month reset is still
         // supplied so callers always get a usable date.
         return Task.FromResult(new IntegratorQuotaResult(
             IntegratorQuotaStatus.Unlimited,

@@ -8,7 +8,7 @@ namespace ZalviRel.Server.AspNetCore.Models;
 /// Server-side bookkeeping for hash-only sessions. Tracks issued session ids
 /// with their creation timestamps so the <c>result</c> endpoint can return a
 /// crisp 400 for stale or unknown ids before forwarding into
-/// <see cref="HashOnlySignSession.CompleteAsync"/>.
+/// <see cref="HashOnlySignSession.CompleteFromRawSignatureAsync"/>.
 ///
 /// Bounded by design: <see cref="MaxActiveSessions"/> caps the registry's
 /// memory footprint. When the cap is hit, new <c>Track</c> calls evict
