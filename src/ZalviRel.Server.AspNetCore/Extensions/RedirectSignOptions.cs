@@ -24,19 +24,19 @@ public sealed class RedirectSignOptions
     public HttpClient? CallbackHttpClient { get; set; }
 
     /// <summary>
-    /// Public origin used to construct the <c>sign_url</c> returned from
+    /// Public origin used to construct the <c>redirectUrl</c> returned from
     /// <c>POST /api/v1/sessions</c>.
     /// </summary>
     public string SessionBaseUrl { get; set; } = "https://sign.example";
 
     /// <summary>
     /// Default TTL when a session is created without an explicit
-    /// <c>ttl_seconds</c> value.
+    /// <c>ttlMinutes</c> value.
     /// </summary>
     public int DefaultTtlMinutes { get; set; } = 15;
 
     /// <summary>
-    /// Upper bound on per-session <c>ttl_seconds</c>.
+    /// Upper bound on per-session <c>ttlMinutes</c>.
     /// </summary>
     public int MaxTtlMinutes { get; set; } = 60;
 
@@ -48,7 +48,7 @@ public sealed class RedirectSignOptions
     public List<IntegratorRecord> Integrators { get; } = [];
 
     /// <summary>
-    /// HTTPS hostnames accepted as <c>callback_url</c> targets at session
+    /// HTTPS hostnames accepted as <c>callbackUrl</c> targets at session
     /// creation.
     /// </summary>
     public IReadOnlyList<string> AllowedCallbackDomains { get; set; } = [];
