@@ -101,7 +101,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
             {
                 // Passing RequestAborted stops the copy when the client disconnects, instead of
                 // buffering up to 50 MiB for nobody.
-                await file.CopyToAsync(ms, HttpContext!.RequestAborted).ConfigureAwait(false);
+                await file.CopyToAsync(ms, HttpContext.RequestAborted).ConfigureAwait(false);
                 content = ms.ToArray();
             }
 
@@ -112,7 +112,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
             {
                 await using (var msDetached = new MemoryStream())
                 {
-                    await detached.CopyToAsync(msDetached, HttpContext!.RequestAborted).ConfigureAwait(false);
+                    await detached.CopyToAsync(msDetached, HttpContext.RequestAborted).ConfigureAwait(false);
                     detachedBytes = msDetached.ToArray();
                 }
             }
@@ -141,7 +141,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
         {
             // The PAdES service is resolved per request rather than injected, so the controller
             // still builds in a host that never registered it.
-            var pades = HttpContext!.RequestServices.GetService<IPadesVerificationService>();
+            var pades = HttpContext.RequestServices.GetService<IPadesVerificationService>();
             if (pades == null)
             {
                 return StatusCode(StatusCodes.Status501NotImplemented, new VerifyErrorResponse(
@@ -168,7 +168,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
             {
                 // Matching is trimmed and case-insensitive, so " cades " and "CAdES" pick the same
                 // format.
-                var format = expected!.Trim().ToUpperInvariant();
+                var format = expected.Trim().ToUpperInvariant();
                 return format switch
                 {
                     "CADES" or "PKCS7" or "CMS" => DetectedFormat.Cades,
