@@ -168,7 +168,7 @@ public sealed class HashOnlySessionRegistry
             {
                 // Only the thread that actually removes the entry cancels it, matching the
                 // single-cancel rule in TryClassify.
-                if (_entries.TryRemove(kv.Key, out var removed))
+                if (_entries.TryRemove(kv.Key, out _))
                 {
                     CancelUnderlying(kv.Key);
                 }
