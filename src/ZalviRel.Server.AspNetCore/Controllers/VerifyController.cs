@@ -55,9 +55,9 @@ namespace ZalviRel.Server.AspNetCore.Controllers
 
             // The limit applies only to the decoded content; the detached signature is not counted
             // toward it.
-            if ((long)content.Length > 52428800L)
+            if (content.Length > VerifyRequestLimits.MaxContentBytes)
             {
-                return StatusCode(413, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"content exceeds the {52428800L:N0} byte limit."));
+                return StatusCode(StatusCodes.Status413PayloadTooLarge, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"content exceeds the {VerifyRequestLimits.MaxContentBytes:N0} byte limit."));
             }
 
             // Stays null when the field is absent or blank, which VerifyCades reads as an
@@ -91,9 +91,9 @@ namespace ZalviRel.Server.AspNetCore.Controllers
 
             // The request limit above is 62914560 bytes (60 MiB), leaving 10 MiB above this 50 MiB
             // file limit for the detached part and the multipart framing.
-            if (file.Length > 52428800L)
+            if (file.Length > VerifyRequestLimits.MaxContentBytes)
             {
-                return StatusCode(413, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"Uploaded file exceeds the {52428800L:N0} byte limit."));
+                return StatusCode(StatusCodes.Status413PayloadTooLarge, new VerifyErrorResponse("INVALID_PAYLOAD_SIZE", $"Uploaded file exceeds the {VerifyRequestLimits.MaxContentBytes:N0} byte limit."));
             }
 
             byte[] content;
@@ -101,7 +101,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
             {
                 // Passing RequestAborted stops the copy when the client disconnects, instead of
                 // buffering up to 50 MiB for nobody.
-                await file.CopyToAsync(ms, HttpContext!.RequestAborted).ConfigureAwait(false);
+                await file.CopyToAsync(ms, HttpContext.RequestAborted).ConfigureAwait(false);
                 content = ms.ToArray();
             }
 
@@ -112,7 +112,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
             {
                 await using (var msDetached = new MemoryStream())
                 {
-                    await detached.CopyToAsync(msDetached, HttpContext!.RequestAborted).ConfigureAwait(false);
+                    await detached.CopyToAsync(msDetached, HttpContext.RequestAborted).ConfigureAwait(false);
                     detachedBytes = msDetached.ToArray();
                 }
             }
@@ -141,10 +141,10 @@ namespace ZalviRel.Server.AspNetCore.Controllers
         {
             // The PAdES service is resolved per request rather than injected, so the controller
             // still builds in a host that never registered it.
-            var pades = HttpContext!.RequestServices.GetService<IPadesVerificationService>();
+            var pades = HttpContext.RequestServices.GetService<IPadesVerificationService>();
             if (pades == null)
             {
-                return StatusCode(501, new VerifyErrorResponse(
+                return StatusCode(StatusCodes.Status501NotImplemented, new VerifyErrorResponse(
                     "FORMAT_NOT_IMPLEMENTED",
                     "This host was built without PAdES support. " +
                     "Register ZalviRel.Server.AspNetCore.Pades (services.AddZalviRelPadesVerification()) " +
@@ -168,7 +168,7 @@ namespace ZalviRel.Server.AspNetCore.Controllers
             {
                 // Matching is trimmed and case-insensitive, so " cades " and "CAdES" pick the same
                 // format.
-                var format = expected!.Trim().ToUpperInvariant();
+                var format = expected.Trim().ToUpperInvariant();
                 return format switch
                 {
                     "CADES" or "PKCS7" or "CMS" => DetectedFormat.Cades,

@@ -8,7 +8,7 @@ namespace ZalviRel.Server.AspNetCore.Models;
 /// Server-side bookkeeping for hash-only sessions. Tracks issued session ids
 /// with their creation timestamps so the <c>result</c> endpoint can return a
 /// crisp 400 for stale or unknown ids before forwarding into
-/// <see cref="HashOnlySignSession.CompleteAsync"/>.
+/// <see cref="HashOnlySignSession.CompleteFromRawSignatureAsync"/>.
 ///
 /// Bounded by design: <see cref="MaxActiveSessions"/> caps the registry's
 /// memory footprint. When the cap is hit, new <c>Track</c> calls evict
@@ -168,7 +168,7 @@ public sealed class HashOnlySessionRegistry
             {
                 // Only the thread that actually removes the entry cancels it, matching the
                 // single-cancel rule in TryClassify.
-                if (_entries.TryRemove(kv.Key, out var removed))
+                if (_entries.TryRemove(kv.Key, out _))
                 {
                     CancelUnderlying(kv.Key);
                 }
