@@ -99,7 +99,7 @@ public sealed partial class RedirectSignViewModel : ObservableObject
         }
     }
 
-    // ----- error-state factory (reached e.g. from a timed-out heartbeat) -----
+    // ----- error-state factory -----
     public static RedirectSignViewModel ForError(string message) => new(message);
 
     /// <summary>
